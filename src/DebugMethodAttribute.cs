@@ -1,0 +1,6 @@
+using System;
+
+/// <summary>
+/// Marker attribute with no members.
+/// </summary>
+public class DebugMethodAttribute : Attribute { }
