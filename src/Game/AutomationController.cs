@@ -217,7 +217,7 @@ namespace Game
             automation.ForEach(RemoveInvalidEntries);
             var automationEntries = automation
                 // get only station automations with entries
-                .Where(trainAutomation => trainAutomation.Type == TrainAutomation.AutomationType.StationDepart &&
+                .Where(trainAutomation => trainAutomation.Type == TrainAutomation.AutomationType.StationDeparture &&
                                           trainAutomation.Entries.Any())
                 .Where(trainAutomation => trainAutomation.Station != null &&
                                           trainAutomation.Station.Equals(track.Station))
@@ -267,7 +267,7 @@ namespace Game
         /// <summary>
         /// Fixed order: direction changes, then manual semaphores are released, switches reshaped,
         /// manual semaphores set to their recorded state, and auto semaphore routes built or
-        /// cleared. Releasing first lets switches held by a semaphore path become Available so they
+        /// cleared. Releasing first lets switches held by a semaphore path become Free so they
         /// can be reshaped.
         /// </summary>
         private void ExecuteAutomation(List<IAutomationEntry<IAutomatable>> automationEntries, Train.Train train) {
@@ -287,9 +287,9 @@ namespace Game
             // switch entries (only manual have states)
             automationEntries.OfType<SwitchAutomationEntry>()
                 .ForEach(entry => {
-                    // A switch that is not Available is skipped, so a switch held by another route
+                    // A switch that is not Free is skipped, so a switch held by another route
                     // keeps its current shape.
-                    if (entry.Obj.AllocationState is not Node.State.Available) {
+                    if (entry.Obj.AllocationState is not Node.State.Free) {
                         return;
                     }
                     // update switches shape

@@ -4,7 +4,6 @@ using System.Linq;
 using Game.Board;
 using Game.Railroad;
 using Game.Score;
-using Game.Script;
 using UnityEngine;
 using UnityEngine.Events;
 namespace Game

@@ -123,7 +123,7 @@ namespace Game
         {
             if (LevelController.CurrentLevel != null)
             {
-                if (LevelController.CurrentLevel.ScoringModel == ScoringModel.Decreasing)
+                if (LevelController.CurrentLevel.ScoringModel == ScoringModel.DECREASING_SCORE)
                 {
                     DecreasingScore.UpdateRealTime((int) UnityEngine.Time.fixedTime);
                     if (DecreasingScore.IsGameOver())
@@ -464,7 +464,7 @@ namespace Game
 
         public Train.Train SpawnFreeLocomotive(Track nextTo, RailroadDirection inDirection)
         {
-            var nearSemaphore = inDirection == RailroadDirection.A
+            var nearSemaphore = inDirection == RailroadDirection.East
                 ? nextTo.EndPoints[1] as Semaphore
                 : nextTo.EndPoints[0] as Semaphore;
             if (nearSemaphore == null)

@@ -63,7 +63,7 @@ namespace Game
                 ClearSelection();
 
                 // Chains routing from the end semaphore unless it is a manual stop.
-                if (path.NextSemaphore != null && path.NextSemaphore.Type != Semaphore.SemaphoreType.ManualStop)
+                if (path.NextSemaphore != null && path.NextSemaphore.Type != Semaphore.SemaphoreType.Manual)
                 {
                     NodeSelectedForRoute((path.NextSemaphore));
                 }

@@ -40,7 +40,7 @@ namespace InputControl
         {
             switch (boardSemaphore.Semaphore.Type)
             {
-                case SemaphoreType.Manual:
+                case Semaphore.SemaphoreType.Manual:
                     ManualRoutingController.AllocateSemaphore(boardSemaphore.Semaphore);
                     break;
                 default:
@@ -84,7 +84,7 @@ namespace InputControl
         {
             switch (boardSemaphore.Semaphore.Type)
             {
-                case SemaphoreType.Manual:
+                case Semaphore.SemaphoreType.Manual:
                     ManualRoutingController.DeallocateSemaphore(boardSemaphore.Semaphore);
                     break;
                 default:

@@ -1,23 +1,16 @@
 using Game;
 using Game.Board.Build;
-using Game.Board.Build.Control;
-using Game.Board.Build.Semaphores;
-using Game.Board.Build.Viaducts;
 using NUnit.Framework;
 using System;
 using System.Linq;
 using System.Collections;
-using TestUtils.UI.GameToolbar.UI.ConstructionTools;
-using UI.GameToolbar.UI.ConstructionTools;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
 using UnityEngine.TestTools;
-using Game.Control.EventManager;
-using Game.Control.EventManager.Events;
 using Game.Board;
-using Game.Railroad.Semaphore;
+using static Game.Railroad.Semaphore;
 
 namespace IntegrationTests
 {

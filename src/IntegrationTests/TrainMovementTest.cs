@@ -66,11 +66,11 @@ namespace IntegrationTests {
             Assert.NotNull(stationA);
             Assert.NotNull(stationD);
             
-            // The train enters at time zero heading west, calls first at Central and then at Coach
-            // Yard, and dwells one unit at each.
+            // The train enters at time zero heading west, passes first through Central and then
+            // Coach Yard, on track 1 of each.
             var sched = new ScheduledTrainBuilder("Os 1000", new TimeSpan(0, 0, 0), RailroadDirection.West)
-                .WithPass(stationD, dwellTime:1)
-                .WithPass(stationA, dwellTime:1)
+                .WithPass(stationD, trackNumber:1)
+                .WithPass(stationA, trackNumber:1)
                 .HavingLocomotive()
                 .HavingPassengerCars(2)
                 .Build();
@@ -118,8 +118,8 @@ namespace IntegrationTests {
             Assert.NotNull(stationD);
             
             var sched = new ScheduledTrainBuilder("Os 1000", new TimeSpan(0, 0, 0), RailroadDirection.East)
-                .WithPass(stationA, dwellTime:1)
-                .WithPass(stationD, dwellTime:1)
+                .WithPass(stationA, trackNumber:1)
+                .WithPass(stationD, trackNumber:1)
                 .HavingLocomotive()
                 .HavingPassengerCars(2)
                 .Build();
@@ -167,8 +167,8 @@ namespace IntegrationTests {
             Assert.NotNull(stationD);
             
             var sched = new ScheduledTrainBuilder("Os 1000", new TimeSpan(0, 0, 0), RailroadDirection.East)
-                .WithPass(stationA, dwellTime:1)
-                .WithPass(stationD, dwellTime:1)
+                .WithPass(stationA, trackNumber:1)
+                .WithPass(stationD, trackNumber:1)
                 .HavingLocomotive()
                 .HavingPassengerCars(2)
                 .Build();
@@ -209,8 +209,8 @@ namespace IntegrationTests {
             Assert.NotNull(stationD);
             
             var sched = new ScheduledTrainBuilder("Os 1000", new TimeSpan(0, 0, 0), RailroadDirection.East)
-                .WithPass(stationA, dwellTime:1)
-                .WithPass(stationD, dwellTime:1)
+                .WithPass(stationA, trackNumber:1)
+                .WithPass(stationD, trackNumber:1)
                 .HavingLocomotive()
                 .HavingPassengerCars(2)
                 .Build();

@@ -31,7 +31,7 @@ namespace UnitTests {
         /// </summary>
         [Test]
         public static void SaveContractedStationVisit() {
-            var visit = new ContractedStationVisit(station, TimeSpan.FromMinutes(1), isMandatory: true);
+            var visit = new ContractedStationVisit(station, TimeSpan.FromMinutes(1), isTerminus: true);
             var saved = new ContractedStationVisit.SavedContractedStationVisit(visit);
             var loaded = saved.Load();
             // The return value is ignored because any difference already fails through an

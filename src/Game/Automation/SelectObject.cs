@@ -1,7 +1,7 @@
 using Game.Board;
 using Game.Hud;
 using Game.Train;
-using Game.UIElements;
+using UIElements;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

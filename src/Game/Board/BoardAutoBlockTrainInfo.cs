@@ -2,7 +2,6 @@ using UnityEngine;
 
 namespace Game.Board
 {
-    using Game.Train;
     using TMPro;
 
     public class BoardAutoBlockTrainInfo : MonoBehaviour {

@@ -6,7 +6,6 @@ using Game.Railroad;
 using Game.Schedule;
 using JetBrains.Annotations;
 using UnityEngine;
-using WorldInformation;
 
 namespace Game.Board
 {

@@ -10,7 +10,6 @@ using Game.Score;
 using Game.Time;
 using Game.Topology;
 using Game.Train;
-using Game.Util;
 using UnityEngine;
 using UnityEngine.Events;
 
@@ -103,7 +102,7 @@ namespace Game.Contract {
 
             // Only offers without a running trial expire. An offer whose prototype is on the way
             // keeps its status past OfferedUntil.
-            Contracts.Where(contract => contract.Prototype == null && contract.Status == ContractStatus.OFFERED && contract.OfferedUntil < TimeController.CurrentTime)
+            Contracts.Where(contract => contract.Prototype == null && contract.Status == ContractStatus.NEW && contract.OfferedUntil < TimeController.CurrentTime)
                 .ForEach(contract => { contract.Status = ContractStatus.EXPIRED; });
             Contracts.RemoveAll(contract => contract.Status == ContractStatus.EXPIRED);
 
@@ -168,14 +167,14 @@ namespace Game.Contract {
                 return;
             }
 
-            int reminder = contract.RoutingResult.InitialDirection == RailroadDirection.RIGHT ? 0 : 1;
+            int reminder = contract.RoutingResult.InitialDirection == RailroadDirection.East ? 0 : 1;
             int? firstMatchCount = availableTracks.Select(i => (int?)i).FirstOrDefault(track => track % 2 == reminder);
             if (firstMatchCount == null) {
                 RunTrial(contract, availableTracks.First());
             } else {
                 // Prefers the lowest free track whose parity matches the initial direction (even
-                // for RIGHT, odd otherwise); with no match it falls back to the lowest track.
-                // Example: tracks 1, 2, 3 with RIGHT picks 2; tracks 1, 3 with RIGHT picks 1.
+                // for East, odd otherwise); with no match it falls back to the lowest track.
+                // Example: tracks 1, 2, 3 with East picks 2; tracks 1, 3 with East picks 1.
                 RunTrial(contract, firstMatchCount.Value);
             }
         }
@@ -203,7 +202,7 @@ namespace Game.Contract {
             // On a sink track the direction follows which end holds the Sink, and the routing's
             // direction is ignored.
             RailroadDirection direction = track.IsSinkTrack
-                ? track.EndPoints[0] is Sink ? RailroadDirection.RIGHT : RailroadDirection.LEFT
+                ? track.EndPoints[0] is Sink ? RailroadDirection.East : RailroadDirection.West
                 : (RailroadDirection)contract.RoutingResult.InitialDirection;
 
             ScheduledTrainBuilder builder = new ScheduledTrainBuilder(trainNumber, TimeController.CurrentTime, direction)

@@ -1,6 +1,5 @@
 using System;
 using Game.Contract;
-using Game.Util;
 using JetBrains.Annotations;
 using TMPro;
 using UnityEngine;
@@ -30,11 +29,11 @@ namespace Game.Hud {
         private Game.Contract.Contract lastContract;
 
         private void Awake() {
-            // The first predicate decides which tracks can be picked: only in planning mode, and
+            // The first predicate decides which tracks can be picked: only in routing mode, and
             // for REUSE_EXIT contracts only tracks the controller offers for conversion at the
             // origin station, otherwise any active, free track.
             TrackSelector.Init(
-                track => GameController.Current.CurrentGameMode == GameMode.PLANNING && Contract != null  &&
+                track => GameController.Current.CurrentGameMode == GameController.GameMode.Routing && Contract != null  &&
                          (Contract.ReuseMode == ReuseMode.REUSE_EXIT ? 
                               ContractController.TracksForConversion(Contract.Origin.Station).Contains(track) : 
                           track.Active && track.AllocationState == Game.Railroad.Node.State.Free),

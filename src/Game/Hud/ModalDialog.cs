@@ -60,7 +60,7 @@ namespace Game.Hud
         /// This dialog can have sktup button and both buttons will perform any action
         /// passed in continueAction and skipAction parameters.
         /// </summary>
-        public void ShowModalDialog(string title, string text, string continueText, Action continueAction, string skipText, Action skipAction, bool hideModal)
+        public void ShowModalDialog(string title, string text, string continueText, Action continueAction, string skipText = null, Action skipAction = null, bool hideModal = true)
         {
             ContinueButtonText.text = continueText;
             ContinueAction = continueAction;

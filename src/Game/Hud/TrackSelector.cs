@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Game.Board;
 using Game.Railroad;
 using JetBrains.Annotations;
-using Unity.Collections;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -52,7 +52,7 @@ namespace Game.Hud
             // visit's track is suggested, and clicking spawns the waiting train there.
             TrainEnterTrackSelector.Init(
                 stationTrack => stationTrack.Active
-                                && stationTrack.AllocationState == Track.AllocationStateType.Uninitialized
+                                && stationTrack.AllocationState == Node.State.Free
                                 && GameController.Current.CurrentGameMode == GameController.GameMode.Routing,
                 trackNr =>
                     ScheduledTrain.Visits.First().Track.StationNumber ==

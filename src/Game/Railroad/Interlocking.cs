@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Game.Train;
-using TrolleyDriver;
 using UnityEngine;
 using UnityEngine.Serialization;
 

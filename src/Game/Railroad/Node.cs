@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Game.Board;
 using Game.Train;
-using TrolleyDriver;
 using UnityEngine;
 
 namespace Game.Railroad

@@ -39,7 +39,7 @@ namespace Game.Railroad {
         /// </summary>
         public override Node.State AllocationState {
             set {
-                if (value == State.FREE) IsActing = true;
+                if (value == State.Free) IsActing = true;
                 BoardSemaphore.Deselect();
                 base.AllocationState = value;
             }

@@ -219,7 +219,7 @@ namespace Game.Railroad {
         /// since % 0 throws.
         /// </summary>
         public bool ChangeConnectionForward() {
-            if(AllocationState != State.FREE) return false;
+            if(AllocationState != State.Free) return false;
             var index = possibleLinks.IndexOf(linked) + 1;
             index %= possibleLinks.Count;
             var link = possibleLinks[index];
@@ -228,7 +228,7 @@ namespace Game.Railroad {
         }
 
         public bool ChangeConnectionBackward() {
-            if(AllocationState != State.FREE) return false;
+            if(AllocationState != State.Free) return false;
             // Adding Count keeps the index non-negative. For example, index 0 of 3 steps back to
             // 2.
             var index = possibleLinks.IndexOf(linked) - 1 + possibleLinks.Count;

@@ -322,7 +322,7 @@ namespace Game.Score
 		/// </summary>
 		private IEnumerator NewMessage(Train.Train train, string message)
 		{
-			var timeNow = Time.fixedUnscaledTime;
+			var timeNow = UnityEngine.Time.fixedUnscaledTime;
 			if (train.LastMessageTime + 1.5f > timeNow) {
 				train.LastMessageTime = timeNow + 1.5f;
 				yield return new WaitForSeconds(1.5f);

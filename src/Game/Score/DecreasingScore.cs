@@ -1,12 +1,13 @@
 using Game.Hud;
 using Game.Schedule;
-using Train = Game.Train.Train;
 using UnityEngine;
 using System;
 using Game.Railroad;
 
 namespace Game.Score
 {
+	using Train = Game.Train.Train;
+
 	/// <summary>
 	/// Alternative scoring: the score starts at a given value and only decreases, clamped at zero,
 	/// from delays, bad platforms, missed stops and elapsed play time.

@@ -1,7 +1,6 @@
 #nullable enable
 using System;
 using UnityEngine;
-using UnityEngine.Windows;
 
 namespace Game.Time
 {
@@ -22,11 +21,11 @@ namespace Game.Time
         private bool paused = false;
 
         /// <summary>
-        /// Two separate off-switches: the paused flag, and any game mode other than Simulation.
+        /// Two separate off-switches: the paused flag, and any game mode other than Routing.
         /// Either one yields 0 without touching the stored multiplier, so that speed comes back
         /// when both clear.
         /// </summary>
-        public int TimeMultiplier => !this.paused && this.GameController.CurrentGameMode == GameMode.Simulation
+        public int TimeMultiplier => !this.paused && this.GameController.CurrentGameMode == GameController.GameMode.Routing
             ? this.timeMultiplier
             : PauseMultiplier;
 

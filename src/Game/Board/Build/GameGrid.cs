@@ -426,9 +426,9 @@ namespace Game.Board.Build
             // another type charges the full price of the new type.
             if (newType == boardSemaphore.Semaphore.Type)
             {
-                boardSemaphore.Semaphore.Direction = boardSemaphore.Semaphore.Direction == RailroadDirection.E
-                    ? RailroadDirection.W
-                    : RailroadDirection.E;
+                boardSemaphore.Semaphore.Direction = boardSemaphore.Semaphore.Direction == RailroadDirection.East
+                    ? RailroadDirection.West
+                    : RailroadDirection.East;
             }
             else
             {
@@ -450,17 +450,17 @@ namespace Game.Board.Build
             switch (newType)
             {
                 case Semaphore.SemaphoreType.Auto:
-                    gridCell.SetContent(boardSemaphore.Semaphore.Direction == RailroadDirection.E
+                    gridCell.SetContent(boardSemaphore.Semaphore.Direction == RailroadDirection.East
                         ? GridCell.ContentType.AutoSemaphoreEast
                         : GridCell.ContentType.AutoSemaphoreWest);
                     break;
                 case Semaphore.SemaphoreType.Manual:
-                    gridCell.SetContent(boardSemaphore.Semaphore.Direction == RailroadDirection.E
+                    gridCell.SetContent(boardSemaphore.Semaphore.Direction == RailroadDirection.East
                         ? GridCell.ContentType.ManualSemaphoreEast
                         : GridCell.ContentType.ManualSemaphoreWest);
                     break;
                 case Semaphore.SemaphoreType.Shunting:
-                    gridCell.SetContent(boardSemaphore.Semaphore.Direction == RailroadDirection.E
+                    gridCell.SetContent(boardSemaphore.Semaphore.Direction == RailroadDirection.East
                         ? GridCell.ContentType.ShuntingSemaphoreEast
                         : GridCell.ContentType.ShuntingSemaphoreWest);
                     break;

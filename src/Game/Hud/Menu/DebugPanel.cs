@@ -1,5 +1,4 @@
 using Game.Level;
-using Game.MainMenu;
 using Game.Score;
 using UnityEngine;
 

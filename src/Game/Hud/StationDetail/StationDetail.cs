@@ -2,7 +2,6 @@ using System;
 using Game.Board;
 using JetBrains.Annotations;
 using TMPro;
-using UI.Tutorial;
 using UnityEngine;
 using UnityEngine.UI;
 

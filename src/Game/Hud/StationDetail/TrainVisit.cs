@@ -4,7 +4,6 @@ using Game.Board;
 using Game.Railroad;
 using Game.Schedule;
 using Game.Train;
-using UI;
 using UIElements;
 using UnityEngine;
 using UnityEngine.EventSystems;
