@@ -86,11 +86,3 @@ namespace UnityEngine.Experimental.UIElements
         MiddleMouse = 2,
     }
 }
-
-namespace UnityEngine.Windows
-{
-    // The game names this namespace in a using and calls nothing in it.
-    internal static class NamespaceHolder
-    {
-    }
-}

@@ -147,7 +147,7 @@ namespace UnityEngine
                 bool engine = t.Assembly == EngineAssembly;
                 foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if ((f.Attributes & FieldAttributes.NotSerialized) != 0) continue;
+                    if (f.IsDefined(typeof(NonSerializedAttribute), false)) continue;
                     if (engine || (!f.IsInitOnly && (f.IsPublic || f.IsDefined(typeof(SerializeField), true)))) list.Add(f);
                 }
             }
@@ -198,7 +198,7 @@ namespace UnityEngine
                 }
                 return copy;
             }
-            if (type.Assembly == EngineAssembly || ((type.Attributes & TypeAttributes.Serializable) != 0 && type.Namespace?.StartsWith("System") != true))
+            if (type.Assembly == EngineAssembly || (type.IsDefined(typeof(SerializableAttribute), false) && type.Namespace?.StartsWith("System") != true))
             {
                 var copy = type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null
                     ? Activator.CreateInstance(type, true)
