@@ -148,7 +148,7 @@ namespace Game
 
         void Autosave()
         {
-            if (UnityEngine.Time.time <= nextAutosave)
+            if (UnityEngine.Time.time <= nextAutosave || !CanSaveLoad())
             {
                 return;
             }

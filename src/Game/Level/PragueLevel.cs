@@ -134,6 +134,7 @@ namespace Game.Level
                 => freeLocomotiveNumbers.Add(freeLocomotiveNumber));
         }
 
+        [System.Serializable]
         private class PragueLevelDefinitionState : LevelDefinitionState
         {
             public readonly bool dialogUp;

@@ -43,6 +43,13 @@ namespace Game.Board.Build
             // Semaphore cells found while reading the map; they are wired to their east and west
             // neighbours in a second pass, once every cell exists.
             var placeholders = new HashSet<GridCell>();
+            // An inactive cell that GetGridCell returns for points off the grid, so callers never
+            // receive null. It is made first, because the semaphore pass and RefreshBorders below
+            // already step off the grid.
+            voidCell = Instantiate(GridCellPrefab, transform);
+            voidCell.InitCell(0, 0, this);
+            voidCell.gameObject.SetActive(false);
+
             cells = new GridCell[levelData.LevelRows][];
             for (int row = 0; row < levelData.LevelRows; row++)
             {
@@ -108,12 +115,6 @@ namespace Game.Board.Build
                     cells[row][column].RefreshBorders();
                 }
             }
-
-            // An inactive cell that GetGridCell returns for points off the grid, so callers never
-            // receive null.
-            voidCell = Instantiate(GridCellPrefab, transform);
-            voidCell.InitCell(0, 0, this);
-            voidCell.gameObject.SetActive(false);
         }
 
         /// <summary>
