@@ -48,6 +48,9 @@ public sealed class MainScene
 
     private Transform prefabs;
 
+    /// <summary>Wiring that points at HUD objects made after the object that holds the field.</summary>
+    private readonly List<System.Action> onHudBuilt = new List<System.Action>();
+
     private GameController gameController;
     private Colors colors;
     private ResearchController researchController;
@@ -280,10 +283,13 @@ public sealed class MainScene
     {
         var root = Prefab("ScrollText");
         var scrollText = root.AddComponent<ScrollText>();
-        scrollText.Animator = root.AddComponent<Animator>();
         var text = Child("Text", root);
         scrollText.Text = text.AddComponent<TextMeshPro>();
         text.AddComponent<ScrollTextAnimation>();
+        // The clips lift the text; the event at their end calls ScrollTextAnimation.Clear.
+        scrollText.Animator = text.AddComponent<Animator>();
+        scrollText.Animator.AddClip("ScrollTextUp", 1f, "Clear");
+        scrollText.Animator.AddClip("ScrollTextUpSlower", 2f, "Clear");
         return scrollText;
     }
 
@@ -361,8 +367,6 @@ public sealed class MainScene
             build.DetailPanel = detailPanel;
         });
     }
-
-    private readonly List<System.Action> onHudBuilt = new List<System.Action>();
 
     // ---------------------------------------------------------------- HUD
 
@@ -668,8 +672,8 @@ public sealed class MainScene
         messages.ScoreMessage = Label("ScoreMessage", messages);
         messages.gameObject.AddComponent<Image>();
         messages.gameObject.AddComponent<Button>().onClick.AddListener(messages.OpenTrainDetail);
+        messages.DetailPanel = detailPanel;
         info.ScoreMessagePanel = messages;
-        onHudBuilt.Add(() => messages.DetailPanel = detailPanel);
         return info;
     }
 

@@ -110,7 +110,8 @@ namespace Game
             if (CurrentlyEditedAutomation == null || GameController.CurrentGameMode is not GameController.GameMode.Automation)
                 return;
             var nodeMotionAutomationEntry =
-                UpdateEntry<TrainChangeDirectionEntry, ChangeDirectionAction>(new ChangeDirectionAction());
+                UpdateEntry<TrainChangeDirectionEntry, ChangeDirectionAction>(CurrentlyEditedAutomation.Entries
+                    .OfType<TrainChangeDirectionEntry>().FirstOrDefault()?.Obj ?? new ChangeDirectionAction());
         }
 
         /// <summary>

@@ -167,7 +167,7 @@ namespace Game
                 case "tutorial2":
                     nextLevel = "level1";
                     break;
-                case "tutorial3":
+                case "level1":
                     nextLevel = "level2";
                     break;
                 // Levels without a successor reload themselves.

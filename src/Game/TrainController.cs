@@ -55,8 +55,8 @@ namespace Game
                 CheckSemaphoresAhead(train);
                 train.BoardTrain.Move();
                 CheckStation(train);
-                CheckTerminus(train);
                 if (train.InSink) train.Disposed = true;
+                CheckTerminus(train);
             }
 
             trains.Where(train => train.Disposed).ToList().ForEach(DisposeTrain);
@@ -136,22 +136,28 @@ namespace Game
         }
 
         /// <summary>
-        /// The train goes on under its Schedule.ConvertsTo, with no stops done, turned to the
-        /// direction of that schedule.
+        /// The set goes on as a new train under Schedule.ConvertsTo (InitTrain takes one schedule
+        /// per train), standing where it stood and facing the way it came; the player turns it
+        /// where the next schedule leaves the other way.
         /// </summary>
         public Train.Train ConvertTrain(Train.Train train)
         {
             var schedule = train.Schedule.ConvertsTo;
             if (schedule.IsPrototype) GameController.ScheduledTrainRepository.AddTrain(schedule);
-            train.Schedule = schedule;
-            train.Stops = new List<StationVisit>();
-            train.CurrentStopIndex = 0;
-            train.AllVisitsOnTime = true;
-            if (schedule.Visits.First().Direction == train.Direction.Opposite()) train.ForceChangeDirection();
-            train.BoardTrain.ForceColorChange();
-            train.BoardTrain.Refresh();
-            EventManager.TriggerEvent(EventManager.TrainSpawned, train);
-            return train;
+            var converted = CreateTrain(schedule, (Track) train.Head);
+            converted.Vehicles = train.Vehicles;
+            converted.HeadPosition = train.HeadPosition;
+            converted.HeadsTowards = train.HeadsTowards;
+            converted.CurrentSpeed = train.CurrentSpeed;
+            converted.OperationMode = train.OperationMode;
+            converted.StopReasons = new HashSet<StopReason>(train.StopReasons);
+            converted.OccupiedNodes = new List<Node>(train.OccupiedNodes);
+            train.OccupiedNodes.ForEach(node => node.ReleaseTrain(train));
+            trains.Remove(train);
+            train.BoardTrain.Clear();
+            converted.BoardTrain.Refresh();
+            EventManager.TriggerEvent(EventManager.TrainSpawned, converted);
+            return converted;
         }
 
         public void DisposeTrain(Train.Train train)
@@ -238,8 +244,8 @@ namespace Game
         }
 
         /// <summary>
-        /// Queued trains go first. A train converted from ConvertsFrom runs its schedule already,
-        /// and a released schedule can come again after the timetable sorts a new one in.
+        /// Queued trains go first. A schedule with ConvertsFrom is run by the train it is
+        /// converted from.
         /// </summary>
         private void Dispatch()
         {
@@ -253,8 +259,7 @@ namespace Game
             ScheduledTrain next;
             while ((next = Timetable.NextToPrepare(TimeController.CurrentTime)) != null)
             {
-                if (next.ConvertsFrom != null || waitingToEnter.Contains(next) || finished.Contains(next) ||
-                    GetTrainBySchedule(next) != null) continue;
+                if (next.ConvertsFrom != null) continue;
                 if (next.FirstStation.AutoAccept && CanEnter(next.PrepareTrack))
                 {
                     Spawn(next, next.PrepareTrack);

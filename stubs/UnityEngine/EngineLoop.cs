@@ -21,7 +21,7 @@ namespace UnityEngine
 
         internal class PendingInvoke
         {
-            public MonoBehaviour owner;
+            public Behaviour owner;
             public string method;
             public float due;
         }

@@ -2,6 +2,7 @@
 // game's calls. Nothing is drawn or heard: the components hold what is set on them, meshes hold
 // their data and compute their bounds and normals, and a renderer's bounds is its world box.
 using System;
+using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -135,10 +136,43 @@ namespace UnityEngine
 
     public class Animator : Behaviour
     {
+        /// <summary>The clips of the states, as the engine's animator controller holds them.</summary>
+        private List<Clip> clips = new List<Clip>();
         [NonSerialized] private string state;
+        [NonSerialized] private float end = float.PositiveInfinity;
 
-        /// <summary>Remembers the state played (nothing moves).</summary>
-        public void Play(string stateName) => state = stateName;
+        /// <summary>
+        /// Remembers the state played (nothing moves). When the state's clip has an end event, that
+        /// method is sent to the components of this object once the clip's length has passed.
+        /// </summary>
+        public void Play(string stateName)
+        {
+            state = stateName;
+            var clip = clips.Find(c => c.state == stateName);
+            end = clip?.endEvent == null ? float.PositiveInfinity : Time.time + clip.length;
+            if (clip?.endEvent != null)
+                EngineLoop.invokes.Add(new EngineLoop.PendingInvoke { owner = this, method = nameof(ClipEnded), due = end });
+        }
+
+        /// <summary>Stand-in only: gives a state its clip, that many seconds long, with an optional event at its end.</summary>
+        public void AddClip(string stateName, float length, string endEvent = null)
+            => clips.Add(new Clip { state = stateName, length = length, endEvent = endEvent });
+
+        // Fires for the latest play only, while the Animator runs (the engine steps no inactive Animator).
+        private void ClipEnded()
+        {
+            if (Time.time < end || !enabled || !gameObject.activeInHierarchy) return;
+            end = float.PositiveInfinity;
+            var endEvent = clips.Find(c => c.state == state).endEvent;
+            foreach (var behaviour in gameObject.GetComponents<MonoBehaviour>()) EngineLoop.Message(behaviour, endEvent);
+        }
+
+        private class Clip
+        {
+            public string state;
+            public float length;
+            public string endEvent;
+        }
 
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => new AnimatorStateInfo(state);
     }

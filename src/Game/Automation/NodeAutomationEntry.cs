@@ -23,6 +23,7 @@ namespace Game.Automation
             return Obj != null && Obj.Name != null ? Obj.Name.GetHashCode() : 0;
         }
 
+        [System.Serializable]
         public abstract class SavedNodeAutomationEntry : SavedAutomationEntry
         {
             protected readonly SavedNodeReference node;

@@ -27,7 +27,7 @@ namespace Game.Automation
 
         /// <summary>
         /// Tells apart rules of the same type at the same station within one contract; the first is
-        /// 0.
+        /// 1, as Train.SameStationVisitOrdinalNumber counts visits.
         /// </summary>
         public int SameStationVisitOrdinalNumber;
 
@@ -191,8 +191,8 @@ namespace Game.Automation
 
         /// <summary>
         /// One more than the highest number among the parent's other rules with the same type and
-        /// station. Given siblings numbered 0 and 1, this becomes 2. With none, Max over int?
-        /// returns null, null + 1 stays null, and ?? gives 0. Without a Parent the value is left
+        /// station. Given siblings numbered 1 and 2, this becomes 3. With none, Max over int?
+        /// returns null, null + 1 stays null, and ?? gives 1. Without a Parent the value is left
         /// unchanged.
         /// </summary>
         public void RecalculateSameStationVisitOrdinalNumber()
@@ -207,7 +207,7 @@ namespace Game.Automation
                         .Where(trainAutomation => trainAutomation.Type == Type)
                         .Where(trainAutomation => trainAutomation.Station == Station)
                         .ToList()
-                        .Max(trainAutomation => (int?) trainAutomation.SameStationVisitOrdinalNumber) + 1 ?? 0;
+                        .Max(trainAutomation => (int?) trainAutomation.SameStationVisitOrdinalNumber) + 1 ?? 1;
         }
 
         /// <summary>

@@ -42,7 +42,7 @@ namespace Game.Board
                 if (station.StationSign != null)
                 {
                     station.StationSign.Clear();
-                    Destroy(station.StationSign);
+                    Destroy(station.StationSign.gameObject);
                 }
             }
 

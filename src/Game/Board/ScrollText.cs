@@ -21,7 +21,7 @@ namespace Game.Board
             else
                 instance.SetText(text);
             // The Vector3 overload uses the position as given. The Vector2 overload below scales
-            // it through GameBoard and keeps the current local y.
+            // it through GameBoard and keeps the current elevation (z).
             instance.transform.localPosition = position;
             return instance;
         }
@@ -33,7 +33,7 @@ namespace Game.Board
                 instance.SetTextSlower(text);
             else
                 instance.SetText(text);
-            instance.transform.localPosition = GameBoard.ScalePoint(position, instance.transform.localPosition.y);
+            instance.transform.localPosition = GameBoard.ScalePoint(position, -instance.transform.localPosition.z);
             return instance;
         }
 

@@ -557,6 +557,9 @@ namespace Game.Contract {
 
             private readonly bool autoAccept;
 
+            [NonSerialized]
+            private Dictionary<Contract, Contract.SavedContract> savedContracts;
+
             public SavedContractController(ContractController contractController) {
                 contracts = contractController.Contracts.Select(contract => new Contract.SavedContract(contract)).ToList();
                 autoAccept = contractController.AutoAccept;
@@ -572,20 +575,20 @@ namespace Game.Contract {
                 contractController.initialized = true;
                 
                 contractController.Contracts = new List<Contract>();
-                var savedContracts = new Dictionary<Contract, Contract.SavedContract>();
+                savedContracts = new Dictionary<Contract, Contract.SavedContract>();
                 contracts.Select(savedContract => {
                     Contract contract = savedContract.Load();
                     savedContracts.Add(contract, savedContract);
                     return contract;
                 }).ForEach(contractController.AddContract);
-                // Automation is loaded only after every contract exists, so that references
-                // between contracts can resolve.
-                savedContracts.ForEach(pair => { pair.Value.LoadAutomation(pair.Key); });
                 contractController.contractGenerator = new ContractGenerator(contractController);
                 contractController.AutoAccept = autoAccept;
             }
 
             public void LoadPrototypes(ContractController contractController, TrainController trainController) {
+                // Automation is loaded only after every contract and train exists, so that
+                // references between contracts and to trains (LastFiredFor) can resolve.
+                savedContracts.ForEach(pair => { pair.Value.LoadAutomation(pair.Key); });
                 contracts.ForEach(savedContract => {
                     if (savedContract.prototype == null) {
                         return;

@@ -79,7 +79,7 @@ namespace Game.Hud {
 
         [UsedImplicitly]
         public void DestinationClicked() {
-            if (viewable.Station == null) {
+            if (viewable?.Station == null) {
                 return;
             }
             GameController.Current.DetailPanel.ShowStation(viewable.Station, true);

@@ -24,13 +24,14 @@ namespace Game.Schedule
         {
             scheduledTrains.Add(scheduledTrain);
             GameController.ScheduledTrainRepository.AddTrain(scheduledTrain);
-            // The list is re-sorted on next use. A train sorting before already released ones
-            // lands at or below dispatchedIdx and is not returned by NextToPrepare.
+            // The trains not yet released are re-sorted on next use, so one due before trains
+            // already released is still returned by NextToPrepare.
             sorted = false;
         }
 
         public void RemoveTrainsByContract(Contract.Contract contract)
         {
+            dispatchedIdx -= scheduledTrains.Take(dispatchedIdx + 1).Count(train => train.Contract != null && train.Contract.Equals(contract));
             scheduledTrains.RemoveAll(train => train.Contract != null && train.Contract.Equals(contract));
         }
 
@@ -108,7 +109,8 @@ namespace Game.Schedule
                 return;
             
             // List.Sort is unstable, so trains with equal prepare times may come out in any order.
-            scheduledTrains.Sort((t1,t2) => t1.PrepareTime.CompareTo(t2.PrepareTime));
+            scheduledTrains.Sort(dispatchedIdx + 1, scheduledTrains.Count - dispatchedIdx - 1,
+                Comparer<ScheduledTrain>.Create((t1,t2) => t1.PrepareTime.CompareTo(t2.PrepareTime)));
             sorted = true;
         }
 

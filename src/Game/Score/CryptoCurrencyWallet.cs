@@ -76,6 +76,8 @@ namespace Game.Score
 
 		public void Enable()
 		{
+			Disable();
+			EventManager.StopListening("RunThrough", RunThrough);
 			economyEnabled = true;
 			ScoreInfo.Enable();
 			EventManager.StartListening("trainStopped", TrainStopped);

@@ -34,6 +34,7 @@ namespace Game.Score
 
 		public void Enable()
 		{
+			Disable();
 			scoringEnabled = true;
 			ScoreInfo.Enable();
 			EventManager.StartListening("trainStopped", TrainStopped);
@@ -66,6 +67,7 @@ namespace Game.Score
 				NewMessage(train, $"{train.Schedule.ReportingNumber}: -{penalty} " +
 				                  $"for missing {train.NextStation().Station.Name}");
 				Minus(penalty);
+				UpdateText();
 			}
 		}
 

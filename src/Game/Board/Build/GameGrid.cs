@@ -762,10 +762,11 @@ namespace Game.Board.Build
                         break;
                 }
 
-                if (cell.IsSwitch())
+                if (!cell.IsSemaphore())
                 {
-                    // A switch that cannot be bulldozed stops this branch, and the switch itself
-                    // is not highlighted.
+                    // Only a semaphore or a switch that can be bulldozed ends a run. Any other end
+                    // (platform, auto block, sink, dead end) stops this branch and is not
+                    // highlighted.
                     if (!cell.CanBulldozeSwitch())
                     {
                         return;
@@ -1118,14 +1119,14 @@ namespace Game.Board.Build
         }
 
         /// <summary>
-        /// Returns the track shared by the two nodes. If the first connection of the first does not
-        /// match the last of the second, it assumes the last connection.
+        /// Returns the track shared by the two nodes. If the first connection of the first is not
+        /// one of the second's, it assumes the last connection.
         /// </summary>
         private static Track[] GetCommonTrack(Point semaphore, Point semaphore2)
         {
             Track track;
 
-            if (semaphore.Connections.First() != null && semaphore.Connections.First() == semaphore2.Connections.Last())
+            if (semaphore.Connections.First() != null && semaphore2.Connections.Contains(semaphore.Connections.First()))
             {
                 track = semaphore.Connections.First() as Track;
             }

@@ -136,7 +136,7 @@ namespace Game.Hud.StationDetail
             // must align up, otherwise when the lines are longer than one row, it is hard to view against trains - which are only vertically aligned
             var labelTime = minTime + TimeSpan.FromMinutes(10 - minTime.Minutes % 10);
             // hack, to remove seconds, as they make the labels jump
-            labelTime = new TimeSpan(labelTime.Hours, labelTime.Minutes, 0); 
+            labelTime = new TimeSpan(labelTime.Days, labelTime.Hours, labelTime.Minutes, 0);
             // Six labels cover sixty minutes; those past TimeLabelMaxPosition are hidden. Labels
             // are picked by minutes/10, so each of the six slots is reused every hour.
             for (int i= 0; i < 6; i++)
@@ -145,8 +145,8 @@ namespace Game.Hud.StationDetail
                 float x = XPosition(labelTime) + TimeLabelMinPosition;
                 var label = TimeLabels[labelIndex];
                 var line = TimeLabelLines[labelIndex];
-                // DateTime is only used to format the span as HH:mm; a span of a day or more would
-                // not wrap into the label.
+                // DateTime is only used to format the span as HH:mm; a span of a day or more shows
+                // its time of day.
                 label.text = $@"{new DateTime(labelTime.Ticks):HH\:mm}";
                 label.rectTransform.anchoredPosition = new Vector3(x, 0);
                 line.anchoredPosition = new Vector3(x, 0);

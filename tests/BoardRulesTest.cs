@@ -1,0 +1,222 @@
+using System;
+using System.Collections;
+using System.Linq;
+using Game;
+using Game.Board;
+using Game.Board.Build;
+using IntegrationTests;
+using NUnit.Framework;
+using UnityEngine;
+using UnityEngine.TestTools;
+using UnityEngine.UI;
+
+namespace BoardRules
+{
+    /// <summary>Build-mode rules on a chosen level, driven through GameGrid's click handlers.</summary>
+    public abstract class BoardRulesTest : BaseBuildTest
+    {
+        protected abstract string Level { get; }
+
+        [SetUp]
+        public new void Setup()
+        {
+            LevelConfiguration.CurrentLevel = Level;
+            base.Setup();
+        }
+
+        protected override void SetupScene()
+        {
+            base.SetupScene();
+            GameController.LevelController.Wallet.Enable();
+            GameController.LevelController.Wallet.InitWallet(100000);
+            GameController.LevelController.SwitchToBuildMode();
+        }
+
+        protected GridCell Cell(int row, int column) => GameController.GameGrid.GetGridCell(row, column);
+
+        /// <summary>The only cell of the grid that shows this map character.</summary>
+        protected GridCell CellOf(char symbol)
+        {
+            var grid = GameController.GameGrid;
+            return Enumerable.Range(0, grid.RowsCount())
+                .SelectMany(row => Enumerable.Range(0, grid.ColumnsCount()).Select(column => grid.GetGridCell(row, column)))
+                .Single(cell => cell.Symbol == symbol);
+        }
+
+        protected void Click(GridCell cell) => GameController.GameGrid.CellMouseUpAsButton(cell);
+    }
+
+    public class BulldozeOnUnitTestLevel : BoardRulesTest
+    {
+        protected override string Level => "unitTest";
+
+        /// <summary>
+        /// A run is offered up to a semaphore, but not up to a platform, a sink or a dead end: those
+        /// have no node to cut at, and clicking one must change nothing.
+        /// </summary>
+        [UnityTest]
+        public IEnumerator BulldozeRunEndsOnlyAtNodes()
+        {
+            SetupScene();
+            var grid = GameController.GameGrid;
+            // A branch from (3,5) down to (2,6) leaves a dead end at (2,6).
+            grid.SetTypeToBuild(GameGrid.TypeToBuild.Track);
+            yield return LeftClick(3, 5);
+            yield return LeftClick(2, 6);
+            yield return RightClick();
+            TestCellConnectionCount(2, 6, 1);
+
+            grid.SetTypeToBuild(GameGrid.TypeToBuild.Bulldoze);
+            // Row 3: "~-W1>---...---δ--<-C1->--α-~"; (3,23) lies between '<' (3,22) and platform 'C' (3,24).
+            Click(Cell(3, 23));
+            CollectionAssert.Contains(grid.GetBuildDestinations(), Cell(3, 22));
+            TestDestinationNotPresent(3, 24);
+            var nodes = NodeRepository.GetNodes().Count;
+            var money = GameController.LevelController.Wallet.MoneyAmount;
+            Click(Cell(3, 24));
+            Assert.AreEqual(nodes, NodeRepository.GetNodes().Count);
+            Assert.AreEqual(money, GameController.LevelController.Wallet.MoneyAmount);
+            TestCellConnectionCount(3, 23, 2);
+            yield return RightClick();
+
+            // (3,31) lies between the switch 'α' (3,30) and the sink '~' (3,32).
+            Click(Cell(3, 31));
+            TestDestinationNotPresent(3, 32);
+            yield return RightClick();
+
+            // From the new switch at (3,5) the branch runs straight into the dead end.
+            Click(Cell(3, 5));
+            TestDestinationNotPresent(2, 6);
+            yield return RightClick();
+        }
+    }
+
+    public class BulldozeOnShuntingTestLevel : BoardRulesTest
+    {
+        protected override string Level => "shuntingTest";
+
+        /// <summary>
+        /// "(---)": the west semaphore '(' had no track on its west at load, so its east track was
+        /// linked first; a track built west of it comes second. Bulldozing from the middle of the
+        /// east track back to '(' must remove that piece, not the one on the other side of the cut.
+        /// </summary>
+        [UnityTest]
+        public IEnumerator BulldozeToSemaphoreRemovesTheTrackBetween()
+        {
+            SetupScene();
+            var grid = GameController.GameGrid;
+            var west = CellOf('(');
+            int row = west.Row, column = west.Column;
+
+            grid.SetTypeToBuild(GameGrid.TypeToBuild.Track);
+            yield return LeftClick(row, column);
+            yield return LeftClick(row, column - 2);
+            Assert.IsNotNull(GetBoardTrackFromGrid(row, column - 1));
+
+            grid.SetTypeToBuild(GameGrid.TypeToBuild.Bulldoze);
+            yield return LeftClick(row, column + 2);
+            yield return LeftClick(row, column);
+            yield return null;
+
+            TestCellConnectionCount(row, column + 1, 0);
+            Assert.IsNull(GetBoardTrackFromGrid(row, column + 1));
+            // The rest of the east track and the track west of '(' stay.
+            Assert.IsNotNull(GetBoardTrackFromGrid(row, column + 3));
+            Assert.IsNotNull(GetBoardTrackFromGrid(row, column - 1));
+            TestCellContent(row, column, GridCell.ContentType.ShuntingSemaphoreWest);
+        }
+    }
+
+    public class BoardClearingTest : BoardRulesTest
+    {
+        protected override string Level => "unitTest";
+
+        /// <summary>A restart replaces the station signs: the old sign objects go, not just their components.</summary>
+        [UnityTest]
+        public IEnumerator RestartLeavesOneSignPerStation()
+        {
+            SetupScene();
+            int SignObjects() => GameController.GameBoard.GetComponentsInChildren<Image>(true)
+                .Count(image => image.name.StartsWith("StationSign"));
+            var signs = SignObjects();
+            Assert.AreEqual(StationRepository.GetStationsCount(), signs);
+
+            GameController.RestartLevel();
+            yield return null;
+
+            Assert.AreEqual(signs, SignObjects());
+        }
+
+        /// <summary>
+        /// A floating text goes back to its pool at the end of its clip; shown again elsewhere it
+        /// keeps its elevation instead of taking its previous row's y as one.
+        /// </summary>
+        [UnityTest]
+        public IEnumerator ScrollTextIsReusedAtTheSameElevation()
+        {
+            SetupScene();
+            var first = ScrollText.ShowText(GameController.ScrollTextPrefab, "+1", new Vector2(5, 3));
+            var z = first.transform.localPosition.z;
+            yield return new WaitForSeconds(3f);
+            Assert.IsFalse(first.gameObject.activeSelf);
+
+            var second = ScrollText.ShowText(GameController.ScrollTextPrefab, "+2", new Vector2(6, 2));
+            Assert.AreSame(first, second);
+            Assert.AreEqual(GameBoard.ScalePoint(new Vector2(6, 2), -z), second.transform.localPosition);
+        }
+    }
+
+    public class DetailPanelTest : BoardRulesTest
+    {
+        protected override string Level => "unitTest";
+
+        /// <summary>
+        /// The "from ..." and "continues to ..." lines of a train's stop list name no station of the
+        /// board; clicking them does nothing, as a line without a station does.
+        /// </summary>
+        [UnityTest]
+        public IEnumerator ClickOnOriginAndContinuationLinesDoesNothing()
+        {
+            SetupScene();
+            GameController.LevelController.SwitchFromBuildMode();
+            var central = StationRepository.GetStationByName("Central");
+            var scheduledTrain = new Game.Schedule.ScheduledTrainBuilder("Os 1", new TimeSpan(8, 30, 0), Game.Railroad.RailroadDirection.East)
+                .Origin("Praha").WithStop(central, 1).Destination("Brno").HavingLocomotive().Build();
+            GameController.DetailPanel.ShowTrain(scheduledTrain, false);
+            yield return null;
+
+            var lines = GameController.DetailPanel.TrainDetail.Destinations.GetComponentsInChildren<Game.Hud.Destination>();
+            Assert.AreEqual(3, lines.Length);
+            StringAssert.Contains("Praha", lines.First().Dest.text);
+            StringAssert.Contains("Brno", lines.Last().Dest.text);
+            lines.First().ClickButton.onClick.Invoke();
+            lines.Last().ClickButton.onClick.Invoke();
+            yield return null;
+        }
+    }
+
+    public class TimelineTest : BoardRulesTest
+    {
+        protected override string Level => "unitTest";
+
+        /// <summary>After midnight of the first game day the time labels still sit inside the timeline.</summary>
+        [UnityTest]
+        public IEnumerator TimeLabelsStayInPlaceAfterMidnight()
+        {
+            SetupScene();
+            GameController.LevelController.SwitchFromBuildMode();
+            var timeController = GameController.TimeController;
+            typeof(Game.Time.TimeController).GetProperty("CurrentTime")
+                .SetValue(timeController, new TimeSpan(1, 8, 0, 0));
+
+            GameController.DetailPanel.ShowStation(StationRepository.GetStationByName("Central"), false);
+            yield return null;
+
+            var timeline = GameController.DetailPanel.StationDetail.Timeline;
+            var shown = timeline.TimeLabels.Where(label => label.gameObject.activeSelf).ToList();
+            Assert.IsNotEmpty(shown);
+            Assert.That(shown.Select(label => label.rectTransform.anchoredPosition.x), Is.All.InRange(45f, 745f));
+            CollectionAssert.Contains(shown.Select(label => label.text), "08:00");
+        }
+    }
+}

@@ -1,0 +1,247 @@
+using System;
+using System.Collections;
+using System.Linq;
+using Game;
+using Game.Automation;
+using Game.Contract;
+using Game.Railroad;
+using Game.Schedule;
+using Game.Train;
+using IntegrationTests;
+using NUnit.Framework;
+using UnityEngine.TestTools;
+
+namespace GameRules
+{
+    /// <summary>
+    /// Rules of contracts, the timetable, automation and scoring that once went wrong at run time.
+    /// Each test loads the Main scene with the level it names.
+    /// </summary>
+    public abstract class GameRulesTest : BaseIntegrationTest
+    {
+        protected abstract string Level { get; }
+
+        [SetUp]
+        public new void Setup()
+        {
+            LevelConfiguration.CurrentLevel = Level;
+            base.Setup();
+        }
+
+        protected Station StationNamed(string name) => StationRepository.GetStationByName(name);
+
+        /// <summary>An accepted commuter contract for the schedule; its train spawns when due.</summary>
+        protected Contract Accept(ScheduledTrain schedule, int number)
+        {
+            return GameController.ContractController.CreateAcceptedContractFromSchedule(schedule,
+                TrainType.COMMUTER, ReuseMode.ARRIVE_EXIT, number, true, TimeSpan.FromHours(0), 1, 2000, 400, 100);
+        }
+
+        /// <summary>Steps frames until the contract's train is on the board, or fails after the given frames.</summary>
+        protected IEnumerator WaitForTrain(Contract contract, int frames)
+        {
+            for (var i = 0; i < frames && TrainOf(contract) == null; i++)
+            {
+                yield return null;
+            }
+            Assert.NotNull(TrainOf(contract), "no train came for contract " + contract.ContractNumber);
+        }
+
+        protected Train TrainOf(Contract contract) =>
+            GameController.TrainController.Trains.FirstOrDefault(train => train.Schedule.Contract == contract);
+    }
+
+    public class AutomationRulesTest : GameRulesTest
+    {
+        protected override string Level => "test/automationTest";
+
+        /// <summary>
+        /// Rules made in the automation panel count station visits from 1, as a train does, so a
+        /// rule for a station fires on the first visit there; a second rule of the same kind takes
+        /// the second visit.
+        /// </summary>
+        [UnityTest]
+        public IEnumerator NewRulesCountVisitsFromOne()
+        {
+            SetupScene();
+            GameController.GameBoard.ActivateAll();
+            var central = StationNamed("Central");
+            var contract = Accept(new ScheduledTrainBuilder("Os 1000", TimeSpan.FromHours(0), RailroadDirection.West)
+                .WithStop(central, 1).WithPass(StationNamed("East End"), 1).HavingLocomotive().Build(), 200);
+
+            var first = GameController.AutomationController.NewTrainAutomation(contract, TrainAutomation.AutomationType.StationArrival);
+            GameController.AutomationModeOn(first);
+            GameController.AutomationController.StationClicked(central);
+            var second = GameController.AutomationController.NewTrainAutomation(contract, TrainAutomation.AutomationType.StationArrival);
+            GameController.AutomationModeOn(second);
+            GameController.AutomationController.StationClicked(central);
+
+            Assert.AreEqual(1, first.SameStationVisitOrdinalNumber);
+            Assert.AreEqual(2, second.SameStationVisitOrdinalNumber);
+            yield return null;
+        }
+
+        /// <summary>
+        /// Clicking "change direction" again while recording keeps one reversal: two would turn
+        /// the train twice, that is not at all.
+        /// </summary>
+        [UnityTest]
+        public IEnumerator ChangeDirectionIsRecordedOnce()
+        {
+            SetupScene();
+            var contract = Accept(new ScheduledTrainBuilder("Os 1000", TimeSpan.FromHours(0), RailroadDirection.West)
+                .WithStop(StationNamed("Central"), 1).WithPass(StationNamed("East End"), 1).HavingLocomotive().Build(), 200);
+            var automation = GameController.AutomationController.NewTrainAutomation(contract, TrainAutomation.AutomationType.StationArrival);
+            GameController.AutomationModeOn(automation);
+
+            GameController.AutomationController.ChangeTrainDirection();
+            GameController.AutomationController.ChangeTrainDirection();
+
+            Assert.AreEqual(1, automation.Entries.OfType<TrainChangeDirectionEntry>().Count());
+            yield return null;
+        }
+
+        /// <summary>
+        /// A game with automation rules on board nodes saves and loads, and a rule that has fired
+        /// for a train still knows that train afterwards, so it does not fire for it again.
+        /// </summary>
+        [UnityTest]
+        public IEnumerator SaveAndLoadKeepAutomation()
+        {
+            SetupScene();
+            GameController.GameBoard.ActivateAll();
+            var contract = Accept(new ScheduledTrainBuilder("Os 1000", TimeSpan.FromHours(0), RailroadDirection.West)
+                .WithStop(StationNamed("Central"), 1).WithPass(StationNamed("East End"), 1).HavingLocomotive().Build(), 200);
+            var automation = GameController.AutomationController.NewTrainAutomation(contract, TrainAutomation.AutomationType.AutoSemaphoreApproach);
+            automation.Entries.Add(new ManualSemaphoreAutomationEntry((Semaphore) NodeRepository.GetNodeByName("Node:Semaphore:14:4")) {State = Node.State.Allocated});
+            automation.Entries.Add(new SwitchAutomationEntry((Switch) NodeRepository.GetNodeByName("Node:Switch:8:4")));
+            yield return WaitForTrain(contract, 50);
+            var train = TrainOf(contract);
+            automation.LastFiredFor = train;
+
+            SaveLoad();
+
+            var loaded = GameController.ContractController.Contracts.Single(c => c.ContractNumber == 200).Automation.Single();
+            Assert.AreEqual(2, loaded.Entries.Count);
+            Assert.NotNull(loaded.LastFiredFor);
+            Assert.AreEqual(train.Uuid, loaded.LastFiredFor.Uuid);
+        }
+    }
+
+    public class TimetableRulesTest : GameRulesTest
+    {
+        protected override string Level => "test/automationTest";
+
+        /// <summary>
+        /// A contract accepted just after another train entered is due a minute before it (a
+        /// stop is prepared a minute early), so it sorts before a train already released; its
+        /// train must still come.
+        /// </summary>
+        [UnityTest]
+        public IEnumerator ContractAcceptedRightAfterADepartureGetsItsTrain()
+        {
+            SetupScene();
+            GameController.GameBoard.ActivateAll();
+            var passing = Accept(new ScheduledTrainBuilder("Os 1000", TimeSpan.FromHours(0), RailroadDirection.West)
+                .WithPass(StationNamed("Central"), 1).WithPass(StationNamed("East End"), 1).HavingLocomotive().Build(), 200);
+            yield return WaitForTrain(passing, 50);
+
+            var stopping = Accept(new ScheduledTrainBuilder("Os 2000", TimeSpan.FromHours(0), RailroadDirection.East)
+                .WithStop(StationNamed("Coach Yard"), 1).WithStop(StationNamed("East End"), 1).HavingLocomotive().Build(), 300);
+            Assert.Less(stopping.ActiveSchedule.PrepareTime, passing.ActiveSchedule.PrepareTime);
+            yield return WaitForTrain(stopping, 50);
+        }
+
+        /// <summary>
+        /// Rejecting a contract whose train has already left takes its trains out of the timetable;
+        /// the next train of another contract still comes when due.
+        /// </summary>
+        [UnityTest]
+        public IEnumerator RejectingAContractKeepsTheNextTrainDue()
+        {
+            SetupScene();
+            GameController.GameBoard.ActivateAll();
+            var rejected = Accept(new ScheduledTrainBuilder("Os 1000", TimeSpan.FromHours(0), RailroadDirection.West)
+                .WithPass(StationNamed("Central"), 1).WithPass(StationNamed("East End"), 1).HavingLocomotive().Build(), 200);
+            var later = Accept(new ScheduledTrainBuilder("Os 2000", GameController.TimeController.CurrentTime.Add(TimeSpan.FromMinutes(2)), RailroadDirection.East)
+                .WithStop(StationNamed("Coach Yard"), 1).WithStop(StationNamed("East End"), 1).HavingLocomotive().Build(), 300);
+            yield return WaitForTrain(rejected, 50);
+            Assert.IsNull(TrainOf(later));
+
+            GameController.ContractController.Reject(rejected);
+            GameController.ModalDialog.ContinueClicked();
+            GameController.TimeController.TimeFaster();
+            yield return WaitForTrain(later, 1000);
+        }
+    }
+
+    public class ScoreLevelsTest : GameRulesTest
+    {
+        protected override string Level => "level2";
+
+        /// <summary>
+        /// After the level is loaded again, a train sent off before its stops costs the missed-stop
+        /// penalty once, and the score shown is the new one.
+        /// </summary>
+        [UnityTest]
+        public IEnumerator ReloadedLevelCountsAMissedStopOnce()
+        {
+            SetupScene();
+            GameController.LevelController.LoadLevelFromFile("level2");
+            GameController.TimeController.TimeFaster();
+            while (!GameController.TrainController.Trains.Any())
+            {
+                yield return null;
+            }
+            var score = GameController.DecreasingScore.Score;
+
+            GameController.TrainController.DisposeTrain(GameController.TrainController.Trains.First());
+
+            Assert.AreEqual(score - 30, GameController.DecreasingScore.Score);
+            Assert.AreEqual("Score: " + (score - 30), GameController.DecreasingScore.ScoreInfo.ScoreText.text);
+        }
+
+        /// <summary>
+        /// Level 1 done, "Continue" brings level 2.
+        /// </summary>
+        [UnityTest]
+        public IEnumerator Level1IsFollowedByLevel2()
+        {
+            SetupScene();
+            GameController.LevelController.LoadLevelFromFile("level1");
+            GameController.LoadNextLevel();
+            Assert.AreEqual("level2", GameController.LevelController.CurrentLevel.Name);
+            yield return null;
+        }
+    }
+
+    public class DebugEconomyTest : GameRulesTest
+    {
+        protected override string Level => "debug";
+
+        /// <summary>
+        /// After the level is loaded again, a contract train sent off before its stops costs the
+        /// missed-stop penalty once, and a switch run through costs 500 once.
+        /// </summary>
+        [UnityTest]
+        public IEnumerator ReloadedLevelChargesPenaltiesOnce()
+        {
+            SetupScene();
+            GameController.LevelController.LoadLevelFromFile("debug");
+            var contract = Accept(new ScheduledTrainBuilder("Os 1000", TimeSpan.FromHours(0), RailroadDirection.East)
+                .WithPass(StationNamed("West End"), 1).WithStop(StationNamed("Central"), 1).WithPass(StationNamed("East End"), 1)
+                .HavingLocomotive().Build(), 200);
+            yield return WaitForTrain(contract, 50);
+            var wallet = GameController.LevelController.Wallet;
+            var money = wallet.MoneyAmount;
+
+            GameController.TrainController.DisposeTrain(TrainOf(contract));
+
+            Assert.AreEqual(money - contract.MissedStopPenalization, wallet.MoneyAmount);
+
+            money = wallet.MoneyAmount;
+            EventManager.TriggerEvent(EventManager.RunThrough, NodeRepository.GetNodes().OfType<Switch>().First());
+            Assert.AreEqual(money - 500, wallet.MoneyAmount);
+        }
+    }
+}
