@@ -19,6 +19,9 @@ public class SceneSetup
         dataPath = Path.Combine(Path.GetTempPath(), "game-tests-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dataPath);
         Application.persistentDataPath = dataPath;
+        // In the engine the tests start with the player already running (Time.time > 0), so the
+        // autosave that each new GameController makes comes in the first frame of every test.
+        EngineLoop.Frame();
     }
 
     [OneTimeTearDown]
