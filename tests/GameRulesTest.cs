@@ -175,6 +175,33 @@ namespace GameRules
         }
     }
 
+    public class TrainCrashTest : GameRulesTest
+    {
+        protected override string Level => "test/automationTest";
+
+        /// <summary>
+        /// Two trains whose shapes meet on a node held by neither shunting end the game; the
+        /// dialog's Continue restarts the level.
+        /// </summary>
+        [UnityTest]
+        public IEnumerator TrainsMeetingOnATrackCrash()
+        {
+            SetupScene();
+            var track = StationNamed("Central").Tracks[1];
+            GameController.TrainController.SpawnDebugTrain(track);
+            yield return null;
+            Assert.IsFalse(GameController.ModalDialog.IsEnabled());
+            GameController.TrainController.SpawnDebugTrain(track);
+            yield return null;
+            yield return null;
+            Assert.IsTrue(GameController.ModalDialog.IsEnabled());
+            StringAssert.Contains("have crashed", GameController.ModalDialog.ContentText.text);
+            GameController.ModalDialog.ContinueClicked();
+            yield return null;
+            Assert.IsFalse(GameController.TrainController.Trains.Any());
+        }
+    }
+
     public class ScoreLevelsTest : GameRulesTest
     {
         protected override string Level => "level2";

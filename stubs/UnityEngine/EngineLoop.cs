@@ -38,6 +38,7 @@ namespace UnityEngine
                 SceneManagement.SceneManager.LoadPending();
                 foreach (var b in behaviours.ToArray())
                     if (b.enabledState && !b.started) { b.started = true; Message(b, "Start"); }
+                Physics.Step();
                 foreach (var b in behaviours.ToArray())
                 {
                     if (!b.enabledState) continue;

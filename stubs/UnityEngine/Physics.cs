@@ -1,7 +1,9 @@
 // Stand-in for the Unity engine: Camera (orthographic projection from its transform), Ray,
-// Physics.Raycast against the world bounds of the active colliders, colliders and LayerMask.
+// Physics.Raycast against the world bounds of the active colliders, trigger contacts, colliders and LayerMask.
 using System;
+using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 
 namespace UnityEngine
 {
@@ -72,6 +74,53 @@ namespace UnityEngine
                 }
             }
             return !float.IsPositiveInfinity(best);
+        }
+
+        private static HashSet<(Collider, Collider)> touching = new HashSet<(Collider, Collider)>();
+
+        /// <summary>
+        /// The physics step of a frame: when the world bounds of two trigger colliders start to
+        /// overlap, both objects get OnTriggerEnter(the other collider). Only the game's trains
+        /// handle trigger contacts, so contacts with plain colliders are not looked for.
+        /// </summary>
+        internal static void Step()
+        {
+            var triggers = EngineLoop.gameObjects.Where(go => !go.destroyed && go.activeInHierarchy)
+                .SelectMany(go => go.components.OfType<Collider>()).Where(c => !c.destroyed && c.enabled && c.isTrigger).ToList();
+            var bounds = triggers.Select(c => c.bounds).ToList();
+            var now = new HashSet<(Collider, Collider)>();
+            for (int i = 0; i < triggers.Count; i++)
+                for (int j = i + 1; j < triggers.Count; j++)
+                    if (Overlap(bounds[i], bounds[j]))
+                        now.Add((triggers[i], triggers[j]));
+            foreach (var (a, b) in now.Where(pair => !touching.Contains(pair)).ToList())
+            {
+                TriggerEnter(a, b);
+                TriggerEnter(b, a);
+            }
+            touching = now;
+        }
+
+        private static bool Overlap(Bounds a, Bounds b) =>
+            a.min.x <= b.max.x && b.min.x <= a.max.x && a.min.y <= b.max.y && b.min.y <= a.max.y &&
+            a.min.z <= b.max.z && b.min.z <= a.max.z;
+
+        private static void TriggerEnter(Collider self, Collider other)
+        {
+            foreach (var b in self.gameObject.components.OfType<MonoBehaviour>().ToList())
+            {
+                var m = b.GetType().GetMethod("OnTriggerEnter", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic,
+                    null, new[] { typeof(Collider) }, null);
+                if (m == null || self.destroyed || other.destroyed) continue;
+                try
+                {
+                    m.Invoke(b, new object[] { other });
+                }
+                catch (TargetInvocationException e)
+                {
+                    Debug.LogException(e.InnerException);
+                }
+            }
         }
 
         // Slab test; a ray that starts inside the box does not hit it (as in the engine).
