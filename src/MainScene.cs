@@ -7,6 +7,7 @@ using Game.Contract;
 using Game.Hud;
 using Game.Hud.Menu;
 using Game.Hud.StationDetail;
+using Game.Music;
 using Game.Railroad;
 using Game.Schedule;
 using Game.Score;
@@ -131,6 +132,31 @@ public sealed class MainScene
         cameraController = Root("CameraController").AddComponent<CameraController>();
         decreasingScore = Root("DecreasingScore").AddComponent<DecreasingScore>();
         wallet = Root("CryptoCurrencyWallet").AddComponent<CryptoCurrencyWallet>();
+
+        var userReporting = Root("UserReporting");
+        userReporting.AddComponent<UserReportingConfigureOnly>();
+        userReporting.AddComponent<FramerateMonitor>();
+    }
+
+    /// <summary>A music track with its four parts; each part's source loops a blank (silent) clip.</summary>
+    private static MusicTrack BlankMusicTrack(GameObject parent)
+    {
+        var track = Child("MusicTrack", parent).AddComponent<MusicTrack>();
+        track.TrackName = "Blank";
+        TrackPart Part(string name)
+        {
+            var part = Child(name, track.gameObject).AddComponent<TrackPart>();
+            part.TrackPartName = name;
+            part.Source = part.gameObject.AddComponent<AudioSource>();
+            part.Source.clip = AudioClip.Create(name, 44100 * 60, 2, 44100, false);
+            part.Source.loop = true;
+            return part;
+        }
+        track.LhQuiet = Part("LhQuiet");
+        track.LhFull = Part("LhFull");
+        track.RhQuiet = Part("RhQuiet");
+        track.RhFull = Part("RhFull");
+        return track;
     }
 
     private static void SetColors(Colors c)
@@ -474,6 +500,8 @@ public sealed class MainScene
         panel.ZeroText = Label("ZeroText", panel);
         panel.Content = UiChild("Content", panel);
         panel.AutoAcceptContracts = Ui<Toggle>("AutoAcceptContracts", panel);
+        // On, as ContractController.AutoAccept starts.
+        panel.AutoAcceptContracts.isOn = true;
         panel.AutoAcceptContracts.onValueChanged.AddListener(_ => panel.AutoAcceptContractsChanged());
         // 0 shows the offers, 1 the contracts in progress; a click on the switch flips it.
         panel.ContractTypeSlider = Ui<Slider>("ContractTypeSlider", panel);
@@ -912,9 +940,8 @@ public sealed class MainScene
         analyticsController.ContractController = contractController;
         analyticsController.DecreasingScore = decreasingScore;
 
-        // No music is shipped: the list of tracks is empty.
         musicController.TrainController = trainController;
-        musicController.AvailableTracks = new List<Game.Music.MusicTrack>();
+        musicController.AvailableTracks = new List<MusicTrack> { BlankMusicTrack(musicController.gameObject) };
 
         cameraController.BoardCamera = boardCamera;
         cameraController.GameBoard = gameBoard;

@@ -271,6 +271,65 @@ namespace JobTests
         }
     }
 
+    public class MusicAndReportingTest : PlayerTest
+    {
+        protected override string Level => "level2";
+
+        /// <summary>With more than two trains moving the music picks its track and fades its parts in; the debug panel moves its level.</summary>
+        [UnityTest]
+        public IEnumerator MusicFollowsTraffic()
+        {
+            SetupScene();
+            var music = GameController.MusicController.AvailableTracks.Single();
+            yield return Key(KeyCode.Alpha3);
+            yield return Until(() => GameController.TrainController.Trains.Any());
+            yield return Click("Node:Semaphore:4:4");
+            yield return Click(StationTrack("Central", 4));
+            yield return Until(() => music.Level > 0, 2000);
+            Assert.IsTrue(music.LhQuiet.Source.isPlaying);
+            Assert.Less(music.LhQuiet.Source.volume, 0.1f);
+            yield return Until(() => music.LhQuiet.Source.volume > 0.1f, 200);
+            Assert.Greater(music.LhQuiet.Source.volume, 0.1f);
+            var level = music.Level;
+            yield return Key(KeyCode.F2);
+            yield return Press("DebugPanel/MusicIncreaseButton");
+            Assert.AreEqual(level + 1, music.Level);
+            yield return Press("DebugPanel/MusicDecreaseButton");
+            Assert.AreEqual(level, music.Level);
+        }
+
+        /// <summary>The scene configures user reporting, so the frame-rate monitor has a client to report to.</summary>
+        [UnityTest]
+        public IEnumerator UserReportingIsConfigured()
+        {
+            SetupScene();
+            yield return null;
+            Assert.NotNull(Unity.Cloud.UserReporting.Plugin.UnityUserReporting.CurrentClient);
+        }
+    }
+
+    public class CampaignContractsTest : PlayerTest
+    {
+        protected override string Level => "campaign";
+
+        /// <summary>The campaign asks the player about each contract: after its steps (skipped from the debug panel) a new offer stays NEW.</summary>
+        [UnityTest]
+        public IEnumerator OffersWaitForThePlayer()
+        {
+            SetupScene();
+            yield return null;
+            var contracts = GameController.ContractController;
+            Assert.IsFalse(contracts.AutoAccept);
+            yield return Key(KeyCode.F2);
+            yield return Press("DebugPanel/SkipCampaignButton");
+            yield return Key(KeyCode.Alpha3);
+            Game.Contract.Contract offer = null;
+            yield return Until(() => (offer = contracts.Contracts.FirstOrDefault(c => c.ContractNumber > 101)) != null);
+            yield return Until(() => false, 100);
+            Assert.AreEqual(Game.Contract.ContractStatus.NEW, offer.Status);
+        }
+    }
+
     public class CampaignResearchTest : PlayerTest
     {
         protected override string Level => "campaign";
