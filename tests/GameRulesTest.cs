@@ -8,7 +8,9 @@ using Game.Railroad;
 using Game.Schedule;
 using Game.Train;
 using IntegrationTests;
+using JobTests;
 using NUnit.Framework;
+using UnityEngine;
 using UnityEngine.TestTools;
 
 namespace GameRules
@@ -269,6 +271,54 @@ namespace GameRules
             money = wallet.MoneyAmount;
             EventManager.TriggerEvent(EventManager.RunThrough, NodeRepository.GetNodes().OfType<Switch>().First());
             Assert.AreEqual(money - 500, wallet.MoneyAmount);
+        }
+    }
+
+    public class DialogClockTest : PlayerTest
+    {
+        protected override string Level => "tutorial1";
+
+        /// <summary>A dialog opened by a dialog's button holds the clock: Skip tutorial opens level 1's "Scoring".</summary>
+        [UnityTest]
+        public IEnumerator DialogOpenedByADialogHoldsTheClock()
+        {
+            SetupScene();
+            yield return Press("ModalDialog/SkipButton");
+            Assert.AreEqual("Scoring", GameController.ModalDialog.TitleText.text);
+            var time = GameController.TimeController.CurrentTime;
+            yield return Until(() => false, 20);
+            Assert.AreEqual(time, GameController.TimeController.CurrentTime);
+        }
+    }
+
+    public class CouplingTest : GameRulesTest
+    {
+        protected override string Level => "shuntingTest";
+
+        /// <summary>
+        /// A locomotive shunted into a track from its east end, where a train stands, does not couple
+        /// while its own tail is still off the track.
+        /// </summary>
+        [UnityTest]
+        public IEnumerator NoCouplingHalfOffTheEastEnd()
+        {
+            SetupScene();
+            GameController.GameBoard.ActivateAll();
+            var track = StationNamed("Central").Tracks[1];
+            var standing = GameController.TrainController.SpawnDebugTrain(track);
+            var loco = GameController.TrainController.SpawnFreeLocomotive((Track) NodeRepository.GetNodeByName("Node:Track:2:20,8-31,8"), RailroadDirection.West);
+            GameController.TimeController.TimeFaster();
+            for (var i = 0; i < 1000 && (standing.CurrentSpeed > 0 || standing.TargetSpeed > 0 || loco.CurrentSpeed > 0); i++)
+            {
+                yield return null;
+            }
+            Assert.NotNull(GameController.Interlocking.CreatePath((Semaphore) NodeRepository.GetNodeByName("Node:Semaphore:20:8"), track, true));
+            for (var i = 0; i < 1000 && GameController.TrainController.Trains.Contains(loco) && (loco.Head != track || loco.CurrentSpeed > 0); i++)
+            {
+                yield return null;
+            }
+            Assert.Contains(loco, GameController.TrainController.Trains.ToList());
+            Assert.AreNotEqual(loco.Head, loco.Tail);
         }
     }
 }

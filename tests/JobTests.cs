@@ -362,6 +362,10 @@ namespace JobTests
             yield return Press("GameButtons/SecondaryButtonsPanel/BuyButtonsPanel/BuyTrackUpgradeButton");
             yield return Click(track);
             Assert.AreEqual(70, track.MaxSpeedKmph);
+            // A press on another track's price label: the pointer over the label hovers its track.
+            var labelled = StationTrack("Dejvice", 2);
+            yield return Press(((BoardTrack) labelled.GetBoardNode()).Price);
+            Assert.AreEqual(70, labelled.MaxSpeedKmph);
         }
     }
 

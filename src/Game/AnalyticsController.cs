@@ -39,7 +39,7 @@ namespace Game
             {
                 var currentTime = TimeController.CurrentTime;
                 // Don't send seconds
-                var time = new TimeSpan(currentTime.Days, currentTime.Hours, currentTime.Minutes);
+                var time = new TimeSpan(currentTime.Days, currentTime.Hours, currentTime.Minutes, 0);
                 return new Dictionary<string, object>()
                 {
                     {"gametime", time}

@@ -316,8 +316,9 @@ namespace Game.Board {
 
         [UsedImplicitly]
         public void TrackLabelClicked() {
-            // Purchase only counts in these two states; other clicks on the label are ignored.
-            if (State != VisualState.BySpeed && State != VisualState.HighlightedForBuy) {
+            // Purchase only counts in these states (the pointer over the label hovers the track);
+            // other clicks on the label are ignored.
+            if (State != VisualState.BySpeed && State != VisualState.HighlightedBySpeed && State != VisualState.HighlightedForBuy) {
                 return;
             }
 

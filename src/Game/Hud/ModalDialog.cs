@@ -93,29 +93,23 @@ namespace Game.Hud
         public void ContinueClicked()
         {
             Debug.Log("Modal Continue clicked");
-            // The dialog is disabled before the action runs, so an action that opens a new dialog
-            // is not closed by this click.
+            // The dialog is disabled, the action cleared and time resumed before the action runs,
+            // so a dialog the action opens keeps its own action and holds the clock.
             Disable();
-            if (ContinueAction != null)
-            {
-                ContinueAction();
-                // The action is cleared afterward, so a second click cannot repeat it.
-                ContinueAction = null;
-            }
+            var action = ContinueAction;
+            ContinueAction = null;
             TimeController.ResumeTime();
+            action?.Invoke();
         }
 
         public void SkipClicked()
         {
             Debug.Log("Modal Skip clicked");
             Disable();
-            if (SkipAction != null)
-            {
-                SkipAction();
-                SkipAction = null;
-            }
-
+            var action = SkipAction;
+            SkipAction = null;
             TimeController.ResumeTime();
+            action?.Invoke();
         }
     }
 }

@@ -114,7 +114,9 @@ namespace Game.Railroad {
                     return emptyList;
                 }
 
-                if (t.Start == 0 || t2.End == 0) { // merging only midtrack
+                // Merging only midtrack, where neither train reaches an end of the track. The upper
+                // span's End is summed in floats, so it meets the track's length within a millimetre.
+                if (t.Start == 0 || t2.End >= Track.Length - 0.001f) {
                     return emptyList;
                 }
 

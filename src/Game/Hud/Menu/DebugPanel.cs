@@ -33,7 +33,8 @@ namespace Game.Hud.Menu
 
         public void ResearchAllClicked()
         {
-            ResearchController.ResearchItems.ForEach(item => item.Finish());
+            // Each call finishes one tier and raises ResearchComplete for it.
+            ResearchController.ResearchItems.ForEach(item => ResearchController.CompleteResearch(item.Research));
         }
 
         public void SkipCampaignClicked()
