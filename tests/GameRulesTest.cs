@@ -321,4 +321,59 @@ namespace GameRules
             Assert.AreNotEqual(loco.Head, loco.Tail);
         }
     }
+
+    public class EnteringQueueTest : PlayerTest
+    {
+        protected override string Level => "level2";
+
+        /// <summary>Two trains waiting for the same track: when it frees, the first enters and the second waits.</summary>
+        [UnityTest]
+        public IEnumerator QueuedTrainsEnterOneByOne()
+        {
+            SetupScene();
+            yield return Key(KeyCode.Alpha3);
+            var eastEnd = StationTrack("East End", 1);
+            var waiting = GameController.StationRepository.GetStationByName("East End").WaitingTrains;
+            yield return Until(() => waiting.Count == 2);
+            yield return Click("Node:Semaphore:31:5");
+            yield return Click(StationTrack("Central", 3));
+            yield return Until(() => waiting.Count < 2);
+            yield return Until(() => false, 50);
+            Assert.AreEqual(1, eastEnd.Trains.Count);
+            Assert.AreEqual(1, waiting.Count);
+            Assert.IsFalse(GameController.ModalDialog.IsEnabled());
+        }
+    }
+
+    public class RejectedTrialTest : PlayerTest
+    {
+        protected override string Level => "debug";
+
+        /// <summary>A trial train rejected after it left its origin runs on without a contract and still shows its detail.</summary>
+        [UnityTest]
+        public IEnumerator RejectedTrialTrainShowsItsStops()
+        {
+            SetupScene();
+            var contracts = GameController.ContractController;
+            contracts.AutoAccept = false;
+            var contract = new Contract(TrainType.COMMUTER, ReuseMode.ARRIVE_EXIT, 900,
+                new ContractedStationVisit(GameController.StationRepository.GetStationByName("West End"), TimeSpan.FromMinutes(1), false),
+                new ContractedStationVisit(GameController.StationRepository.GetStationByName("East End"), TimeSpan.FromMinutes(1), true),
+                null, true, TimeSpan.FromHours(1), 10, TimeSpan.FromHours(12));
+            contracts.AddContract(contract);
+            contracts.RunTrial(contract, 1);
+            var train = contract.Prototype;
+            yield return Click("Node:Semaphore:4:2");
+            yield return Click(StationTrack("Central", 1));
+            yield return Until(() => !contract.PrototypeInOrigin);
+            yield return Click(train);
+            yield return Press(GameController.DetailPanel.TrainDetail.ShowContract);
+            yield return Press(GameController.DetailPanel.ContractDetail.Reject);
+            yield return Press("ModalDialog/ContinueButton");
+            Assert.AreEqual(ContractStatus.REJECTED, contract.Status);
+            yield return Click(train);
+            Assert.AreEqual(train.Schedule.ReportingNumber, GameController.DetailPanel.TrainDetail.TrainName.text);
+            Assert.IsNotEmpty(GameController.DetailPanel.TrainDetail.Destinations.GetComponentsInChildren<Game.Hud.Destination>());
+        }
+    }
 }

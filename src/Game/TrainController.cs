@@ -249,7 +249,8 @@ namespace Game
         /// </summary>
         private void Dispatch()
         {
-            foreach (var schedule in waitingToEnter.Where(schedule => schedule.FirstStation.AutoAccept && CanEnter(schedule.PrepareTrack)).ToList())
+            // Filtered after the copy, so each train's entry is checked just before it spawns.
+            foreach (var schedule in waitingToEnter.ToList().Where(schedule => schedule.FirstStation.AutoAccept && CanEnter(schedule.PrepareTrack)))
             {
                 waitingToEnter.Remove(schedule);
                 schedule.FirstStation.WaitingTrains.Remove(schedule);

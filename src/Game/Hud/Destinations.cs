@@ -69,7 +69,7 @@ namespace Game.Hud {
         private Train.Train lastTrain;
 
         public void DisplayTrain(Train.Train train) {
-            viewable = train.Schedule != null && train.Schedule.IsPrototype ?
+            viewable = train.Schedule != null && train.Schedule.IsPrototype && train.Schedule.Contract != null ?
                 (Viewable) new PrototypeViewable(train) : new TrainViewable(train);
             RecreateDestinations();
         }
