@@ -435,4 +435,60 @@ namespace JobTests
             Assert.AreEqual(offer.Origin.Station.Tracks[detail.TrackSelector.TrackButtons.IndexOf(track) + 1], train.Head);
         }
     }
+
+    public class CampaignBuyingTest : PlayerTest
+    {
+        protected override string Level => "campaign";
+
+        /// <summary>
+        /// The campaign's buy mode offers Bubny 1, Holesovice 1 and the auto block between the two stations at the
+        /// prices on their labels; bought by a label or a click, they are active and take a route. Liben, beyond
+        /// Holesovice, is refused outside the bought stations' neighbours, then for the station count until the
+        /// control room is researched; the auto block is refused while the wallet cannot pay for it.
+        /// </summary>
+        [UnityTest]
+        public IEnumerator BuyPlatformsAndAutoBlock()
+        {
+            SetupScene();
+            yield return null;
+            var wallet = GameController.LevelController.Wallet;
+            var bubny1 = StationTrack("Bubny", 1).BoardTrack;
+            var holesovice1 = StationTrack("Holesovice", 1).BoardTrack;
+            var liben1 = StationTrack("Liben", 1).BoardTrack;
+            var autoBlock = ((Game.Railroad.AutoBlock)GameController.NodeRepository.GetNodeByName("Node:AutoBlock:25:3")).BoardAutoBlock;
+            yield return Press("GameButtons/BuyButton");
+            yield return Press("GameButtons/SecondaryButtonsPanel/BuyButtonsPanel/BuyPlatformButton");
+            Assert.IsTrue(bubny1.Price.gameObject.activeSelf && holesovice1.Price.gameObject.activeSelf && autoBlock.InfoPanel.activeSelf);
+            Assert.AreEqual(new[] { "$1500", "$1500", "$8000" }, new[] { bubny1.Price.Text.text, holesovice1.Price.Text.text, autoBlock.InfoPanelText.text });
+            yield return Click(liben1.Track);
+            Assert.IsFalse(liben1.Track.Active);
+            yield return Press(bubny1.Price);
+            Assert.IsTrue(bubny1.Track.Active);
+            Assert.AreEqual(10000 - 1500, wallet.MoneyAmount);
+            yield return Click(holesovice1.Track);
+            Assert.IsTrue(holesovice1.Track.Active);
+            Assert.AreEqual(8500 - 1500, wallet.MoneyAmount);
+            yield return Press(liben1.Price);
+            Assert.AreEqual("Not researched", liben1.Price.Text.text);
+            yield return Press(autoBlock.InfoPanelText);
+            Assert.AreEqual("Insufficient funds", autoBlock.InfoPanelText.text);
+            Assert.IsFalse(liben1.Track.Active || autoBlock.AutoBlock.Active);
+            Assert.AreEqual(7000, wallet.MoneyAmount);
+            yield return Press("GameButtons/ResearchButton");
+            yield return Press(GameController.GameButtons.ResearchPanel.StationResearch.GetComponentsInChildren<Game.Hud.Menu.ResearchPanelItem>()[0]);
+            yield return Key(KeyCode.F2);
+            yield return Press("DebugPanel/ResearchButton");
+            yield return Press("DebugPanel/MoneyButton");
+            yield return Press("GameButtons/BuyButton");
+            yield return Press(autoBlock.InfoPanelText);
+            yield return Press(liben1.Price);
+            Assert.IsTrue(autoBlock.AutoBlock.Active && liben1.Track.Active);
+            Assert.AreEqual(17000 - 8000 - 2000, wallet.MoneyAmount);
+            yield return Press("GameButtons/BuyButton");
+            yield return Click("Node:Semaphore:28:3");
+            yield return Click(autoBlock.AutoBlock);
+            yield return Click(bubny1.Track);
+            Assert.AreEqual(Game.Railroad.Node.State.Allocated, bubny1.Track.AllocationState);
+        }
+    }
 }
