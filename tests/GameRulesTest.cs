@@ -291,7 +291,7 @@ namespace GameRules
         }
     }
 
-    public class CouplingTest : GameRulesTest
+    public class CouplingTest : PlayerTest
     {
         protected override string Level => "shuntingTest";
 
@@ -304,19 +304,13 @@ namespace GameRules
         {
             SetupScene();
             GameController.GameBoard.ActivateAll();
-            var track = StationNamed("Central").Tracks[1];
+            var track = StationTrack("Central", 1);
             var standing = GameController.TrainController.SpawnDebugTrain(track);
             var loco = GameController.TrainController.SpawnFreeLocomotive((Track) NodeRepository.GetNodeByName("Node:Track:2:20,8-31,8"), RailroadDirection.West);
             GameController.TimeController.TimeFaster();
-            for (var i = 0; i < 1000 && (standing.CurrentSpeed > 0 || standing.TargetSpeed > 0 || loco.CurrentSpeed > 0); i++)
-            {
-                yield return null;
-            }
+            yield return Until(() => standing.CurrentSpeed == 0 && standing.TargetSpeed == 0 && loco.CurrentSpeed == 0, 1000);
             Assert.NotNull(GameController.Interlocking.CreatePath((Semaphore) NodeRepository.GetNodeByName("Node:Semaphore:20:8"), track, true));
-            for (var i = 0; i < 1000 && GameController.TrainController.Trains.Contains(loco) && (loco.Head != track || loco.CurrentSpeed > 0); i++)
-            {
-                yield return null;
-            }
+            yield return Until(() => !GameController.TrainController.Trains.Contains(loco) || loco.Head == track && loco.CurrentSpeed == 0, 1000);
             Assert.Contains(loco, GameController.TrainController.Trains.ToList());
             Assert.AreNotEqual(loco.Head, loco.Tail);
         }
