@@ -196,6 +196,8 @@ public sealed class MainScene
         gameBoardBuilder = board.AddComponent<GameBoardBuilder>();
 
         var grid = Root("Game Grid");
+        // Behind the board's elements, so they take the pointer first.
+        grid.transform.position = new Vector3(0f, 0f, 1f);
         gameGrid = grid.AddComponent<GameGrid>();
         var gridColors = grid.AddComponent<GridColors>();
         gridColors.EmptyColor = new Color(1f, 1f, 1f, 0f);

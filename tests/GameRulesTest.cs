@@ -314,6 +314,30 @@ namespace GameRules
             Assert.Contains(loco, GameController.TrainController.Trains.ToList());
             Assert.AreNotEqual(loco.Head, loco.Tail);
         }
+
+        /// <summary>
+        /// A free locomotive shunted onto the track where a train stands couples to it; the detail panel
+        /// left open on the absorbed locomotive goes on updating, and the coupled train holds the track.
+        /// </summary>
+        [UnityTest]
+        public IEnumerator DetailOfAbsorbedLocomotive()
+        {
+            SetupScene();
+            GameController.GameBoard.ActivateAll();
+            var track = StationTrack("Central", 2);
+            var standing = GameController.TrainController.SpawnDebugTrain(track);
+            var loco = GameController.TrainController.SpawnFreeLocomotive((Track) NodeRepository.GetNodeByName("Node:Track:2:2,2-6,2"), RailroadDirection.East);
+            GameController.TimeController.TimeFaster();
+            yield return Click(loco);
+            yield return Until(() => standing.CurrentSpeed == 0 && standing.TargetSpeed == 0 && loco.CurrentSpeed == 0, 1000);
+            Assert.NotNull(GameController.Interlocking.CreatePath((Semaphore) NodeRepository.GetNodeByName("Node:Semaphore:6:2"), track, true));
+            yield return Until(() => !GameController.TrainController.Trains.Contains(loco), 1000);
+            yield return null;
+            Assert.IsFalse(GameController.TrainController.Trains.Contains(loco));
+            Assert.AreEqual(loco.Schedule.ReportingNumber, GameController.DetailPanel.TrainDetail.TrainName.text);
+            Assert.AreEqual(new[] { standing }, track.Trains);
+            Assert.Contains(track, standing.OccupiedNodes);
+        }
     }
 
     public class EnteringQueueTest : PlayerTest

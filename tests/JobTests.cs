@@ -61,11 +61,17 @@ namespace JobTests
 
         protected static IEnumerator ClickAt(Vector3 world, int button = 0)
         {
+            PointAt(world);
+            yield return Mouse(button);
+        }
+
+        /// <summary>Moves the pointer over a point of the board.</summary>
+        protected static void PointAt(Vector3 world)
+        {
             var cam = Camera.main;
             var p = world - cam.transform.position;
             Input.mousePosition = new Vector3((p.x / (cam.orthographicSize * cam.aspect) + 1) / 2 * Screen.width,
                 (p.y / cam.orthographicSize + 1) / 2 * Screen.height);
-            yield return Mouse(button);
         }
 
         private static IEnumerator Mouse(int button)
@@ -444,7 +450,8 @@ namespace JobTests
         /// The campaign's buy mode offers Bubny 1, Holesovice 1 and the auto block between the two stations at the
         /// prices on their labels; bought by a label or a click, they are active and take a route. Liben, beyond
         /// Holesovice, is refused outside the bought stations' neighbours, then for the station count until the
-        /// control room is researched; the auto block is refused while the wallet cannot pay for it.
+        /// control room is researched; the auto block is refused while the wallet cannot pay for it, which its label
+        /// tells while the pointer is on its line.
         /// </summary>
         [UnityTest]
         public IEnumerator BuyPlatformsAndAutoBlock()
@@ -470,6 +477,12 @@ namespace JobTests
             Assert.AreEqual(8500 - 1500, wallet.MoneyAmount);
             yield return Press(liben1.Price);
             Assert.AreEqual("Not researched", liben1.Price.Text.text);
+            PointAt(autoBlock.AutoBlockMesh.GetComponent<Collider>().bounds.center);
+            yield return null;
+            Assert.AreEqual("Insufficient funds", autoBlock.InfoPanelText.text);
+            PointAt(new Vector3(-10000, -10000));
+            yield return null;
+            Assert.AreEqual("$8000", autoBlock.InfoPanelText.text);
             yield return Press(autoBlock.InfoPanelText);
             Assert.AreEqual("Insufficient funds", autoBlock.InfoPanelText.text);
             Assert.IsFalse(liben1.Track.Active || autoBlock.AutoBlock.Active);

@@ -422,7 +422,7 @@ namespace Game
             kept.HeadPosition = headPosition;
             kept.HeadsTowards = headsTowards;
             kept.OccupiedNodes = head.NodesAhead(head.Length - headPosition, kept.Length, head.OppositePoint(headsTowards));
-            absorbed.OccupiedNodes = new List<Node>();
+            absorbed.OccupiedNodes.ForEach(node => node.ReleaseTrain(absorbed));
             kept.BoardTrain.ForceColorChange();
             kept.ForceChangeDirection();
 
