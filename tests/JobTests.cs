@@ -275,6 +275,32 @@ namespace JobTests
             yield return Key(KeyCode.Escape);
             Assert.IsTrue(GameController.InputController.PauseController.gameObject.activeSelf);
         }
+
+        /// <summary>No tool splits or removes a track that a train stands on: the cell is refused, and play goes on.</summary>
+        [UnityTest]
+        public IEnumerator NoBuildUnderTrain()
+        {
+            SetupScene();
+            yield return Key(KeyCode.F2);
+            yield return Press("DebugPanel/MegaMoneyButton");
+            var track = GameController.NodeRepository.GetNodeByName("Node:Track:2:0,1-4,1");
+            yield return Until(() => track.AllocationState == Game.Railroad.Node.State.Occupied);
+            var money = GameController.LevelController.Wallet.MoneyAmount;
+            var cell = GameController.GameGrid.GetGridCell(1, 1).transform.position;
+            yield return Press("GameButtons/BuildButton");
+            foreach (var tool in new[] { "BuildTrackButton", "BuildManualSemaphoreButton", "BuldozeButton" })
+            {
+                yield return Press("GameButtons/SecondaryButtonsPanel/BuildButtonsPanel/" + tool);
+                yield return ClickAt(cell);
+                Assert.IsTrue(GameController.GameGrid.CantBuildCell.activeSelf, tool);
+                yield return ClickAt(GameController.GameGrid.GetGridCell(0, 0).transform.position);
+                yield return ClickAt(cell, 1);
+            }
+            Assert.AreEqual(money, GameController.LevelController.Wallet.MoneyAmount);
+            Assert.AreSame(track, GameController.NodeRepository.GetNodeByName(track.Name));
+            yield return Press("GameButtons/BuildButton");
+            yield return Until(() => false, 100);
+        }
     }
 
     public class MusicAndReportingTest : PlayerTest

@@ -208,7 +208,7 @@ namespace Game.Board.Build
             if (Content != ContentType.Null && !IsSemaphore()) return false;
             if (HasConnection(ConnectionType.Track, side)) return false;
             if (IsSemaphore()) return side.IsEast || side.IsWest;
-            if (IsSqueezed(side)) return false;
+            if (IsSqueezed(side) || UnderTrain()) return false;
 
             var mask = (byte) (Connections[ConnectionType.Track] | TrackDefinition.DirectionMasks[side]);
             return Connections[ConnectionType.Track] == 0 || TrackDefinition.PossibleTracks.ContainsValue(mask);
@@ -225,7 +225,7 @@ namespace Game.Board.Build
         public bool CanBuildTrackFromThere()
         {
             if (Content != ContentType.Null && !IsSemaphore()) return false;
-            if (!IsSemaphore() && Connections[ConnectionType.Track] == 0) return false;
+            if (!IsSemaphore() && (Connections[ConnectionType.Track] == 0 || UnderTrain())) return false;
             return PossibleTrackDirections().Any();
         }
 
@@ -250,7 +250,7 @@ namespace Game.Board.Build
             var eastWest = (byte) (TrackDefinition.DirectionMasks[GridDirection.E] | TrackDefinition.DirectionMasks[GridDirection.W]);
             var mask = Connections[ConnectionType.Track];
             if (mask == 0 || (mask & ~eastWest) != 0) return false;
-            if (Content == ContentType.Null) return true;
+            if (Content == ContentType.Null) return !UnderTrain();
             if (!IsSemaphore()) return false;
 
             var boardSemaphore = GetBoardSemaphore();
@@ -278,14 +278,26 @@ namespace Game.Board.Build
 
         public bool CanBulldozeFromThere()
         {
-            return IsPureTrack() ||
+            return (IsPureTrack() ||
                 (IsSemaphore() && Connections[ConnectionType.Track] != 0) ||
-                CanBulldozeSwitch();
+                CanBulldozeSwitch()) && !UnderTrain();
         }
 
         public IEnumerable<GridDirection> PossibleBulldozeDirections()
         {
             return GridDirection.AllDirections.Where(direction => HasConnection(ConnectionType.Track, direction)).ToList();
+        }
+
+        /// <summary>
+        /// A train stands on a track through this cell, so the track must not be split or removed
+        /// under it.
+        /// </summary>
+        private bool UnderTrain()
+        {
+            var point = GetPoint();
+            return GameController.NodeRepository.GetNodes().OfType<Track>().Any(node => node.BoardTrack != null &&
+                (node.AllocationState == Node.State.Occupied || node.AllocationState == Node.State.Shunting) &&
+                GameBoard.GetTrackPointIndex(node.BoardTrack, point) != -1);
         }
 
         /// <summary>
