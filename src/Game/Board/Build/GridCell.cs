@@ -187,11 +187,16 @@ namespace Game.Board.Build
         /// </summary>
         public BoardTrack GetBoardTrack(BoardTrack exclude = null)
         {
-            var point = GetPoint();
-            var track = GameController.NodeRepository.GetNodes().OfType<Track>()
-                .FirstOrDefault(node => node.BoardTrack != null && node.BoardTrack != exclude &&
-                    GameBoard.GetTrackPointIndex(node.BoardTrack, point) != -1);
+            var track = TracksThrough(exclude).FirstOrDefault();
             return track != null ? track.BoardTrack : null;
+        }
+
+        private IEnumerable<Track> TracksThrough(BoardTrack exclude = null)
+        {
+            var point = GetPoint();
+            return GameController.NodeRepository.GetNodes().OfType<Track>()
+                .Where(node => node.BoardTrack != null && node.BoardTrack != exclude &&
+                    GameBoard.GetTrackPointIndex(node.BoardTrack, point) != -1);
         }
 
         //
@@ -208,10 +213,10 @@ namespace Game.Board.Build
             if (Content != ContentType.Null && !IsSemaphore()) return false;
             if (HasConnection(ConnectionType.Track, side)) return false;
             if (IsSemaphore()) return side.IsEast || side.IsWest;
-            if (IsSqueezed(side) || UnderTrain()) return false;
+            if (IsSqueezed(side)) return false;
 
             var mask = (byte) (Connections[ConnectionType.Track] | TrackDefinition.DirectionMasks[side]);
-            return Connections[ConnectionType.Track] == 0 || TrackDefinition.PossibleTracks.ContainsValue(mask);
+            return Connections[ConnectionType.Track] == 0 || (TrackDefinition.PossibleTracks.ContainsValue(mask) && !UnderTrain());
         }
 
         public IEnumerable<GridDirection> PossibleTrackDirections()
@@ -294,10 +299,8 @@ namespace Game.Board.Build
         /// </summary>
         private bool UnderTrain()
         {
-            var point = GetPoint();
-            return GameController.NodeRepository.GetNodes().OfType<Track>().Any(node => node.BoardTrack != null &&
-                (node.AllocationState == Node.State.Occupied || node.AllocationState == Node.State.Shunting) &&
-                GameBoard.GetTrackPointIndex(node.BoardTrack, point) != -1);
+            return TracksThrough().Any(node =>
+                node.AllocationState == Node.State.Occupied || node.AllocationState == Node.State.Shunting);
         }
 
         /// <summary>
