@@ -96,38 +96,38 @@ public class BoardCamera : MonoBehaviour {
     // Calculate pixel-perfect position for current zoom.
     private Vector3 PixelPerfectPosition(Vector3 position) {
 
-        var z1 = position.z;
+        var y1 = position.y;
         var x1 = position.x;
 
         // TrackPixelHeight and OrtographicSizeForTrackWidth are inverses: size = screenHeight * 4
-        // / level. Only x and z are snapped, and y passes through unchanged.
+        // / level. Only x and y are snapped, and the depth z passes through unchanged.
         var height = (int) TrackPixelHeight(mainCamera.orthographicSize);
         switch (height) {
             case 1:
                 x1 = Align(x1, 8, 2);
-                z1 = Align(z1, 8, 2);
+                y1 = Align(y1, 8, 2);
                 break;
             case 2:
                 x1 = Align(x1, 4, 0);
-                z1 = Align(z1, 4, 0);
+                y1 = Align(y1, 4, 0);
                 break;
             case 3:
                 x1 = Align(x1, 8, 6);
-                z1 = Align(z1, 8, 4);
+                y1 = Align(y1, 8, 4);
                 break;
             case 4:
                 x1 = Align(x1, 2, 1);
-                z1 = Align(z1, 2, 0);
+                y1 = Align(y1, 2, 0);
                 break;
 
             default:
                 // Levels outside 1..4 snap to steps of the level, offset by half a step.
                 x1 = Align(x1, height, height / 2);
-                z1 = Align(z1, height, height / 2);
+                y1 = Align(y1, height, height / 2);
                 break;
         }
 
-        return new Vector3(x1, position.y, z1);
+        return new Vector3(x1, y1, position.z);
     }
 
     private static float PixelPerfectZoom(float orthographicSize) {

@@ -1,10 +1,15 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using Game;
 using Game.Board;
 using Game.Board.Build;
+using Game.Railroad;
+using Game.Schedule;
 using IntegrationTests;
+using JobTests;
 using NUnit.Framework;
 using UnityEngine;
 using UnityEngine.TestTools;
@@ -217,6 +222,92 @@ namespace BoardRules
             Assert.IsNotEmpty(shown);
             Assert.That(shown.Select(label => label.rectTransform.anchoredPosition.x), Is.All.InRange(45f, 745f));
             CollectionAssert.Contains(shown.Select(label => label.text), "08:00");
+        }
+    }
+    public class CampaignRestartTest : BoardRulesTest
+    {
+        protected override string Level => "campaign";
+
+        /// <summary>A restart links the stations through the new board's auto blocks, not also the old ones.</summary>
+        [UnityTest]
+        public IEnumerator RestartLinksOnlyTheNewAutoBlocks()
+        {
+            SetupScene();
+            List<AutoBlock> Linked() => GameController.GameBoard.StationsTopology.Nodes
+                .SelectMany(node => node.Neighbours.Values).SelectMany(connection => connection.Values).Distinct().ToList();
+            var count = Linked().Count;
+            Assert.Positive(count);
+
+            GameController.RestartLevel();
+            yield return null;
+
+            Assert.AreEqual(count, Linked().Count);
+            Assert.IsTrue(Linked().All(autoBlock => autoBlock != null));
+        }
+    }
+
+    public class TrainRunTest : PlayerTest
+    {
+        protected override string Level => "trainMovementTest";
+
+        /// <summary>
+        /// A locomotive with two cars runs east through the auto block and off the board. Just into
+        /// the auto block, the cars are drawn behind what shows of the locomotive, not over it; with
+        /// its head in the sink, a middle click still turns the train.
+        /// </summary>
+        [UnityTest]
+        public IEnumerator ThroughTheAutoBlockIntoTheSink()
+        {
+            SetupScene();
+            GameController.GameBoard.ActivateAll();
+            yield return null;
+            Assert.IsNotNull(GameController.Interlocking.CreatePath((Semaphore) NodeRepository.GetNodeByName("Node:Semaphore:6:3"),
+                (Connection) NodeRepository.GetNodeByName("Node:AutoBlock:10:3"), false));
+            Assert.IsNotNull(GameController.Interlocking.CreatePath((Semaphore) NodeRepository.GetNodeByName("Node:Semaphore:13:3"),
+                (Connection) NodeRepository.GetNodeByName("Node:Track:2:15,3-20,3"), false));
+            var schedule = new ScheduledTrainBuilder("Os 1000", TimeSpan.Zero, RailroadDirection.East)
+                .WithPass(StationRepository.GetStationByName("Coach Yard"), 1).WithPass(StationRepository.GetStationByName("Central"), 1)
+                .HavingLocomotive().HavingPassengerCars(2).Build();
+            GameController.Timetable.AddTrain(schedule);
+            yield return null;
+            var train = GameController.TrainController.GetTrainBySchedule(schedule);
+
+            yield return Until(() => train.Head is AutoBlock);
+            var overlays = (List<BoardTrain.TrackOverlay>) typeof(BoardTrain)
+                .GetField("previousTrackOverlays", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(train.BoardTrain);
+            Assert.AreEqual(2, overlays.Count);
+            Assert.AreEqual(overlays[0].Overlay.Last(), overlays[1].Overlay.First());
+
+            yield return Until(() => train.OccupiedNodes.First() is Sink);
+            yield return Click(train, 2);
+            Assert.IsInstanceOf<Track>(train.Head);
+        }
+    }
+
+    public class BoardCameraTest : PlayerTest
+    {
+        protected override string Level => "unitTest";
+
+        /// <summary>
+        /// Zoomed out to one pixel a track, the camera still snaps to whole pixels when the arrow keys
+        /// move it up the board (x and y on the 8-pixel grid, 2 in); its depth stays as it is.
+        /// </summary>
+        [UnityTest]
+        public IEnumerator ZoomOutAndPanUpSnapTheCamera()
+        {
+            SetupScene();
+            yield return null;
+            var z = Camera.main.transform.position.z;
+            Input.SetAxis("Mouse ScrollWheel", -1);
+            yield return null;
+            Input.SetAxis("Mouse ScrollWheel", 0);
+            Input.SetAxis("Vertical", 1);
+            yield return null;
+            Input.SetAxis("Vertical", 0);
+
+            var position = Camera.main.transform.position;
+            Assert.AreEqual(0f, (position.y - 2) % 8);
+            Assert.AreEqual(z, position.z);
         }
     }
 }

@@ -128,6 +128,63 @@ namespace GameRules
             Assert.NotNull(loaded.LastFiredFor);
             Assert.AreEqual(train.Uuid, loaded.LastFiredFor.Uuid);
         }
+
+        /// <summary>
+        /// While a rule is recorded, a right click on an auto semaphore that holds no route deletes
+        /// nothing and records nothing.
+        /// </summary>
+        [UnityTest]
+        public IEnumerator RightClickOnARedSemaphoreRecordsNothing()
+        {
+            SetupScene();
+            var contract = Accept(new ScheduledTrainBuilder("Os 1000", TimeSpan.FromHours(0), RailroadDirection.West)
+                .WithStop(StationNamed("Central"), 1).WithPass(StationNamed("East End"), 1).HavingLocomotive().Build(), 200);
+            var automation = GameController.AutomationController.NewTrainAutomation(contract, TrainAutomation.AutomationType.AutoSemaphoreApproach);
+            GameController.AutomationModeOn(automation);
+
+            GameController.RoutingController.DeletePathFromSemaphore((Semaphore) NodeRepository.GetNodeByName("Node:Semaphore:5:4"));
+
+            Assert.IsEmpty(automation.Entries);
+            yield return null;
+        }
+
+        /// <summary>
+        /// A rule that waits for another contract's train at a semaphore does not fire when a train
+        /// of a third contract comes there.
+        /// </summary>
+        [UnityTest]
+        public IEnumerator OtherTrainRuleWaitsForThatTrain()
+        {
+            SetupScene();
+            GameController.GameBoard.ActivateAll();
+            var owner = Accept(new ScheduledTrainBuilder("Os 1000", TimeSpan.FromHours(0), RailroadDirection.East)
+                .WithStop(StationNamed("Coach Yard"), 1).WithPass(StationNamed("Central"), 1).HavingLocomotive().Build(), 200);
+            var approaching = Accept(new ScheduledTrainBuilder("Os 2000", TimeSpan.FromHours(0), RailroadDirection.East)
+                .WithStop(StationNamed("East End"), 1).WithStop(StationNamed("Coach Yard"), 1).HavingLocomotive().Build(), 300);
+            var watched = Accept(new ScheduledTrainBuilder("Os 3000", TimeSpan.FromHours(5), RailroadDirection.East)
+                .WithStop(StationNamed("East End"), 1).WithStop(StationNamed("Coach Yard"), 1).HavingLocomotive().Build(), 400);
+            var semaphore = (Semaphore) NodeRepository.GetNodeByName("Node:Semaphore:5:4");
+            var rule = new TrainAutomation(TrainAutomation.AutomationType.OtherTrainAutoSemaphoreApproach)
+            {
+                Semaphore = (Semaphore) NodeRepository.GetNodeByName("Node:Semaphore:5:1"), OtherTrain = watched
+            };
+            rule.Entries.Add(new AutoSemaphoreAutomationEntry(semaphore)
+            {
+                SemaphoreState = Node.State.Allocated, Connection = (Connection) NodeRepository.GetNodeByName("Node:AutoBlock:9:4")
+            });
+            owner.Automation.Add(rule);
+            yield return WaitForTrain(owner, 50);
+            yield return WaitForTrain(approaching, 50);
+            var train = TrainOf(approaching);
+
+            for (var i = 0; i < 5000 && !train.StopReasons.Contains(StopReason.Semaphore); i++)
+            {
+                yield return null;
+            }
+
+            Assert.IsTrue(train.StopReasons.Contains(StopReason.Semaphore));
+            Assert.AreEqual(Node.State.Free, semaphore.AllocationState);
+        }
     }
 
     public class TimetableRulesTest : GameRulesTest

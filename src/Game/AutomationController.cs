@@ -115,13 +115,14 @@ namespace Game
         }
 
         /// <summary>
-        /// Deleting a path updates the same entry as creating one. Unlike PathCreated, the origin
-        /// is not checked for null or semaphore type here.
+        /// Deleting a path updates the same entry as creating one, and like PathCreated only for
+        /// an auto semaphore; a semaphore that held no route gives no path.
         /// </summary>
         private void PathDeleted(object[] args) {
             if (CurrentlyEditedAutomation == null || GameController.CurrentGameMode is not GameController.GameMode.Automation)
                 return;
             var path = (Path)args[0];
+            if (path?.Origin == null || path.Origin.Type is not Semaphore.SemaphoreType.Auto) return;
             var semaphoreAutomationEntry =
                 UpdateEntry<AutoSemaphoreAutomationEntry, Node>(path.Origin);
             semaphoreAutomationEntry.Connection = path.Destination;
@@ -246,8 +247,9 @@ namespace Game
         }
         
         /// <summary>
-        /// Matches the other train's OtherTrainAutoSemaphoreApproach automations on the semaphore
-        /// only. Skipped when LastFiredFor equals otherTrain, and actions act on approachingTrain.
+        /// Matches the other train's OtherTrainAutoSemaphoreApproach automations that watch
+        /// approachingTrain's contract on this semaphore. Skipped when LastFiredFor equals
+        /// otherTrain, and actions act on approachingTrain.
         /// </summary>
         public void SemaphoreApproachOtherCheck(global::Game.Train.Train approachingTrain, global::Game.Train.Train otherTrain, Semaphore semaphore) {
             if (approachingTrain.Schedule?.Contract == null) return;
@@ -256,9 +258,10 @@ namespace Game
                 // get only otherTrainAutoSemaphoreApproach automations with entries
                 .Where(trainAutomation => trainAutomation.Type == TrainAutomation.AutomationType.OtherTrainAutoSemaphoreApproach &&
                                           trainAutomation.Entries.Any())
-                // filter off empty semaphore or train, semaphore the same
+                // filter off empty semaphore or train, semaphore and other train the same
                 .Where(trainAutomation => trainAutomation.Semaphore != null && trainAutomation.OtherTrain != null
-                                                                            && trainAutomation.Semaphore.Equals(semaphore))
+                                                                            && trainAutomation.Semaphore.Equals(semaphore)
+                                                                            && trainAutomation.OtherTrain.Equals(approachingTrain.Schedule.Contract))
                 .Where(trainAutomation => !otherTrain.Equals(trainAutomation.LastFiredFor))
                 .SelectMany(trainAutomation => trainAutomation.Entries)
                 .ToList();

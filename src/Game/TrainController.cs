@@ -288,19 +288,21 @@ namespace Game
                 foreach (var other in trains.Where(other => other != train).ToList())
                 {
                     AutomationController.SemaphoreApproachOtherCheck(train, other, semaphore);
-                    MarkFired(other, semaphore, TrainAutomation.AutomationType.OtherTrainAutoSemaphoreApproach);
+                    MarkFired(other, semaphore, TrainAutomation.AutomationType.OtherTrainAutoSemaphoreApproach, train.Schedule.Contract);
                 }
             }
         }
 
         /// <summary>
         /// AutomationController runs an approach automation only while LastFiredFor is not the
-        /// owner's train, so each train fires it once.
+        /// owner's train, so each train fires it once; one that watches another train is marked
+        /// only when that train's contract approaches.
         /// </summary>
-        private static void MarkFired(Train.Train owner, Semaphore semaphore, TrainAutomation.AutomationType type)
+        private static void MarkFired(Train.Train owner, Semaphore semaphore, TrainAutomation.AutomationType type, Contract.Contract approaching = null)
         {
             owner.Schedule?.Contract?.Automation?
-                .Where(automation => automation.Type == type && automation.Entries.Any() && semaphore.Equals(automation.Semaphore))
+                .Where(automation => automation.Type == type && automation.Entries.Any() && semaphore.Equals(automation.Semaphore)
+                                     && (approaching == null || approaching.Equals(automation.OtherTrain)))
                 .ForEach(automation => automation.LastFiredFor = owner);
         }
 

@@ -81,7 +81,7 @@ namespace Game
         public void UpgradeNode(Node node, bool performCheck)
         {
             var connection = node as Connection;
-            if (performCheck && ConnectionUpgradabilityCheck(connection) != ConnectionUpgradability.OK)
+            if (performCheck && connection != null && ConnectionUpgradabilityCheck(connection) != ConnectionUpgradability.OK)
             {
                 return;
             }

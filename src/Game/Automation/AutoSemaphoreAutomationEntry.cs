@@ -45,8 +45,8 @@ namespace Game.Automation
 
         private bool Equals(AutoSemaphoreAutomationEntry other)
         {
-            // Connection is dereferenced here, so it must be set when entries are compared.
-            return base.Equals(other) && SemaphoreState == other.SemaphoreState && Connection.EqualsByName(other.Connection);
+            // Connections compare by name; two entries without a connection are equal.
+            return base.Equals(other) && SemaphoreState == other.SemaphoreState && Equals(Connection?.Name, other.Connection?.Name);
         }
 
         public override bool Equals(object obj)

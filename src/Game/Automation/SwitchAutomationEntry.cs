@@ -33,8 +33,8 @@ namespace Game.Automation
 
         public override SavedAutomationEntry Save()
         {
-            // Dropped from the save if the switch or any of its connections equals null.
-            return Obj.Equals(null) || Connected.Any(connected => connected.Equals(null)) ? null : new SavedSwitchAutomationEntry(this);
+            // Dropped from the save if the switch or any of its connections is null or destroyed.
+            return Obj.Equals(null) || Connected.Any(connected => connected == null) ? null : new SavedSwitchAutomationEntry(this);
         }
 
         private bool Equals(SwitchAutomationEntry other)

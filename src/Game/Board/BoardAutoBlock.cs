@@ -219,8 +219,9 @@ namespace Game.Board
                 return;
             }
             Train.Train train = null;
-            // Clicking repeatedly cycles through the trains. It picks the first train that is not
-            // the last one selected, and falls back to that train when it is the only one present.
+            var afterLast = false;
+            // Clicking repeatedly cycles through the trains. It picks the first train after the
+            // last one selected, and wraps round to the first train present.
             foreach ((int key, Train.Train value) in AutoBlock.TrainInBlock)
             {
                 if (value == null)
@@ -230,12 +231,13 @@ namespace Game.Board
                 
                 if (value==lastSelectedTrain)
                 {
-                    train = value;
+                    afterLast = true;
+                    train ??= value;
                 }
-                else
+                else if (afterLast || train == null)
                 {
                     train = value;
-                    break;
+                    if (afterLast) break;
                 }
             }
 

@@ -123,13 +123,13 @@ namespace Game.Board {
                 }
             }
 
-            // Runs on every refresh and overrides the hiding done for a train in a sink.
+            // Runs on every refresh; the lights stay hidden for a train in a sink.
             if (Train.Head is AutoBlock) {
                 TrainText.gameObject.SetActive(false);
                 LightHolder.gameObject.SetActive(false);
             } else {
                 TrainText.gameObject.SetActive(true);
-                LightHolder.gameObject.SetActive(true);
+                LightHolder.gameObject.SetActive(!Train.InSink);
             }
         }
 
@@ -279,10 +279,14 @@ namespace Game.Board {
             Point overlayDirection) {
             var autoBlock = nodesToOverlay.First() as AutoBlock;
             if (autoBlock != null) {
-                // The part of the run inside the auto block is cut off and the overlay starts at
-                // the track after it.
-                length = length - (autoBlock.Length - offset);
-                offset = 0f;
+                // If the run starts inside the auto block, that part is cut off and the overlay
+                // starts at the track after it; otherwise the offset is moved past the auto block.
+                if (autoBlock.Length > offset) {
+                    length = length - (autoBlock.Length - offset);
+                    offset = 0f;
+                } else {
+                    offset = offset - autoBlock.Length;
+                }
                 // Skips the auto block and the node after it.
                 nodesToOverlay = nodesToOverlay.Skip(2).ToList();
                 overlayDirection = overlayDirection.GetNextInPath(autoBlock).GetNextInPath(overlayDirection);

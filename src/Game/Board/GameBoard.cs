@@ -174,14 +174,14 @@ namespace Game.Board
             Node.Connect(node, track1);
             // The restore runs after the Connect calls, because the new track must already be
             // linked to the switch when the pair is set.
-            if (switchConnections.ContainsKey(trackEnds[0]))
+            if (trackEnds[0] != null && switchConnections.ContainsKey(trackEnds[0]))
             {
                 ((Switch)trackEnds[0]).SetConnected(track1, switchConnections[trackEnds[0]]);
             }
 
             Node.Connect(trackEnds[1], track2);
             Node.Connect(node, track2);
-            if (switchConnections.ContainsKey(trackEnds[1]))
+            if (trackEnds[1] != null && switchConnections.ContainsKey(trackEnds[1]))
             {
                 ((Switch)trackEnds[1]).SetConnected(track2, switchConnections[trackEnds[1]]);
             }
@@ -369,7 +369,7 @@ namespace Game.Board
 
             // Every track that met the switch gets a track end at its free end, so no track is
             // left open.
-            foreach (Connection connection in switchPoint.Connections)
+            foreach (Connection connection in switchPoint.Connections.Where(connection => connection != null))
             {
                 connection.RemoveNeighbour(switchPoint);
 

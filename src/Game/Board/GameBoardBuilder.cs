@@ -29,6 +29,7 @@ namespace Game.Board
         public LevelInstance LoadBoardForLevel(LevelData levelData)
         {
             Endpoints = new EndpointRegistry();
+            AutoBlockByRef.Clear();
             // One bit per GridDirection for each cell. A set bit means a track walk already
             // started or ended through that side, so the same track is not built twice.
             visitedDirections = new Dictionary<GridCell, byte>();

@@ -30,7 +30,7 @@ namespace Game.Railroad
 			}
 		}
 
-		public bool Upgradable => MaxSpeedKmph < Speeds.Last();
+		public bool Upgradable => MaxSpeedIdx < Speeds.Count - 1;
 
 		public override HashSet<Node> GetNeighbours()
 		{

@@ -177,7 +177,7 @@ namespace Game.Railroad
                     }
                 }
 
-                Connection nextConnection = lastPoint.GetNextInPath(connection);
+                Connection nextConnection = lastPoint?.GetNextInPath(connection);
                 if (nextConnection != null)
                 {
                     lastPoint = nextConnection.GetNextInPath(lastPoint);

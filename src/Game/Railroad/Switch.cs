@@ -63,7 +63,7 @@ namespace Game.Railroad {
             }
         }
 
-        private List<Link> possibleLinks;
+        private List<Link> possibleLinks = new List<Link>();
         private Link linked;
         public BoardSwitch BoardSwitch;
 

@@ -235,8 +235,7 @@ namespace Game.Topology
 					var route = new List<T>();
 					TopologyNode<T, U> previous = null;
 					var backwardNode = destination;
-					// The origin itself is left out of the route. When origin equals destination,
-					// previous stays null and the next lookup fails.
+					// The origin itself is left out of the route.
 					while (backwardNode != origin)
 					{
 						route.Add(backwardNode.Value);
@@ -244,6 +243,12 @@ namespace Game.Topology
 						backwardNode = backTrack[backwardNode];
 					}
 					route.Reverse();
+					// When origin equals destination the route is empty, and the train sets off
+					// the way the origin's layer runs.
+					if (previous == null)
+					{
+						return new RoutingResult(westgoingTopologyGraph?.NodesIdx.ContainsValue(origin) == true ? RailroadDirection.West : RailroadDirection.East, distance, route);
+					}
 					// The starting direction is read from the first edge taken out of the origin.
 					return new RoutingResult(origin.Neighbours[previous].OutgoingDirection(origin), distance, route);
 				}

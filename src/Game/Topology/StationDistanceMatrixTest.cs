@@ -152,6 +152,13 @@ namespace Game.Topology
                 Assert.AreEqual(RailroadDirection.East, route.InitialDirection);
                 Assert.IsTrue(route.Route.SequenceEqual(new List<string> { "c", "f", "d", "m" }));
             }
+            {
+                // A mandatory stop at the origin adds nothing: its first leg is empty.
+                DistanceMatrix<string, string>.RoutingResult route = dm.FindRoute("w", "w", "c");
+                Assert.AreEqual(1, route.Distance);
+                Assert.AreEqual(RailroadDirection.East, route.InitialDirection);
+                Assert.IsTrue(route.Route.SequenceEqual(new List<string> { "c" }));
+            }
         }
 
         [Test]

@@ -52,7 +52,7 @@ namespace Game.Train
             }
         }
         
-        public Node Head => occupiedNodes?.First() as Connection; // track we are occupying at the front edge
+        public Node Head => occupiedNodes?.First(); // track (or sink) we are occupying at the front edge
         public Node Tail => occupiedNodes?.Last() as Connection; // track we are occupying at the back edge
           
         public BoardTrain BoardTrain;

@@ -170,6 +170,7 @@ namespace Game.Board.Build
                 }
 
                 cells = null;
+                Destroy(voidCell.gameObject);
             }
         }
 
