@@ -242,6 +242,39 @@ namespace GameRules
             Assert.AreEqual("level2", GameController.LevelController.CurrentLevel.Name);
             yield return null;
         }
+
+        /// <summary>The "next level" dialog asked for in milliseconds comes after that many milliseconds.</summary>
+        [UnityTest]
+        public IEnumerator NextLevelDialogAfterMilliseconds()
+        {
+            SetupScene();
+            GameController.ShowNextLevelDialog(500);
+            for (var i = 0; i < 50 && !GameController.ModalDialog.IsEnabled(); i++)
+            {
+                yield return null;
+            }
+            Assert.AreEqual("Great", GameController.ModalDialog.TitleText.text);
+        }
+    }
+
+    public class SaveGameTest : GameRulesTest
+    {
+        protected override string Level => "debug";
+
+        /// <summary>Loading a named save restores that save, though another one was made after it.</summary>
+        [UnityTest]
+        public IEnumerator LoadRestoresTheNamedSave()
+        {
+            SetupScene();
+            GameController.TimeController.TimeFaster();
+            yield return null;
+            var saved = GameController.TimeController.CurrentTime;
+            GameController.Save("first");
+            yield return null;
+            GameController.Save("second");
+            GameController.Load("first");
+            Assert.AreEqual(saved, GameController.TimeController.CurrentTime);
+        }
     }
 
     public class DebugEconomyTest : GameRulesTest

@@ -202,7 +202,7 @@ namespace Game
 
         public void ShowNextLevelDialog(long milis)
         {
-            Invoke("ShowNextLevelDialog", milis);
+            Invoke("ShowNextLevelDialog", milis / 1000f);
         }
 
         public void ShowGameOverDialog()
@@ -269,11 +269,17 @@ namespace Game
             System.IO.Stream stream = System.IO.File.OpenRead(GetSaveName(saveName));
 
             stream = new System.IO.Compression.GZipStream(stream, System.IO.Compression.CompressionMode.Decompress);
-            var save = lastSave ?? ((SavedGame)formatter.Deserialize(stream));
-            ClearBoard(save.GridReusable(GameGrid));
-            CreateRepositories();
-            save.Load(this);
-            stream.Close();
+            try
+            {
+                var save = (SavedGame)formatter.Deserialize(stream);
+                ClearBoard(save.GridReusable(GameGrid));
+                CreateRepositories();
+                save.Load(this);
+            }
+            finally
+            {
+                stream.Close();
+            }
         }
 
         public static bool SaveGameExist(string saveName)
