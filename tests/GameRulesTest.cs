@@ -277,6 +277,36 @@ namespace GameRules
         }
     }
 
+    public class MusicTest : GameRulesTest
+    {
+        protected override string Level => "debug";
+
+        /// <summary>
+        /// A music part still fading out after a level down comes back when the level goes up again
+        /// at once, and the music plays on.
+        /// </summary>
+        [UnityTest]
+        public IEnumerator FadingPartComesBack()
+        {
+            SetupScene();
+            var track = GameController.MusicController.AvailableTracks.Single();
+            track.SetLevel(2);
+            for (var i = 0; i < 300; i++)
+            {
+                yield return null;
+            }
+            track.SetLevel(1);
+            yield return null;
+            track.SetLevel(2);
+            for (var i = 0; i < 300; i++)
+            {
+                yield return null;
+            }
+            Assert.AreEqual(2, track.Level);
+            Assert.IsTrue(track.RhQuiet.Source.isPlaying);
+        }
+    }
+
     public class DebugEconomyTest : GameRulesTest
     {
         protected override string Level => "debug";

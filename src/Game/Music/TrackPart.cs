@@ -26,14 +26,13 @@ namespace Game.Music {
 		}
 
 		/// <summary>
-		/// A part that is already playing is left untouched, so its position and volume stay as
-		/// they are.
+		/// A part that is still playing, for example while it fades out, keeps its position and
+		/// turns back to the target volume.
 		/// </summary>
 		public void FadeIn(float targetVolume, float startTime) {
-			if (this.Source.isPlaying) {
-				return;
+			if (!this.Source.isPlaying) {
+				this.Source.time = startTime;
 			}
-			this.Source.time = startTime;
 			ChangeVolume(targetVolume, FadeTime);
 		}
 	
