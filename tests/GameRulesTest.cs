@@ -4,6 +4,7 @@ using System.Linq;
 using Game;
 using Game.Automation;
 using Game.Contract;
+using Game.Level;
 using Game.Railroad;
 using Game.Schedule;
 using Game.Train;
@@ -254,6 +255,20 @@ namespace GameRules
                 yield return null;
             }
             Assert.AreEqual("Great", GameController.ModalDialog.TitleText.text);
+        }
+
+        /// <summary>The Central to East End train starts on its Central platform heading east.</summary>
+        [UnityTest]
+        public IEnumerator CentralToEastHeadsEast()
+        {
+            SetupScene();
+            GameController.Timetable.AddTrain(TrainLibray.CentralToEast("Os2621", GameController.TimeController.CurrentTime));
+            Train Spawned() => GameController.TrainController.Trains.FirstOrDefault(train => train.Schedule.ReportingNumber == "Os2621");
+            for (var i = 0; i < 50 && Spawned() == null; i++)
+            {
+                yield return null;
+            }
+            Assert.AreEqual(RailroadDirection.East, Spawned().Direction);
         }
     }
 

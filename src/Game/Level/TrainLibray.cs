@@ -116,9 +116,7 @@ namespace Game.Level
         }
 
         public static ScheduledTrain CentralToEast(string reportingNumber, TimeSpan beginTime) {
-            // Built with direction West although it runs Central to East End; the direction here
-            // sets which way the set starts, not the station order.
-            return new ScheduledTrainBuilder(reportingNumber, beginTime, RailroadDirection.West)
+            return new ScheduledTrainBuilder(reportingNumber, beginTime, RailroadDirection.East)
                 .WithStop(central, 3)
                 .WithTransit(central2EastDuration)
                 .WithStop(eastEnd, 2)
