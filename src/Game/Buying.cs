@@ -201,7 +201,7 @@ namespace Game
 
         static void ActivateEndpoints(Connection connection)
         {
-            connection.EndPoints.ForEach(point => point.Active = true);
+            connection.EndPoints.Where(point => point != null).ForEach(point => point.Active = true);
         }
 
         public void DisableSigns()

@@ -160,10 +160,18 @@ namespace Game.Contract
             // Only BORDER2BORDER and BORDER2STATION start at a border station. The others spawn
             // the train inside a normal station.
             Station originStation = RandomStation(routing == TrainRouting.BORDER2BORDER || routing == TrainRouting.BORDER2STATION, TrainType.FREIGHT);
+            if (originStation == null)
+            {
+                return null;
+            }
             bool spawnMode = routing == TrainRouting.STATION2BORDER || routing == TrainRouting.STATION2STATION;
             ContractedStationVisit originVisit = new ContractedStationVisit(originStation, !spawnMode, false);
 
             Station destinationStation = RandomStation(routing == TrainRouting.BORDER2BORDER || routing == TrainRouting.STATION2BORDER, TrainType.FREIGHT);
+            if (destinationStation == null)
+            {
+                return null;
+            }
             bool leaveMode = routing == TrainRouting.BORDER2STATION || routing == TrainRouting.STATION2STATION;
             ContractedStationVisit destinationVisit = new ContractedStationVisit(destinationStation, !leaveMode, leaveMode);
 
@@ -177,7 +185,7 @@ namespace Game.Contract
                 middleStation = GenerateWithRetries(() =>
                 {
                     Station station = RandomStation(false, TrainType.FREIGHT);
-                    if (station == originStation || station == destinationStation)
+                    if (station == null || station == originStation || station == destinationStation)
                     {
                         return null;
                     }
@@ -239,10 +247,18 @@ namespace Game.Contract
             }
 
             Station originStation = RandomStation(routing == TrainRouting.BORDER2BORDER || routing == TrainRouting.BORDER2STATION, TrainType.IC);
+            if (originStation == null)
+            {
+                return null;
+            }
             bool spawnMode = routing == TrainRouting.STATION2BORDER;
             ContractedStationVisit originVisit = new ContractedStationVisit(originStation, !spawnMode, false);
 
             Station destinationStation = RandomStation(routing == TrainRouting.BORDER2BORDER || routing == TrainRouting.STATION2BORDER, TrainType.IC);
+            if (destinationStation == null)
+            {
+                return null;
+            }
             bool leaveMode = routing == TrainRouting.BORDER2STATION || routing == TrainRouting.STATION2STATION;
             ContractedStationVisit destinationVisit = new ContractedStationVisit(destinationStation, !leaveMode, false);
 
