@@ -127,7 +127,7 @@ namespace Game.Contract {
 
         [Serializable]
         public class SavedContract {
-            private readonly TrainType trainType;
+            public readonly TrainType trainType;
             private readonly ReuseMode reuseMode;
             public readonly int ContractNumber;
             private readonly ContractedStationVisit.SavedContractedStationVisit origin;

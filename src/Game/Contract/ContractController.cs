@@ -594,9 +594,8 @@ namespace Game.Contract {
                         return;
                     }
                 
-                    // The match is by contract number only; if two train types share a number, the
-                    // first one wins.
-                    Contract contract = contractController.Contracts.FirstOrDefault(contract => contract.ContractNumber == savedContract.ContractNumber);
+                    // The match is by train type and contract number, as in AddContract.
+                    Contract contract = contractController.Contracts.FirstOrDefault(contract => contract.TrainType == savedContract.trainType && contract.ContractNumber == savedContract.ContractNumber);
                     if (contract != null) {
                         contract.Prototype = savedContract.prototype.Load(trainController);
                     } else {
@@ -611,7 +610,7 @@ namespace Game.Contract {
                         return;
                     }
                 
-                    Contract contract = contractController.Contracts.FirstOrDefault(contract => contract.ContractNumber == savedContract.ContractNumber);
+                    Contract contract = contractController.Contracts.FirstOrDefault(contract => contract.TrainType == savedContract.trainType && contract.ContractNumber == savedContract.ContractNumber);
                     if (contract != null) {
                         contract.ActiveSchedule = savedContract.activeSchedule.Load();
                     } else {

@@ -120,9 +120,8 @@ namespace Game.Level
         }
 
         public LevelDefinitionState Save() {
-            // The live set is passed, not a copy, so later changes to the level's set also show in
-            // this state object.
-            return new PragueLevelDefinitionState(dialogUp, freeLocomotiveNumbers);
+            // A copy is saved, so Load can clear the level's set and still read the saved numbers.
+            return new PragueLevelDefinitionState(dialogUp, new HashSet<string>(freeLocomotiveNumbers));
         }
 
         public void Load(LevelDefinitionState state) {

@@ -286,9 +286,7 @@ namespace Game.Level
                 nodes.Contains(nodeRepository.GetNodeByName("Node:Track:2:13,3-18,3")))
             {
                 timeController.TimeNormal();
-                // Unsubscribes pathCreated, not this handler, so createdE1C1 stays subscribed; its
-                // step check stops it from acting again once step moves on.
-                EventManager.StopListening("pathCreated", pathCreated);
+                EventManager.StopListening("pathCreated", createdE1C1);
 
                 gameController.DisplayBoardDialog(nodeRepository.GetNodeByName("Node:Track:2:13,3-18,3").GetBoardNode().GetPosition(),
                     "Great! Now delete it!");

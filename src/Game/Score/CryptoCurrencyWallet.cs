@@ -320,14 +320,14 @@ namespace Game.Score
 
 		/// <summary>
 		/// Spaces floating messages for the same train at least 1.5 s apart. When messages come
-		/// close together, the next one is delayed and the train's slot is reserved 1.5 s ahead.
+		/// close together, the next one takes the slot 1.5 s after the train's last reserved one.
 		/// </summary>
 		private IEnumerator NewMessage(Train.Train train, string message)
 		{
 			var timeNow = UnityEngine.Time.fixedUnscaledTime;
 			if (train.LastMessageTime + 1.5f > timeNow) {
-				train.LastMessageTime = timeNow + 1.5f;
-				yield return new WaitForSeconds(1.5f);
+				train.LastMessageTime += 1.5f;
+				yield return new WaitForSeconds(train.LastMessageTime - timeNow);
 			} else {
 				train.LastMessageTime = timeNow;
 			}

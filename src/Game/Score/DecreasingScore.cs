@@ -160,9 +160,9 @@ namespace Game.Score
 
 		/// <summary>
 		/// One point per 30 s of play. lastTimeInSeconds advances only when at least one point is
-		/// charged; the 30-second window is not subtracted, so the leftover seconds carry into the
-		/// next call. For example, going from 0 to 75 charges 2 points and sets the last time to
-		/// 75, which drops the 15 s remainder.
+		/// charged, and only by the charged 30-second windows, so the leftover seconds carry into
+		/// the next call. For example, going from 0 to 75 charges 2 points and sets the last time
+		/// to 60, which keeps the 15 s remainder.
 		/// </summary>
 		public void UpdateRealTime(int timeInSeconds)
 		{
@@ -176,7 +176,7 @@ namespace Game.Score
 				penalizationFromTime += passedTime;
 				Minus(passedTime);
 				UpdateText();
-				lastTimeInSeconds = timeInSeconds;
+				lastTimeInSeconds += passedTime * SecondsForPoint;
 				ScoreInfo.DisplayMessage(null, $"-{passedTime} for time played");
 			}
 		}

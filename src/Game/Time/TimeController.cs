@@ -68,8 +68,7 @@ namespace Game.Time
         }
 
         /// <summary>
-        /// Going back uses previousMultiplier, which is only set by TimeZero. Before any TimeZero
-        /// it is 0, so toggling would keep time stopped.
+        /// Going back uses previousMultiplier, the running speed that TimeZero stopped.
         /// </summary>
         public  void ToggleTimeZero()
         {
@@ -86,8 +85,8 @@ namespace Game.Time
         public void TimeZero()
         {
             // While paused, the speed setters do nothing, so speed cannot be changed behind a
-            // pause.
-            if (this.paused) return;
+            // pause. A stopped clock keeps the speed it was stopped from.
+            if (this.paused || this.timeMultiplier == PauseMultiplier) return;
             this.previousMultiplier = this.timeMultiplier;
             this.timeMultiplier = PauseMultiplier;
         }
