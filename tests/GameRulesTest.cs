@@ -4,6 +4,7 @@ using System.Linq;
 using Game;
 using Game.Automation;
 using Game.Contract;
+using Game.Level;
 using Game.Railroad;
 using Game.Schedule;
 using Game.Train;
@@ -298,6 +299,83 @@ namespace GameRules
             GameController.LoadNextLevel();
             Assert.AreEqual("level2", GameController.LevelController.CurrentLevel.Name);
             yield return null;
+        }
+
+        /// <summary>The "next level" dialog asked for in milliseconds comes after that many milliseconds.</summary>
+        [UnityTest]
+        public IEnumerator NextLevelDialogAfterMilliseconds()
+        {
+            SetupScene();
+            GameController.ShowNextLevelDialog(500);
+            for (var i = 0; i < 50 && !GameController.ModalDialog.IsEnabled(); i++)
+            {
+                yield return null;
+            }
+            Assert.AreEqual("Great", GameController.ModalDialog.TitleText.text);
+        }
+
+        /// <summary>The Central to East End train starts on its Central platform heading east.</summary>
+        [UnityTest]
+        public IEnumerator CentralToEastHeadsEast()
+        {
+            SetupScene();
+            GameController.Timetable.AddTrain(TrainLibray.CentralToEast("Os2621", GameController.TimeController.CurrentTime));
+            Train Spawned() => GameController.TrainController.Trains.FirstOrDefault(train => train.Schedule.ReportingNumber == "Os2621");
+            for (var i = 0; i < 50 && Spawned() == null; i++)
+            {
+                yield return null;
+            }
+            Assert.AreEqual(RailroadDirection.East, Spawned().Direction);
+        }
+    }
+
+    public class SaveGameTest : GameRulesTest
+    {
+        protected override string Level => "debug";
+
+        /// <summary>Loading a named save restores that save, though another one was made after it.</summary>
+        [UnityTest]
+        public IEnumerator LoadRestoresTheNamedSave()
+        {
+            SetupScene();
+            GameController.TimeController.TimeFaster();
+            yield return null;
+            var saved = GameController.TimeController.CurrentTime;
+            GameController.Save("first");
+            yield return null;
+            GameController.Save("second");
+            GameController.Load("first");
+            Assert.AreEqual(saved, GameController.TimeController.CurrentTime);
+        }
+    }
+
+    public class MusicTest : GameRulesTest
+    {
+        protected override string Level => "debug";
+
+        /// <summary>
+        /// A music part still fading out after a level down comes back when the level goes up again
+        /// at once, and the music plays on.
+        /// </summary>
+        [UnityTest]
+        public IEnumerator FadingPartComesBack()
+        {
+            SetupScene();
+            var track = GameController.MusicController.AvailableTracks.Single();
+            track.SetLevel(2);
+            for (var i = 0; i < 300; i++)
+            {
+                yield return null;
+            }
+            track.SetLevel(1);
+            yield return null;
+            track.SetLevel(2);
+            for (var i = 0; i < 300; i++)
+            {
+                yield return null;
+            }
+            Assert.AreEqual(2, track.Level);
+            Assert.IsTrue(track.RhQuiet.Source.isPlaying);
         }
     }
 
