@@ -55,11 +55,11 @@ namespace Game.Hud {
                 Time.text = "<i>passing</i>";
             } else {
                 // Below two hours the text uses whole minutes, for example 45 min becomes "stops
-                // for 45 min". From two hours on, TotalHours is fractional, so 2h30m prints as
-                // "2.5 h 30 min".
+                // for 45 min". From two hours on, it gives whole hours and the minutes left, so 2h30m
+                // prints as "2 h 30 min".
                 Time.text = viewable.Duration < TimeSpan.FromHours(2) ? 
                     $"stops for {viewable.Duration.TotalMinutes} min" :
-                    $"stops for {viewable.Duration.TotalHours} h {viewable.Duration.Minutes} min";
+                    $"stops for {(int) viewable.Duration.TotalHours} h {viewable.Duration.Minutes} min";
             }
 
             // The bold tags are added after the text is rebuilt, so removing the highlight drops

@@ -1,0 +1,54 @@
+using System;
+using System.Collections;
+using System.Linq;
+using Game;
+using Game.Contract;
+using Game.Hud;
+using Game.Schedule;
+using NUnit.Framework;
+using UnityEngine.TestTools;
+
+namespace JobTests
+{
+    public class HudRulesTest : PlayerTest
+    {
+        protected override string Level => "debug";
+
+        /// <summary>A contract's stop of two and a half hours reads "2 h 30 min" in its stop list.</summary>
+        [UnityTest]
+        public IEnumerator LongStopInHoursAndMinutes()
+        {
+            SetupScene();
+            var stations = GameController.StationRepository;
+            var contract = new Contract(TrainType.COMMUTER, ReuseMode.ARRIVE_EXIT, 900,
+                new ContractedStationVisit(stations.GetStationByName("West End"), TimeSpan.FromMinutes(1), false),
+                new ContractedStationVisit(stations.GetStationByName("East End"), TimeSpan.FromMinutes(1), true),
+                new ContractedStationVisit(stations.GetStationByName("Central"), TimeSpan.FromMinutes(150), false),
+                false, TimeSpan.FromHours(1), 10, TimeSpan.FromHours(12));
+            GameController.ContractController.AddContract(contract);
+            GameController.DetailPanel.ShowContract(contract);
+            yield return null;
+            var lines = GameController.DetailPanel.ContractDetail.Destinations.GetComponentsInChildren<Destination>();
+            Assert.AreEqual("stops for 2 h 30 min", lines[1].Time.text);
+        }
+    }
+
+    public class HudDialogTest : PlayerTest
+    {
+        protected override string Level => "level1";
+
+        /// <summary>Continue on "Game Over" restarts the level, whose "Scoring" dialog then holds the clock.</summary>
+        [UnityTest]
+        public IEnumerator DialogOpenedByContinueHoldsTheClock()
+        {
+            SetupScene();
+            yield return Press("ModalDialog/ContinueButton");
+            GameController.ShowGameOverDialog();
+            yield return Press("ModalDialog/ContinueButton");
+            Assert.AreEqual("Scoring", GameController.ModalDialog.TitleText.text);
+            var time = GameController.TimeController.CurrentTime;
+            yield return Until(() => false, 20);
+            Assert.AreEqual(time, GameController.TimeController.CurrentTime);
+        }
+    }
+}
