@@ -31,6 +31,24 @@ namespace JobTests
             var lines = GameController.DetailPanel.ContractDetail.Destinations.GetComponentsInChildren<Destination>();
             Assert.AreEqual("stops for 2 h 30 min", lines[1].Time.text);
         }
+
+        /// <summary>Only the train shown in the detail panel is highlighted: picking another train, or a scheduled one, drops the old highlight.</summary>
+        [UnityTest]
+        public IEnumerator OnlyTheShownTrainIsHighlighted()
+        {
+            SetupScene();
+            var first = GameController.TrainController.SpawnDebugTrain(StationTrack("Central", 1));
+            var second = GameController.TrainController.SpawnDebugTrain(StationTrack("Central", 2));
+            yield return Click(first);
+            Assert.IsTrue(first.BoardTrain.IsHighlighted);
+            yield return Click(second);
+            Assert.IsTrue(second.BoardTrain.IsHighlighted);
+            Assert.IsFalse(first.BoardTrain.IsHighlighted);
+            GameController.DetailPanel.ShowTrain(new ScheduledTrainBuilder("Os 1", new TimeSpan(9, 0, 0), Game.Railroad.RailroadDirection.East)
+                .WithStop(GameController.StationRepository.GetStationByName("Central"), 1).HavingLocomotive().Build(), false);
+            yield return null;
+            Assert.IsFalse(second.BoardTrain.IsHighlighted);
+        }
     }
 
     public class HudDialogTest : PlayerTest

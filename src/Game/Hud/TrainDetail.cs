@@ -194,8 +194,8 @@ namespace Game.Hud
         }
 
         private void ClearTrainHighlight() {
-            if (Train != null && Train.BoardTrain != null) {
-                Train.BoardTrain.IsHighlighted = false;
+            if (lastTrain != null && lastTrain.BoardTrain != null) {
+                lastTrain.BoardTrain.IsHighlighted = false;
             }
         }
 
