@@ -56,10 +56,12 @@ namespace Game.Hud
         private void Fade() {
             const int fadeTime = 5;
             float timePassed = UnityEngine.Time.realtimeSinceStartup - animationStarted;
-            // Alpha falls linearly from 1 to 0 over fadeTime. The message is released after five
-            // seconds, and the next Update picks up the next message.
+            // Alpha falls linearly from 1 to 0 over fadeTime. The message is released and the panel
+            // hidden after five seconds, and the next Update picks up the next message.
             if (timePassed > fadeTime) {
                 displayedMessage = null;
+                Hide();
+                return;
             }
             CanvasGroup canvasGroup = GetComponent<CanvasGroup>();
             canvasGroup.alpha = 1.0f - timePassed / fadeTime;
@@ -100,8 +102,8 @@ namespace Game.Hud
 
         [UsedImplicitly]
         public void OpenTrainDetail() {
-            // displayedMessage is null between messages, so this handler expects to be called only
-            // while a message is shown.
+            // displayedMessage is null between messages, when the panel is hidden and takes no
+            // clicks.
             if (displayedMessage.Train == null) {
                 return;
             }

@@ -54,7 +54,8 @@ namespace Game.Hud
                     var track = Station.Tracks[trackNumber];
                     TrackButtons[buttonIndex].interactable = trackInteractable(track);
                     SetButtonVisibility(TrackButtons[buttonIndex], true);
-                    if (TrackButtons[buttonIndex].interactable
+                    // Only the first highlighted track blinks, as there is one blinker.
+                    if (!blinkingChosen && TrackButtons[buttonIndex].interactable
                         && trackHighlighted(trackNumber)) {
                         blinkingChosen = true;
                         // Re-targets the blinker only when the highlighted track changes, so

@@ -63,8 +63,10 @@ namespace Game.Hud.Menu
             Contract.Automation.Remove(trainAutomation);
             AutomationController.CurrentlyEditedAutomation = null;
 
-            if (trainAutomation.Selected)
-                ItemsHolder.transform.GetChild(0).GetComponent<AutomationPanelItem>().TrainAutomation.Selected = true;
+            // The items are rebuilt only on the next Update, so the first remaining automation is
+            // taken from the list, not from the first item.
+            if (trainAutomation.Selected && Contract.Automation.Any())
+                Contract.Automation.First().Selected = true;
         }
 
         private AutomationPanelItem NewAutomation(TrainAutomation trainAutomation)

@@ -124,6 +124,11 @@ namespace Game.Hud.Menu
             EventManager.StartListening("ResearchComplete", ResearchCompleted, false);
         }
 
+        private void OnDestroy()
+        {
+            EventManager.StopListening("ResearchComplete", ResearchCompleted);
+        }
+
         /// <summary>
         /// Re-syncs the whole item from the model every frame; does nothing until TrainAutomation
         /// is assigned.

@@ -22,6 +22,8 @@ namespace Game.Hud.Menu
         public Button BuildShuntingSemaphoreButton;
         public Button BuldozeButton;
 
+        private Button selected;
+
         /// <summary>
         /// Research state decides which semaphore tools are interactable, so it is refreshed on
         /// each completed research.
@@ -36,6 +38,8 @@ namespace Game.Hud.Menu
         private void ResearchCompleted(params object[] args)
         {
             EnableAll();
+            if (selected != null)
+                Select(selected);
         }
 
         [UsedImplicitly]
@@ -114,6 +118,7 @@ namespace Game.Hud.Menu
             // its tint transitions.
             button.enabled = false;
             button.image.color = Colors.HighlightedColor;
+            selected = button;
         }
     }
 }

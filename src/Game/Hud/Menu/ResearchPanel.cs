@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 namespace Game.Hud.Menu
@@ -69,9 +70,9 @@ namespace Game.Hud.Menu
 					NewItem(categoryHolder, itemEnumerator.Current);
 				}
 				
-				// Drops the arrow trailing the final item. The holder must still have a child
-				// here.
-				Destroy(categoryHolder.transform.GetChild(categoryHolder.transform.childCount - 1).gameObject);
+				// Drops the arrow trailing the final item, which stands before any surplus children
+				// destroyed above. The category must have an item here.
+				Destroy(categoryHolder.transform.GetChild(2 * ResearchController.GetResearchItemsByCategory(category).Count() - 1).gameObject);
 			}
 		}
 

@@ -28,7 +28,7 @@ namespace Game.Hud.Menu
 
 		public void OnPointerExit(PointerEventData eventData)
 		{
-			if (Button.interactable && previousText == null)
+			if (previousText == null)
 				return;
 
 			Text.SetText(previousText);
