@@ -78,14 +78,14 @@ namespace IntegrationTests {
             yield return new WaitForEndOfFrame();
 
             var train = GameController.TrainController.GetTrainBySchedule(sched);
-            // Time is sped up so that the run finishes in fewer frames. The loop stops on the
-            // first frame with zero speed, so a train that is not moving yet would end the wait at
-            // once.
+            // Time is sped up so that the run finishes in fewer frames. The loop waits until the
+            // train stands with its head on the target track, not merely for the first frame
+            // with zero speed.
             GameController.TimeController.TimeFaster();
 
             do {
                 yield return null;
-            } while (train.CurrentSpeed > 0);
+            } while (train.CurrentSpeed > 0 || train.Head != trackToGo);
             
             // The stopped train must occupy exactly one node, the target track. Single throws if
             // it occupies none or more than one.
@@ -222,7 +222,7 @@ namespace IntegrationTests {
 
             do {
                 yield return null;
-            } while (train.CurrentSpeed > 0);
+            } while (train.CurrentSpeed > 0 || train.Head != trackToGo);
             
             Assert.IsTrue(train.OccupiedNodes.Single() == trackToGo);
         }
