@@ -122,10 +122,9 @@ namespace IntegrationTests
 			nodesCount -= 2;
 			Assert.AreEqual(nodesCount, NodeRepository.GetNodes().Count);
 
-			// Reads cells (5, 18) and (7, 18) of the vertical track, not the horizontal track that
-			// was split and rejoined at (3, 10).
-			BoardTrack trackLeft = GetBoardTrackFromGrid(5, 18);
-			BoardTrack trackRight = GetBoardTrackFromGrid(7, 18);
+			// The same track on each side shows the split track was joined again at (3, 10).
+			BoardTrack trackLeft = GetBoardTrackFromGrid(3, 9);
+			BoardTrack trackRight = GetBoardTrackFromGrid(3, 11);
 
 			Assert.AreEqual(trackLeft, trackRight);
 

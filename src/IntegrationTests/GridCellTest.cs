@@ -47,8 +47,7 @@ namespace IntegrationTests
 			Assert.IsFalse(gridCell.HasConnection(GridCell.ConnectionType.Track, GridDirection.Sw));
 			Assert.IsFalse(gridCell.HasConnection(GridCell.ConnectionType.Track, GridDirection.S));
 			Assert.IsFalse(gridCell.HasConnection(GridCell.ConnectionType.Track, GridDirection.Ne));
-			// Ne is asserted twice and Se is never checked after adding E.
-			Assert.IsFalse(gridCell.HasConnection(GridCell.ConnectionType.Track, GridDirection.Ne));
+			Assert.IsFalse(gridCell.HasConnection(GridCell.ConnectionType.Track, GridDirection.Se));
 			Assert.IsFalse(gridCell.HasConnection(GridCell.ConnectionType.Track, GridDirection.N));
 			Assert.IsFalse(gridCell.HasConnection(GridCell.ConnectionType.Track, GridDirection.Nw));
 			Assert.IsFalse(gridCell.HasConnection(GridCell.ConnectionType.Track, GridDirection.W));
