@@ -9,8 +9,10 @@ public static class StringUtils {
     }
 
     public static string TrimFull(this String source) {
-        // Also strips byte-order marks and zero-width spaces, which Trim keeps.
-        return source.Trim().Trim('\uFEFF', '\u200B');
+        // Also strips byte-order marks and zero-width spaces, which Trim keeps, again until
+        // neither trim takes anything, so spaces between them go too.
+        var trimmed = source.Trim().Trim('\uFEFF', '\u200B');
+        return trimmed.Length == source.Length ? trimmed : TrimFull(trimmed);
     }
 
 }
