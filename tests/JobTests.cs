@@ -284,6 +284,9 @@ namespace JobTests
             yield return Key(KeyCode.F2);
             yield return Press("DebugPanel/MegaMoneyButton");
             var track = GameController.NodeRepository.GetNodeByName("Node:Track:2:0,1-4,1");
+            // The level's trains come only from random contracts, so one is put there as a middle
+            // click does in a debug build, unless a contract train already stands there.
+            if (track.AllocationState == Game.Railroad.Node.State.Free) GameController.TrainController.SpawnDebugTrain((Game.Railroad.Track) track);
             yield return Until(() => track.AllocationState == Game.Railroad.Node.State.Occupied);
             var money = GameController.LevelController.Wallet.MoneyAmount;
             var cell = GameController.GameGrid.GetGridCell(1, 1).transform.position;
