@@ -282,6 +282,24 @@ namespace BoardRules
             yield return Click(train, 2);
             Assert.IsInstanceOf<Track>(train.Head);
         }
+
+        /// <summary>
+        /// A route through the vertical switch passes the row 3 signal from behind, which stands
+        /// aside while the route is set; it still does after a save and load.
+        /// </summary>
+        [UnityTest]
+        public IEnumerator LoadedRouteKeepsThePassedSignalAside()
+        {
+            SetupScene();
+            GameController.GameBoard.ActivateAll();
+            yield return null;
+            Assert.IsNotNull(GameController.Interlocking.CreatePath((Semaphore) NodeRepository.GetNodeByName("Node:Semaphore:6:0"),
+                (Connection) NodeRepository.GetNodeByName("Node:Track:2:1,3-6,3"), false));
+
+            SaveLoad();
+
+            Assert.IsFalse(((Semaphore) NodeRepository.GetNodeByName("Node:Semaphore:6:3")).IsActing);
+        }
     }
 
     public class BoardCameraTest : PlayerTest

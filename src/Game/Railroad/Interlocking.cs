@@ -102,6 +102,9 @@ namespace Game.Railroad
         /// </summary>
         static private void AllocatePath(Path path)
         {
+            // The nodes a reloaded route had released, taken before the loop: a signal that the
+            // loop frees below is then not freed again, which would switch it back on.
+            List<Node> deallocated = new List<Node>(path.Deallocated);
             for (int i = 0; i < path.Route.Count; i++)
             {
                 Node node = path.Route[i];
@@ -134,7 +137,6 @@ namespace Game.Railroad
 
             // Clear the list before freeing. Setting Free re-records each node through
             // DeallocateNode, and without the clear a reloaded route would list its nodes twice.
-            List<Node> deallocated = new List<Node>(path.Deallocated);
             path.Deallocated = new List<Node>();
 
             foreach (Node node in deallocated)
