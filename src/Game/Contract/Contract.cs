@@ -127,7 +127,7 @@ namespace Game.Contract {
 
         [Serializable]
         public class SavedContract {
-            public readonly TrainType trainType;
+            private readonly TrainType trainType;
             private readonly ReuseMode reuseMode;
             public readonly int ContractNumber;
             private readonly ContractedStationVisit.SavedContractedStationVisit origin;
@@ -153,6 +153,12 @@ namespace Game.Contract {
             /// </summary>
             [NonSerialized]
             private readonly Contract original;
+
+            /// <summary>
+            /// Matches the loaded contract this one stands for: train type and number, as
+            /// AddContract tells contracts apart.
+            /// </summary>
+            public bool Matches(Contract contract) => contract.TrainType == trainType && contract.ContractNumber == ContractNumber;
 
             public SavedContract(Contract contract) {
                 trainType = contract.TrainType;

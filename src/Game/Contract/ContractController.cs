@@ -594,8 +594,7 @@ namespace Game.Contract {
                         return;
                     }
                 
-                    // The match is by train type and contract number, as in AddContract.
-                    Contract contract = contractController.Contracts.FirstOrDefault(contract => contract.TrainType == savedContract.trainType && contract.ContractNumber == savedContract.ContractNumber);
+                    Contract contract = contractController.Contracts.FirstOrDefault(savedContract.Matches);
                     if (contract != null) {
                         contract.Prototype = savedContract.prototype.Load(trainController);
                     } else {
@@ -610,7 +609,7 @@ namespace Game.Contract {
                         return;
                     }
                 
-                    Contract contract = contractController.Contracts.FirstOrDefault(contract => contract.TrainType == savedContract.trainType && contract.ContractNumber == savedContract.ContractNumber);
+                    Contract contract = contractController.Contracts.FirstOrDefault(savedContract.Matches);
                     if (contract != null) {
                         contract.ActiveSchedule = savedContract.activeSchedule.Load();
                     } else {
