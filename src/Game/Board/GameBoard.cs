@@ -108,11 +108,11 @@ namespace Game.Board
                 gridPoints.Add(point);
             }
 
-            List<Vector2> gridPOints2 = boardTrack.GridTrackPoints.GetRange(borderIndex + 1,
+            List<Vector2> gridPoints2 = boardTrack.GridTrackPoints.GetRange(borderIndex + 1,
                 boardTrack.GridTrackPoints.Count - borderIndex - 1);
-            if (!gridPOints2.Contains(point))
+            if (!gridPoints2.Contains(point))
             {
-                gridPOints2.Insert(0, point);
+                gridPoints2.Insert(0, point);
             }
 
             Dictionary<Point, Connection> switchConnections = new Dictionary<Point, Connection>();
@@ -120,9 +120,9 @@ namespace Game.Board
             // Each switch end records the track it pairs with the old track before the connections
             // are dropped, so the pairing can be restored on the new piece.
             Point[] trackEnds = boardTrack.Track.EndPoints;
-            trackEnds.Where(point1 => point1 != null).ForEach(point1 =>
+            trackEnds.Where(trackEnd => trackEnd != null).ForEach(trackEnd =>
             {
-                if (point1 is Switch switchNode)
+                if (trackEnd is Switch switchNode)
                 {
                     // A switch may list the old track in slot 0 or slot 1. The other slot is the
                     // partner it must be paired with again.
@@ -136,7 +136,7 @@ namespace Game.Board
                     }
                 }
 
-                point1.RemoveConnection(boardTrack.Track);
+                trackEnd.RemoveConnection(boardTrack.Track);
             });
 
             // The speed limit is read before RemoveNode, then copied onto both halves.
@@ -155,9 +155,9 @@ namespace Game.Board
                 track1.Active = true;
             }
 
-            if (gridPOints2.Count > 1)
+            if (gridPoints2.Count > 1)
             {
-                track2 = CreateTrack(gridPOints2);
+                track2 = CreateTrack(gridPoints2);
                 track2.MaxSpeedIdx = maxSpeedIdx;
                 track2.Active = true;
             }
@@ -246,20 +246,20 @@ namespace Game.Board
                 // that point.
                 bool flipped1 = point == boardTrack1.GridTrackPoints.Last();
                 bool flipped2 = point == boardTrack2.GridTrackPoints.First();
-                List<Vector2> list1 = new List<Vector2>(boardTrack1.GridTrackPoints);
+                List<Vector2> points1 = new List<Vector2>(boardTrack1.GridTrackPoints);
                 if (!flipped1)
                 {
-                    list1.Reverse();
+                    points1.Reverse();
                 }
 
-                List<Vector2> list2 = new List<Vector2>(boardTrack2.GridTrackPoints);
+                List<Vector2> points2 = new List<Vector2>(boardTrack2.GridTrackPoints);
                 if (!flipped2)
                 {
-                    list2.Reverse();
+                    points2.Reverse();
                 }
 
-                points.AddRange(list1);
-                points.AddRange(list2);
+                points.AddRange(points1);
+                points.AddRange(points2);
                 // Distinct removes the shared join point, along with any other repeated point.
                 points = points.Distinct().ToList();
 
@@ -305,15 +305,15 @@ namespace Game.Board
 
             // The end points are collected before RemoveTrack disconnects them, and are then
             // connected to the merged track.
-            List<Point> list = boardTrack1.Track.EndPoints.Union(boardTrack2.Track.EndPoints)
-                .Where(point1 => point1 != null).Distinct().ToList();
+            List<Point> endPoints = boardTrack1.Track.EndPoints.Union(boardTrack2.Track.EndPoints)
+                .Where(endPoint => endPoint != null).Distinct().ToList();
             RemoveTrack(boardTrack1);
             RemoveTrack(boardTrack2);
 
             Track track = CreateTrack(points);
             track.Active = true;
 
-            list.ForEach(point1 => { Node.Connect(point1, track); });
+            endPoints.ForEach(endPoint => { Node.Connect(endPoint, track); });
 
             track.MaxSpeedIdx = maxSpeedIdx;
             return track;
@@ -328,26 +328,26 @@ namespace Game.Board
         {
             Semaphore semaphore = boardSemaphore.Semaphore;
 
-            Track[] array = semaphore.Connections.Where(connection => connection != null).OfType<Track>().ToArray();
-            if (array.Length == 2)
+            Track[] tracks = semaphore.Connections.Where(connection => connection != null).OfType<Track>().ToArray();
+            if (tracks.Length == 2)
             {
                 // The neighbour links are removed before JoinTracks, so the joined track does not
                 // take on the semaphore being removed.
-                array[0].RemoveNeighbour(boardSemaphore.Semaphore);
-                array[1].RemoveNeighbour(boardSemaphore.Semaphore);
-                JoinTracks(array[0].BoardTrack, array[1].BoardTrack, boardSemaphore.Point);
+                tracks[0].RemoveNeighbour(boardSemaphore.Semaphore);
+                tracks[1].RemoveNeighbour(boardSemaphore.Semaphore);
+                JoinTracks(tracks[0].BoardTrack, tracks[1].BoardTrack, boardSemaphore.Point);
                 RemoveSemaphoreObject(boardSemaphore);
 
                 return false;
             }
 
-            if (array.Length == 1)
+            if (tracks.Length == 1)
             {
-                array[0].RemoveNeighbour(semaphore);
+                tracks[0].RemoveNeighbour(semaphore);
 
                 RemoveSemaphoreObject(boardSemaphore);
                 // boardSemaphore.Point is still read after Clear(), to place the new track end.
-                CreateTrackEnd(boardSemaphore.Point, array.First());
+                CreateTrackEnd(boardSemaphore.Point, tracks.First());
 
                 return true;
             }
@@ -516,7 +516,7 @@ namespace Game.Board
             // index 3, overwriting any earlier value.
             GameController.NodeRepository.GetNodes().OfType<Track>().ForEach(track => { track.MaxSpeedIdx = 2; });
             GameController.NodeRepository.GetNodes().OfType<AutoBlock>()
-                .ForEach(track => { track.MaxSpeedIdx = 3; });
+                .ForEach(autoBlock => { autoBlock.MaxSpeedIdx = 3; });
         }
 
         public void ConstructStationsTopology(LevelData levelData, Dictionary<char, Station> stationsByRef,
