@@ -11,7 +11,7 @@ namespace Game.Board {
     public class BoardSemaphore : Pool.PooledObject, Highlightable, IPointerEnterHandler, IPointerExitHandler {
         private SpriteRenderer spriteRenderer;
         private Colors colors;
-        private BoxCollider Colider;
+        private BoxCollider boxCollider;
         public SpriteRenderer Glow;
 
         public Sprite AutoSemaphoreSprite;
@@ -33,10 +33,10 @@ namespace Game.Board {
         /// </summary>
         public void Awake() {
             spriteRenderer = GetComponentInChildren<SpriteRenderer>();
-            Colider = GetComponentInChildren<BoxCollider>();
+            boxCollider = GetComponentInChildren<BoxCollider>();
             colors = GameController.Current.Colors;
             // Stored but not read in this class.
-            colliderCenterX = Colider.center.x;
+            colliderCenterX = boxCollider.center.x;
         }
 
         /// <summary>
@@ -48,17 +48,17 @@ namespace Game.Board {
             if (Semaphore.Direction == RailroadDirection.West) {
                 spriteRenderer.flipX = true;
                 Glow.flipX = true;
-                var transform = Glow.transform;
-                var localPosition = transform.localPosition;
+                var glowTransform = Glow.transform;
+                var localPosition = glowTransform.localPosition;
                 localPosition = new Vector3(Semaphore.Type == global::Game.Railroad.Semaphore.SemaphoreType.Auto ? 24.6f : 22.4f, localPosition.y, localPosition.z);
-                transform.localPosition = localPosition;
+                glowTransform.localPosition = localPosition;
             } else {
                 spriteRenderer.flipX = false;
                 Glow.flipX = false;
-                var transform = Glow.transform;
-                var localPosition = transform.localPosition;
+                var glowTransform = Glow.transform;
+                var localPosition = glowTransform.localPosition;
                 localPosition = new Vector3(Semaphore.Type == global::Game.Railroad.Semaphore.SemaphoreType.Auto ? -24.6f : -22.4f, localPosition.y, localPosition.z);
-                transform.localPosition = localPosition;
+                glowTransform.localPosition = localPosition;
             }
 
             Refresh();
@@ -117,43 +117,43 @@ namespace Game.Board {
         /// </summary>
         public void Hide() {
             State = VisualState.Hidden;
-            Colider.enabled = false;
+            boxCollider.enabled = false;
             Refresh();
         }
 
         public void PossibleToBuy() {
             State = VisualState.PossibleToBuy;
-            Colider.enabled = true;
+            boxCollider.enabled = true;
             Refresh();
         }
 
         public void PossibleToRoute() {
             State = VisualState.PossibleRouteDestination;
-            Colider.enabled = true;
+            boxCollider.enabled = true;
             Refresh();
         }
 
         public void HighlightForRoute() {
             State = VisualState.HighlightedForRouteDestination;
-            Colider.enabled = true;
+            boxCollider.enabled = true;
             Refresh();
         }
 
         public void HighlightForBuild() {
             State = VisualState.HighlightedForBuy;
-            Colider.enabled = true;
+            boxCollider.enabled = true;
             Refresh();
         }
 
         public void Deselect() {
             State = VisualState.Normal;
-            Colider.enabled = true;
+            boxCollider.enabled = true;
             Refresh();
         }
 
         public void Select() {
             State = VisualState.Selected;
-            Colider.enabled = true;
+            boxCollider.enabled = true;
             Refresh();
         }
 

@@ -27,7 +27,7 @@ namespace Game.Board {
         public TitlePanel Price;
         public List<Vector2> GridTrackPointsExported;
 
-        public List<Vector3> TrackPoints => GridTrackPoints.Select(vector2 => GameBoard.ScalePoint(vector2)).ToList();
+        public List<Vector3> TrackPoints => GridTrackPoints.Select(point => GameBoard.ScalePoint(point)).ToList();
 
         protected override Connection Connection => Track;
 
@@ -44,7 +44,7 @@ namespace Game.Board {
             // the start of the track.
             transform.position = GameBoard.ScalePoint(trackPoints.First());
             GridTrackPoints = trackPoints;
-            var scaledPoints = trackPoints.Select(vector2 => GameBoard.ScalePoint(vector2)).ToList();
+            var scaledPoints = trackPoints.Select(point => GameBoard.ScalePoint(point)).ToList();
 
             if (scaledPoints.Count > 1) {
                 // Sums the segment lengths between consecutive scaled points; e.g. points
@@ -218,10 +218,10 @@ namespace Game.Board {
 
         public void ClearColliders() {
             TrackMesh.ClearColliders();
-            foreach (var boardColider in colliders) {
+            foreach (var boardCollider in colliders) {
                 // Immediate destruction lets new colliders be created in the same frame without
                 // clashing with the old ones.
-                DestroyImmediate(boardColider.gameObject);
+                DestroyImmediate(boardCollider.gameObject);
             }
 
             colliders.Clear();

@@ -136,12 +136,12 @@ namespace Game.Board
         /// Sorts the other three corners by angle around the first, so both triangles share a
         /// consistent winding whatever the cross-section order.
         /// </summary>
-        private void AddQuad(List<Vector3> verticles, Color color)
+        private void AddQuad(List<Vector3> corners, Color color)
         {
-            var pivot = verticles.First();
+            var pivot = corners.First();
             var comparer = new ClockwiseComparer(pivot);
 
-            var clockwise = verticles.Skip(1)
+            var clockwise = corners.Skip(1)
                 .OrderBy(i => i, comparer)
                 .ToList();
 

@@ -66,9 +66,9 @@ namespace Game.Board
                 return;
             }
             var intersect = trainMesh.boardTrain.Train.OccupiedNodes.Intersect(boardTrain.Train.OccupiedNodes);
-            var collison = intersect.FirstOrDefault();
+            var collision = intersect.FirstOrDefault();
             // Only the first shared node is checked, and a shunting allocation there is allowed.
-            if (collison == null || collison.AllocationState == Railroad.Node.State.Shunting)
+            if (collision == null || collision.AllocationState == Railroad.Node.State.Shunting)
             {
                 return;
             }
