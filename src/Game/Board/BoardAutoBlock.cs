@@ -81,10 +81,10 @@ namespace Game.Board
                     DirectionArrow1.gameObject.SetActive(true);
                     // The flip follows only the first train, so all trains in the block are
                     // assumed to share one direction.
-                    DirectionArrow1.flipX = (int) AutoBlock.Trains.First().Direction != 0;
+                    DirectionArrow1.flipX = AutoBlock.Trains.First().Direction != RailroadDirection.East;
                     DirectionArrow2.gameObject.SetActive(true);
                  
-                    DirectionArrow2.flipX = (int) AutoBlock.Trains.First().Direction != 0;
+                    DirectionArrow2.flipX = AutoBlock.Trains.First().Direction != RailroadDirection.East;
                     ShowLabel();
                     SetLabel(AutoBlock.Trains.Count.ToString());
                  }
@@ -141,9 +141,9 @@ namespace Game.Board
         private void SetElevation(float elevation)
         {
             // Reads the world position but writes localPosition, and sets z to minus elevation.
-            var localPosition1 = transform.position;
-            localPosition1.z = -elevation;
-            transform.localPosition = localPosition1;
+            var position = transform.position;
+            position.z = -elevation;
+            transform.localPosition = position;
         }
 
         public override Vector3 GetPosition()

@@ -279,8 +279,7 @@ namespace Game.Board {
                 }
             }
 
-            overlayPoints = overlayPoints.Select(vector3 => vector3 + TrainMetrics.Elevator).ToList();
-            return overlayPoints;
+            return overlayPoints.Select(point => point + TrainMetrics.Elevator).ToList();
         }
     }
 }

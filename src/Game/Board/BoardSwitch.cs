@@ -38,7 +38,7 @@ namespace Game.Board {
         private void SetVisibility(bool visible) {
             // Hiding turns off all child renderers, so a hidden switch draws nothing though
             // Refresh still rebuilds it.
-            transform.GetComponentsInChildren<Renderer>().ForEach(renderer1 => { renderer1.enabled = visible; });
+            transform.GetComponentsInChildren<Renderer>().ForEach(childRenderer => { childRenderer.enabled = visible; });
         }
 
         public void InitSwitch(Vector2 point) {

@@ -140,14 +140,14 @@ namespace Game.Board {
             }
 
             // The front is the last overlay point going east and the first going west.
-            var lastTrackOverlayLocal = Train.Direction == RailroadDirection.East
+            var frontOverlay = Train.Direction == RailroadDirection.East
                 ? trackOverlays.LastOrDefault()
                 : trackOverlays.FirstOrDefault();
 
-            if (lastTrackOverlayLocal != null && lastTrackOverlayLocal.Overlay.Any()) {
+            if (frontOverlay != null && frontOverlay.Overlay.Any()) {
                 trainFront = Train.Direction == RailroadDirection.East
-                    ? lastTrackOverlayLocal.Overlay.LastOrDefault()
-                    : lastTrackOverlayLocal.Overlay.FirstOrDefault();
+                    ? frontOverlay.Overlay.LastOrDefault()
+                    : frontOverlay.Overlay.FirstOrDefault();
             }
 
             return trainFront;
@@ -215,9 +215,9 @@ namespace Game.Board {
                 // From the head, the occupied nodes are collected backwards over the train length.
                 Train.OccupiedNodes = oldHead.NodesAhead(currentHeadPosition, Train.Length, oppositePoint);
             } else if (newSinkHead != null) {
-                var beback = newSinkHead.Connections.First();
-                var oppositeConnectionPoint = beback.OppositePoint(newSinkHead);
-                var newOccupy = beback.NodesAhead(0f, Train.Length - Train.HeadPosition,
+                var connectionBehind = newSinkHead.Connections.First();
+                var oppositeConnectionPoint = connectionBehind.OppositePoint(newSinkHead);
+                var newOccupy = connectionBehind.NodesAhead(0f, Train.Length - Train.HeadPosition,
                     oppositeConnectionPoint);
                 // In a sink the part of the train not yet inside is laid on the connection behind
                 // it.

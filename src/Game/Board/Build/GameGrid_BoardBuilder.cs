@@ -44,9 +44,9 @@ namespace Game.Board.Build
                 AddPoint(cell.GetPoint());
             }
 
-            public void FinishTrack(Vector2 vector2)
+            public void FinishTrack(Vector2 endPoint)
             {
-                AddPoint(vector2);
+                AddPoint(endPoint);
             }
 
             private void AddPoint(Vector2 point)
