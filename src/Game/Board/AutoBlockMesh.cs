@@ -18,7 +18,7 @@ namespace Game.Board
         {
             GetComponent<MeshFilter>().mesh = mesh = new Mesh();
             customCollider = gameObject.GetComponent<BoxCollider>();
-            meshBuilder = new PolylineMeshBuilder(mesh, 8f);
+            meshBuilder = new PolylineMeshBuilder(mesh, TrackMetrics.TrackWidth);
             mesh.name = "AutoBlock Mesh";
         }
         

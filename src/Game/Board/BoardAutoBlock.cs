@@ -49,7 +49,7 @@ namespace Game.Board
             // The arrows sit 70 units on either side of the midpoint label.
             DirectionArrow1.transform.localPosition = new Vector3(labelPos.x - 70, labelPos.y, labelPos.z + 45);
             DirectionArrow2.transform.localPosition = new Vector3(labelPos.x + 70, labelPos.y, labelPos.z + 45);
-            InfoPanel.transform.localPosition = new Vector3(labelPos.x, labelPos.y, labelPos.z + 45);
+            InfoPanel.transform.localPosition = new Vector3(labelPos.x, labelPos.y, labelPos.z + TrackMetrics.AutoBlockTextOffset);
 
 
         }
@@ -94,7 +94,7 @@ namespace Game.Board
                     DirectionArrow2.gameObject.SetActive(false);
                     HideLabel();
                  }
-                 PositionLabel(45);
+                 PositionLabel(TrackMetrics.AutoBlockTextOffset);
             }
             
             

@@ -50,14 +50,14 @@ namespace Game.Board {
                 Glow.flipX = true;
                 var glowTransform = Glow.transform;
                 var localPosition = glowTransform.localPosition;
-                localPosition = new Vector3(Semaphore.Type == global::Game.Railroad.Semaphore.SemaphoreType.Auto ? 24.6f : 22.4f, localPosition.y, localPosition.z);
+                localPosition = new Vector3(Semaphore.Type == global::Game.Railroad.Semaphore.SemaphoreType.Auto ? SemaphoreMetrics.GlowOffsetXAuto : SemaphoreMetrics.GlowOffsetXManual, localPosition.y, localPosition.z);
                 glowTransform.localPosition = localPosition;
             } else {
                 spriteRenderer.flipX = false;
                 Glow.flipX = false;
                 var glowTransform = Glow.transform;
                 var localPosition = glowTransform.localPosition;
-                localPosition = new Vector3(Semaphore.Type == global::Game.Railroad.Semaphore.SemaphoreType.Auto ? -24.6f : -22.4f, localPosition.y, localPosition.z);
+                localPosition = new Vector3(Semaphore.Type == global::Game.Railroad.Semaphore.SemaphoreType.Auto ? -SemaphoreMetrics.GlowOffsetXAuto : -SemaphoreMetrics.GlowOffsetXManual, localPosition.y, localPosition.z);
                 glowTransform.localPosition = localPosition;
             }
 
@@ -65,8 +65,8 @@ namespace Game.Board {
         }
 
         public void InitSemaphore(Vector2 point) {
-            // Signals use a 0.12 scaling factor, switches 0.3.
-            ScaledPoint = GameBoard.ScalePoint(point, 0.12f);
+            // Signals are lifted by an elevation of 0.12, switches by 0.3.
+            ScaledPoint = GameBoard.ScalePoint(point, SemaphoreMetrics.SemaphoreElevation);
             Point = point;
 
             transform.position = ScaledPoint;

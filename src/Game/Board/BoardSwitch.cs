@@ -32,7 +32,7 @@ namespace Game.Board {
             Tracks.GetComponent<MeshFilter>().mesh = mesh;
             meshRenderer = Tracks.GetComponent<MeshRenderer>();
             mesh.name = "Switch Mesh";
-            meshBuilder = new PolylineMeshBuilder(mesh, 8);
+            meshBuilder = new PolylineMeshBuilder(mesh, TrackMetrics.TrackWidth);
         }
 
         private void SetVisibility(bool visible) {

@@ -21,7 +21,7 @@ namespace Game.Board
         private void Awake()
 		{
 			GetComponent<MeshFilter>().mesh = mesh = new Mesh();
-			meshBuilder = new PolylineMeshBuilder(mesh, 8f);
+			meshBuilder = new PolylineMeshBuilder(mesh, TrackMetrics.TrackWidth);
 			mesh.name = "Track Mesh";
 			boardTrack = GetComponentInParent<BoardTrack>();
 		}

@@ -1188,7 +1188,7 @@ namespace Game.Board.Build
                 if (CanBuildNewTrackTo(cell, dir.Opposite()) && CurrencyWallet.CanBuyTracks(multiplier))
                 {
                     newDestinations.Add(cell);
-                    cell.SetPrice(multiplier * 1000);
+                    cell.SetPrice(multiplier * Score.CryptoCurrencyWallet.TrackBuyUnitPrice);
                 }
 
                 // The scan stops at the first cell where a track must end, or as soon as the next
