@@ -190,16 +190,16 @@ namespace Game.Board
             if (endpoint.IsOccupied)
                 throw new ArgumentException("Semaphore / switch / sink already present there: " + point);
 
-            var swich = GameBoard.CreateSwitch(point);
+            var switchNode = GameBoard.CreateSwitch(point);
 
             endpoint.WesternTracks.ForEach(connection =>
             {
-                swich.AddConnection(connection);
-                connection.AddNeighbour(swich);
+                switchNode.AddConnection(connection);
+                connection.AddNeighbour(switchNode);
             });
-            Endpoints.RegisterSwitch(point, swich);
+            Endpoints.RegisterSwitch(point, switchNode);
 
-            return swich;
+            return switchNode;
         }
 
         /// <summary>
@@ -303,11 +303,11 @@ namespace Game.Board
             endpoint.Point = sink;
         }
 
-        public void RegisterSwitch(Vector2 point, Switch swich)
+        public void RegisterSwitch(Vector2 point, Switch switchNode)
         {
             var endpoint = GetOrCreateEndpoint(point);
             if (endpoint.Switch != null) throw new ArgumentException("switch already set there at point: " + point);
-            endpoint.Point = swich;
+            endpoint.Point = switchNode;
         }
 
         public Endpoint GetOrCreateEndpoint(Vector2 point)

@@ -353,20 +353,20 @@ namespace Game.Board.Build
 
         private void PlaceSemaphore(GridCell gridCell)
         {
-            Semaphore.SemaphoreType? semaphoreTypeNullable = SemaphoreType(typeToBuild);
+            Semaphore.SemaphoreType semaphoreType = SemaphoreType(typeToBuild);
             // Clicking an existing semaphore changes it instead of placing a new one.
             // UpdateSemaphore does its own money check.
             if (gridCell.IsSemaphore())
             {
                 var clickedSemaphore = gridCell.GetBoardSemaphore();
                 if (clickedSemaphore == null) throw new InvalidOperationException("No semaphore clicked when changing semaphore.");
-                UpdateSemaphore(clickedSemaphore, gridCell, semaphoreTypeNullable.Value);
+                UpdateSemaphore(clickedSemaphore, gridCell, semaphoreType);
             }
             else
             {
                 // The money check happens before the track is split, so a failed purchase leaves
                 // the board unchanged.
-                if (!CurrencyWallet.CanBuySempahore(semaphoreTypeNullable.Value))
+                if (!CurrencyWallet.CanBuySempahore(semaphoreType))
                 {
                     ShowNoMoneyText(gridCell);
                     return;
@@ -375,7 +375,7 @@ namespace Game.Board.Build
                 var clickedTrack = gridCell.GetBoardTrack();
                 if (clickedTrack == null) throw new InvalidOperationException("No track clicked when placing semaphore.");
 
-                GameBoard.SplitTrackWithSemaphore(gridCell.GetPoint(), clickedTrack, semaphoreTypeNullable.Value);
+                GameBoard.SplitTrackWithSemaphore(gridCell.GetPoint(), clickedTrack, semaphoreType);
 
                 // A newly placed semaphore always starts facing east.
                 GridCell.ContentType semaphoreContent;
@@ -395,7 +395,7 @@ namespace Game.Board.Build
                         break;
                 }
 
-                int amount = CurrencyWallet.BuySemaphore(semaphoreTypeNullable.Value);
+                int amount = CurrencyWallet.BuySemaphore(semaphoreType);
                 ShowMoneyChange(gridCell, -amount);
                 gridCell.SetContent(semaphoreContent);
             }
@@ -811,38 +811,38 @@ namespace Game.Board.Build
                 return 0;
             }
 
-            // tmp keeps the step just taken. next is reused for the following step, chosen in the
+            // stepTaken keeps the step just taken. next is reused for the following step, chosen in the
             // same order as the highlight walk.
-            GridDirection tmp = next;
-            if (!tmp.Opposite().IsEast && nextCell.HasConnection(GridCell.ConnectionType.Track, GridDirection.E))
+            GridDirection stepTaken = next;
+            if (!stepTaken.Opposite().IsEast && nextCell.HasConnection(GridCell.ConnectionType.Track, GridDirection.E))
             {
                 next = GridDirection.E;
             }
-            else if (!tmp.Opposite().IsNorthEast && nextCell.HasConnection(GridCell.ConnectionType.Track, GridDirection.Ne))
+            else if (!stepTaken.Opposite().IsNorthEast && nextCell.HasConnection(GridCell.ConnectionType.Track, GridDirection.Ne))
             {
                 next = GridDirection.Ne;
             }
-            else if (!tmp.Opposite().IsSouthEast && nextCell.HasConnection(GridCell.ConnectionType.Track, GridDirection.Se))
+            else if (!stepTaken.Opposite().IsSouthEast && nextCell.HasConnection(GridCell.ConnectionType.Track, GridDirection.Se))
             {
                 next = GridDirection.Se;
             }
-            else if (!tmp.Opposite().IsNorthWest && nextCell.HasConnection(GridCell.ConnectionType.Track, GridDirection.Nw))
+            else if (!stepTaken.Opposite().IsNorthWest && nextCell.HasConnection(GridCell.ConnectionType.Track, GridDirection.Nw))
             {
                 next = GridDirection.Nw;
             }
-            else if (!tmp.Opposite().IsWest && nextCell.HasConnection(GridCell.ConnectionType.Track, GridDirection.W))
+            else if (!stepTaken.Opposite().IsWest && nextCell.HasConnection(GridCell.ConnectionType.Track, GridDirection.W))
             {
                 next = GridDirection.W;
             }
-            else if (!tmp.Opposite().IsSouthWest && nextCell.HasConnection(GridCell.ConnectionType.Track, GridDirection.Sw))
+            else if (!stepTaken.Opposite().IsSouthWest && nextCell.HasConnection(GridCell.ConnectionType.Track, GridDirection.Sw))
             {
                 next = GridDirection.Sw;
             }
-            else if (!tmp.Opposite().IsSouth && nextCell.HasConnection(GridCell.ConnectionType.Track, GridDirection.S))
+            else if (!stepTaken.Opposite().IsSouth && nextCell.HasConnection(GridCell.ConnectionType.Track, GridDirection.S))
             {
                 next = GridDirection.S;
             }
-            else if (!tmp.Opposite().IsNorth && nextCell.HasConnection(GridCell.ConnectionType.Track, GridDirection.N))
+            else if (!stepTaken.Opposite().IsNorth && nextCell.HasConnection(GridCell.ConnectionType.Track, GridDirection.N))
             {
                 next = GridDirection.N;
             }
@@ -851,7 +851,7 @@ namespace Game.Board.Build
                 next = null;
             }
 
-            int result = BulldozeTrackCells(nextCell, destination, next, tmp);
+            int result = BulldozeTrackCells(nextCell, destination, next, stepTaken);
             if (result > 0)
             {
                 // The first call passes Zero as previous, so the origin loses only its outgoing
@@ -862,7 +862,7 @@ namespace Game.Board.Build
                     ++result;
                 }
 
-                currentCell.RemoveConnection(GridCell.ConnectionType.Track, tmp);
+                currentCell.RemoveConnection(GridCell.ConnectionType.Track, stepTaken);
                 ++result;
             }
 
@@ -882,7 +882,7 @@ namespace Game.Board.Build
             // These flags are read before any removal, because the connections change while the
             // tracks are removed.
             bool originIsTrack = originGridCell.IsPureTrack();
-            bool sourceIsTrack = endGridCell.IsPureTrack();
+            bool endIsTrack = endGridCell.IsPureTrack();
 
             Semaphore originTrackSemaphore = null;
             Semaphore originTrackTempSemaphore = null;
@@ -935,7 +935,7 @@ namespace Game.Board.Build
                 originTrackSwitch = originGridCell.GetBoardSwitch().Switch;
             }
 
-            if (sourceIsTrack)
+            if (endIsTrack)
             {
                 // Select distinct semaphore board track
                 if (originIsTrack && originTrackSemaphore != null)
@@ -1000,7 +1000,7 @@ namespace Game.Board.Build
 
             // Remove semaphores and switches
             if (originIsTrack) RemoveSemaphore(originGridCell, originTrackTempSemaphore != null);
-            if (sourceIsTrack) RemoveSemaphore(endGridCell, destinationTrackTempSemaphore != null);
+            if (endIsTrack) RemoveSemaphore(endGridCell, destinationTrackTempSemaphore != null);
             if (originTrackSwitch != null) RemoveSwitch(originGridCell, originTrackSwitch.BoardSwitch);
             if (destinationTrackSwitch != null) RemoveSwitch(endGridCell, destinationTrackSwitch.BoardSwitch);
 
@@ -1139,15 +1139,15 @@ namespace Game.Board.Build
             return new[] {track};
         }
 
-        private static Track[] GetCommonTrack(Point semaphore, Switch swtch)
+        private static Track[] GetCommonTrack(Point semaphore, Switch switchNode)
         {
             Track track;
 
-            if (swtch.HasConnection(semaphore.Connections.First()))
+            if (switchNode.HasConnection(semaphore.Connections.First()))
             {
                 track = semaphore.Connections.First() as Track;
             }
-            else if (swtch.HasConnection(semaphore.Connections.Last()))
+            else if (switchNode.HasConnection(semaphore.Connections.Last()))
             {
                 track = semaphore.Connections.Last() as Track;
             }
@@ -1162,9 +1162,9 @@ namespace Game.Board.Build
         /// <summary>
         /// Returns every track the two switches share, which can be more than one.
         /// </summary>
-        private static Track[] GetCommonTrack(Switch swtch1, Switch swtch2)
+        private static Track[] GetCommonTrack(Switch switch1, Switch switch2)
         {
-            return swtch1.Connections.Where(swtch2.HasConnection).Select(node => node as Track).ToArray();
+            return switch1.Connections.Where(switch2.HasConnection).Select(node => node as Track).ToArray();
         }
 
         //

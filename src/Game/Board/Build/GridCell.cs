@@ -176,9 +176,9 @@ namespace Game.Board.Build
         public BoardSwitch GetBoardSwitch()
         {
             var point = GetPoint();
-            var swtch = GameController.NodeRepository.GetNodes().OfType<Switch>()
+            var switchNode = GameController.NodeRepository.GetNodes().OfType<Switch>()
                 .FirstOrDefault(node => node.BoardSwitch != null && node.BoardSwitch.Point == point);
-            return swtch != null ? swtch.BoardSwitch : null;
+            return switchNode != null ? switchNode.BoardSwitch : null;
         }
 
         /// <summary>
