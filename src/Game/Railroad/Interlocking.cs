@@ -111,12 +111,12 @@ namespace Game.Railroad
 
                 node.AllocationState = Node.State.Allocated;
 
-                if (node is Switch switch_)
+                if (node is Switch switchNode)
                 {
                     Node previous = path.Route[i - 1];
                     Node next = i + 1 >= path.Route.Count ? path.Destination : path.Route[i + 1];
 
-                    switch_.SetConnected((Connection) previous, (Connection) next);
+                    switchNode.SetConnected((Connection) previous, (Connection) next);
                 }
                 else if (node is Semaphore)
                 {
@@ -125,8 +125,8 @@ namespace Game.Railroad
                     // is freed and switched off.
                     if (i != 0)
                     {
-                        Node similarSemaphore = path.Route[i - 1];
-                        if (!semaphore.IsActingFrom((Connection) similarSemaphore))
+                        Node previous = path.Route[i - 1];
+                        if (!semaphore.IsActingFrom((Connection) previous))
                         {
                             semaphore.AllocationState = Node.State.Free;
                             semaphore.IsActing = false;

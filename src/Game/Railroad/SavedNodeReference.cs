@@ -22,14 +22,14 @@ namespace Game.Railroad
         {
             Name = node.Name;
             active = node.Active;
-            if ((object)node is Track track)
+            if (node is Track track)
             {
                 maxSpeedIdx = track.MaxSpeedIdx;
             }
 
             // Recorded only when both switch ends are set; otherwise Connected stays null. Load
             // does not apply it.
-            if ((object)node is Switch switchNode && switchNode.Connected[0] != null && switchNode.Connected[1] != null)
+            if (node is Switch switchNode && switchNode.Connected[0] != null && switchNode.Connected[1] != null)
             {
                 Connected = new string[2];
                 Connected[0] = switchNode.Connected[0].Name;
@@ -42,7 +42,7 @@ namespace Game.Railroad
         public void Load(Node newNode)
         {
             newNode.Active = active;
-            if ((object)newNode is Track track)
+            if (newNode is Track track)
             {
                 track.MaxSpeedIdx = maxSpeedIdx;
             }

@@ -38,14 +38,13 @@ namespace Game.Railroad
         public Path Load()
         {
             Semaphore next = nextSemaphore?.GetNode() as Semaphore;
-            Path newPath = new Path(
+            return new Path(
                 origin.GetNode() as Semaphore,
                 destination.GetNode() as Connection,
                 route.Select(node => node.GetNode()).ToList(),
                 deallocated.Select(node => node.GetNode()).ToList(),
                 next
             );
-            return newPath;
         }
     }
 }

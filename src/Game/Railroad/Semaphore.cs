@@ -93,17 +93,17 @@ namespace Game.Railroad {
         /// </summary>
         public List<Node> PathToNextSemaphore() {
             var currentIncomingConnection = ActingFrom;
-            Point currentSemaphore = this;
+            Point currentPoint = this;
             
             var path = new List<Node>();
 
             do {
-                var outgoingConnection = currentSemaphore.GetNextInPath(currentIncomingConnection);
-                path.Add(currentSemaphore);
+                var outgoingConnection = currentPoint.GetNextInPath(currentIncomingConnection);
+                path.Add(currentPoint);
                 if(outgoingConnection != null) path.Add(outgoingConnection);
-                currentSemaphore = outgoingConnection == null ? null : outgoingConnection.GetNextInPath(currentSemaphore);
+                currentPoint = outgoingConnection == null ? null : outgoingConnection.GetNextInPath(currentPoint);
                 currentIncomingConnection = outgoingConnection;
-            } while (currentSemaphore != null && !(currentSemaphore is Semaphore && ((Semaphore) currentSemaphore).IsActingFrom(currentIncomingConnection)));
+            } while (currentPoint != null && !(currentPoint is Semaphore && ((Semaphore) currentPoint).IsActingFrom(currentIncomingConnection)));
 
             return path;
         }

@@ -88,8 +88,8 @@ namespace Game.Railroad {
 
         public override HashSet<Connection> GetDirections(Connection from) {
             return new HashSet<Connection>(
-                possibleLinks.Where(connection => connection.LinkedConnections.Contains(from))
-                    .Select(connection => connection.OppositeConnection(from)));
+                possibleLinks.Where(link => link.LinkedConnections.Contains(from))
+                    .Select(link => link.OppositeConnection(from)));
         }
         
         public override Highlightable GetBoardNode() => BoardSwitch;
@@ -142,8 +142,7 @@ namespace Game.Railroad {
                 return;
             }
 
-            var link = possibleLinks.SingleOrDefault(l => l.LinkedConnections.Contains(connection1) && l.LinkedConnections.Contains(connection2));
-            linked = link;
+            linked = possibleLinks.SingleOrDefault(l => l.LinkedConnections.Contains(connection1) && l.LinkedConnections.Contains(connection2));
             BoardSwitch.Refresh();
         }
 
