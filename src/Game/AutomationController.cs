@@ -81,15 +81,15 @@ namespace Game
                 // set whole path with semaphore the same
                 if (semaphore.AllocationState is Node.State.Allocated) {
                     semaphore.PathToNextSemaphore().OfType<Switch>()
-                        .ForEach(svic =>  UpdateEntry<SwitchAutomationEntry, Node>(svic));
+                        .ForEach(switchNode =>  UpdateEntry<SwitchAutomationEntry, Node>(switchNode));
                 }
             }
         }
 
-        public void SwitchClicked(Switch svic) {
+        public void SwitchClicked(Switch switchNode) {
             if (CurrentlyEditedAutomation == null) return;
             // set switch shape
-            UpdateEntry<SwitchAutomationEntry, Node>(svic);
+            UpdateEntry<SwitchAutomationEntry, Node>(switchNode);
         }
 
         /// <summary>
@@ -109,8 +109,7 @@ namespace Game
         public void ChangeTrainDirection() {
             if (CurrentlyEditedAutomation == null || GameController.CurrentGameMode is not GameController.GameMode.Automation)
                 return;
-            var nodeMotionAutomationEntry =
-                UpdateEntry<TrainChangeDirectionEntry, ChangeDirectionAction>(CurrentlyEditedAutomation.Entries
+            UpdateEntry<TrainChangeDirectionEntry, ChangeDirectionAction>(CurrentlyEditedAutomation.Entries
                     .OfType<TrainChangeDirectionEntry>().FirstOrDefault()?.Obj ?? new ChangeDirectionAction());
         }
 
@@ -140,9 +139,9 @@ namespace Game
             if (entry == null) {
                 // T must have a public constructor taking one TV argument, or Activator throws at
                 // runtime.
-                var val = (T)Activator.CreateInstance(typeof(T), n);
-                CurrentlyEditedAutomation.Entries.Add((IAutomationEntry<IAutomatable>)val);
-                return val;
+                var newEntry = (T)Activator.CreateInstance(typeof(T), n);
+                CurrentlyEditedAutomation.Entries.Add((IAutomationEntry<IAutomatable>)newEntry);
+                return newEntry;
             }
             entry.UpdateState();
             return entry;

@@ -172,10 +172,10 @@ namespace Game.Automation
         /// </summary>
         private void StartObjectSelection()
         {
-            var select = Type is TrainAutomation.AutomationType.StationArrival or TrainAutomation.AutomationType.StationDeparture or TrainAutomation.AutomationType.OtherTrainStationArrival or TrainAutomation.AutomationType.OtherTrainStationDeparture; 
+            var selectStation = Type is TrainAutomation.AutomationType.StationArrival or TrainAutomation.AutomationType.StationDeparture or TrainAutomation.AutomationType.OtherTrainStationArrival or TrainAutomation.AutomationType.OtherTrainStationDeparture; 
             var selectTrain = Type is TrainAutomation.AutomationType.OtherTrainStationArrival or TrainAutomation.AutomationType.OtherTrainStationDeparture or TrainAutomation.AutomationType.OtherTrainAutoSemaphoreApproach;
             var selectSemaphore = Type is TrainAutomation.AutomationType.AutoSemaphoreApproach or TrainAutomation.AutomationType.OtherTrainAutoSemaphoreApproach;
-            if (select && Station == null)
+            if (selectStation && Station == null)
             {
                 SelectingStation = true;
             }
