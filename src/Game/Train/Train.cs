@@ -147,9 +147,7 @@ namespace Game.Train
             // Matching is by occurrence. After k completed visits to the station, the k-th
             // remaining scheduled visit is the next one.
             var unvisited = Schedule.Visits.Where(stop => Equals(stop.Station, station)).Skip(doneVisits).ToList();
-            var first = unvisited.FirstOrDefault();
-
-            return first;
+            return unvisited.FirstOrDefault();
         }
 
         // if true, station should be visited despite not being in schedule
@@ -416,7 +414,7 @@ namespace Game.Train
         {
             if (OperationMode == OperationMode.Shunting) return false;
 
-            var trackAhead = NodesAhead(NecessaryLookahead + TrainMetrics.SafetyMargin).OfType<Track>()
+            return NodesAhead(NecessaryLookahead + TrainMetrics.SafetyMargin).OfType<Track>()
                 .Any(track =>
                 {
                     if (track == null || !StationTrackToStopAt(track)) return false;
@@ -430,8 +428,6 @@ namespace Game.Train
                     // braking distance.
                     return NodesAhead(NecessaryLookahead - lookaheadEndPosition).Contains(track);
                 });
-            
-            return trackAhead;
         }
 
         public void ChangeDirection()
