@@ -87,7 +87,7 @@ public class BoardCamera : MonoBehaviour {
 
 
         // Example: with a 1080-pixel screen and level 2, the size is 1080 * 8 / 2 / 2 = 2160.
-        Zoom = OrtographicSizeForTrackWidth(trackPixelHeight.Value);
+        Zoom = OrthographicSizeForTrackWidth(trackPixelHeight.Value);
         // Alignment depends on the pixel level, so the position is snapped again after the zoom
         // changes.
         CameraPosition = PixelPerfectPosition(CameraPosition);
@@ -99,7 +99,7 @@ public class BoardCamera : MonoBehaviour {
         var y1 = position.y;
         var x1 = position.x;
 
-        // TrackPixelHeight and OrtographicSizeForTrackWidth are inverses: size = screenHeight * 4
+        // TrackPixelHeight and OrthographicSizeForTrackWidth are inverses: size = screenHeight * 4
         // / level. Only x and y are snapped, and the depth z passes through unchanged.
         var height = (int) TrackPixelHeight(mainCamera.orthographicSize);
         switch (height) {
@@ -132,7 +132,7 @@ public class BoardCamera : MonoBehaviour {
 
     private static float PixelPerfectZoom(float orthographicSize) {
         // Rounds to the nearest whole level, so 2.6 becomes 3.
-        return OrtographicSizeForTrackWidth((int) Math.Round(TrackPixelHeight(orthographicSize)));
+        return OrthographicSizeForTrackWidth((int) Math.Round(TrackPixelHeight(orthographicSize)));
     }
 
     // Align down to the nearest x == k * b + o pixels.
@@ -144,7 +144,7 @@ public class BoardCamera : MonoBehaviour {
         return ((int) Math.Floor(x)) * b + o;
     }
 
-    private static float OrtographicSizeForTrackWidth(int trackWidth) {
+    private static float OrthographicSizeForTrackWidth(int trackWidth) {
         return Screen.currentResolution.height * 8f / 2f / trackWidth;
     }
 

@@ -31,20 +31,20 @@ namespace Game
             }
         }
 
-        public void FocusCameraToObjects(List<Railroad.Node> objs)
+        public void FocusCameraToObjects(List<Railroad.Node> nodes)
         {
             var bounds = new Bounds();
             var first = true;
-            foreach (var obj in objs)
+            foreach (var node in nodes)
             {
-                if (obj.GetBoardNode() != null)
+                if (node.GetBoardNode() != null)
                 {
                     if (first)
                     {
-                        bounds = obj.GetBoardNode().GetBounds();
+                        bounds = node.GetBoardNode().GetBounds();
                         first = false;
                     }                    
-                    bounds.Encapsulate(obj.GetBoardNode().GetBounds());
+                    bounds.Encapsulate(node.GetBoardNode().GetBounds());
                 }
             }
 

@@ -48,9 +48,9 @@ namespace Game
         {
             // Destroys the node objects as well as forgetting them, so references held elsewhere
             // become destroyed objects.
-            nodes.ForEach((station) =>
+            nodes.ForEach((pair) =>
             {
-                UnityEngine.Object.Destroy(station.Value);
+                UnityEngine.Object.Destroy(pair.Value);
             });
             
             nodes.Clear();
@@ -93,9 +93,9 @@ namespace Game
 
                     // Switch connections are resolved by name, so a missing neighbour passes null
                     // to SetConnected.
-                    if (node is Switch swich && savedNode.Connected != null)
+                    if (node is Switch switchNode && savedNode.Connected != null)
                     {
-                        swich.SetConnected(
+                        switchNode.SetConnected(
                             GetSavedNode(nodeRepository, savedNode.Connected[0]) as Connection,
                             GetSavedNode(nodeRepository, savedNode.Connected[1]) as Connection);
                     }

@@ -23,7 +23,7 @@ namespace Game
             // a semaphore is selected.
             if (selectedSemaphore != null)
             {
-                UpdatePossibleDesinations();
+                UpdatePossibleDestinations();
             }
         }
 
@@ -39,7 +39,7 @@ namespace Game
             }
 
             selectedSemaphore = newSelectedSemaphore;
-            UpdatePossibleDesinations();
+            UpdatePossibleDestinations();
             selectedSemaphore.BoardSemaphore.Select();
         }
 
@@ -107,7 +107,7 @@ namespace Game
             possibleDestinations = null;
         }
 
-        private void UpdatePossibleDesinations()
+        private void UpdatePossibleDestinations()
         {
             var newPossibleDestinations = Interlocking.GetPossibleDestinations(selectedSemaphore, ModifKeyPressed());
             // Re-highlights only when the set of destinations changes, so the board is not

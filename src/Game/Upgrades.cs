@@ -19,8 +19,8 @@ namespace Game
         {
             GameController.NodeRepository.GetNodes().Where(node => node.Active).OfType<Connection>().ForEach(connection =>
             {
-                var upgradePrice = $"{connection.MaxSpeedKmph:0} kmph";
-                connection.BoardConnection.DisplayPossibleUpgrade(upgradePrice, ConnectionUpgradeDetailLabel(connection));
+                var speedLabel = $"{connection.MaxSpeedKmph:0} kmph";
+                connection.BoardConnection.DisplayPossibleUpgrade(speedLabel, ConnectionUpgradeDetailLabel(connection));
             });
         }
 

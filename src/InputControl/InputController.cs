@@ -228,12 +228,12 @@ namespace InputControl {
         /// This method checks if the mouse rests over UI element.
         /// </summary>
         public static bool IsMouseOverUI() {
-            var m_PointerEventData = new PointerEventData(EventSystem.current) {
+            var pointerEventData = new PointerEventData(EventSystem.current) {
                 position = Input.mousePosition
             };
 
             var results = new System.Collections.Generic.List<RaycastResult>();
-            EventSystem.current.RaycastAll(m_PointerEventData, results);
+            EventSystem.current.RaycastAll(pointerEventData, results);
 
             var uiLayer = LayerMask.NameToLayer("UI");
             // Only hits on the UI layer count. UI raycast targets on other layers do not block
