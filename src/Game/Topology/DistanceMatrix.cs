@@ -126,12 +126,12 @@ namespace Game.Topology
 		{
 			// All four pairs of start and arrival layers are tried, and the cheapest result is
 			// kept.
-			var eastward = SetMajorDirection(FindRoute(eastgoingTopologyGraph.NodesIdx[origin], eastgoingTopologyGraph.NodesIdx[destination]), RailroadDirection.East);
+			var eastTowardsEast = SetMajorDirection(FindRoute(eastgoingTopologyGraph.NodesIdx[origin], eastgoingTopologyGraph.NodesIdx[destination]), RailroadDirection.East);
 			var eastTowardsWest = SetMajorDirection(FindRoute(eastgoingTopologyGraph.NodesIdx[origin], westgoingTopologyGraph.NodesIdx[destination]), RailroadDirection.East);
-			var westward = SetMajorDirection(FindRoute(westgoingTopologyGraph.NodesIdx[origin], eastgoingTopologyGraph.NodesIdx[destination]), RailroadDirection.West);
+			var westTowardsEast = SetMajorDirection(FindRoute(westgoingTopologyGraph.NodesIdx[origin], eastgoingTopologyGraph.NodesIdx[destination]), RailroadDirection.West);
 			var westTowardsWest = SetMajorDirection(FindRoute(westgoingTopologyGraph.NodesIdx[origin], westgoingTopologyGraph.NodesIdx[destination]), RailroadDirection.West);
 
-			return ShortestRouting(new List<RoutingResult>() { eastward, eastTowardsWest, westward, westTowardsWest });
+			return ShortestRouting(new List<RoutingResult>() { eastTowardsEast, eastTowardsWest, westTowardsEast, westTowardsWest });
 		}
 
 		private static int REVERSE_LENGTH_FACTOR = 6; 
