@@ -25,21 +25,21 @@ namespace Game.Board
         public void Triangulate(BoardAutoBlock boardAutoBlock)
         {
             // Spacing of Blocks
-            float scale1 = 40f; 
+            float blockGap = 40f; 
 
-            Vector3 blockSpacing = new Vector3(scale1,0,0);
+            Vector3 blockSpacing = new Vector3(blockGap,0,0);
             // Each block gets an equal share of the length after BlocksCount+1 gaps of 40. For
             // example, a length of 500 with 3 blocks gives (500-160)/3 ≈ 113.3 per block.
-            Vector3 blockScale = new Vector3((boardAutoBlock.LengthVector.x - (scale1*(boardAutoBlock.AutoBlock.BlocksCount + 1)))/boardAutoBlock.AutoBlock.BlocksCount, 0, 0);
+            Vector3 blockScale = new Vector3((boardAutoBlock.LengthVector.x - (blockGap*(boardAutoBlock.AutoBlock.BlocksCount + 1)))/boardAutoBlock.AutoBlock.BlocksCount, 0, 0);
             meshBuilder.Clear();
          
-            Vector3  inp = blockSpacing;
-            Vector3  out1 = inp + blockScale;
+            Vector3  blockStart = blockSpacing;
+            Vector3  blockEnd = blockStart + blockScale;
             for (int i = 0; i < boardAutoBlock.AutoBlock.BlocksCount; i++)
             {
-                meshBuilder.AddSegment(new List<Vector3>() {inp, out1}, boardAutoBlock.BlockColor(i, boardAutoBlock));
-                inp = out1 + blockSpacing;
-                out1 = inp + blockScale;
+                meshBuilder.AddSegment(new List<Vector3>() {blockStart, blockEnd}, boardAutoBlock.BlockColor(i, boardAutoBlock));
+                blockStart = blockEnd + blockSpacing;
+                blockEnd = blockStart + blockScale;
             }
             meshBuilder.Finish();
             // The collider is made 80 units taller than the mesh bounds, so the thin line remains

@@ -907,16 +907,16 @@ namespace Game.Board.Build
             if (bulldozeOrigin.HasConnection(GridCell.ConnectionType.Track, GridDirection.S)) possibleDestinations.Add(GridDirection.S);
 
             // Delete tracks and count them
-            var trackToDelete = 0;
+            var removedHalfConnections = 0;
             possibleDestinations.ForEach(direction =>
             {
                 // Each direction from the origin is tried; only the branch that reaches gridCell
                 // returns a non-zero count.
-                trackToDelete += BulldozeTrackCells(bulldozeOrigin, gridCell, direction, GridDirection.Zero);
+                removedHalfConnections += BulldozeTrackCells(bulldozeOrigin, gridCell, direction, GridDirection.Zero);
             });
 
             // The bulldoze refund is paid for every half-connection removed.
-            int tracksBulldozeCost = CurrencyWallet.BulldozeTracks(trackToDelete);
+            int tracksBulldozeCost = CurrencyWallet.BulldozeTracks(removedHalfConnections);
             ShowMoneyChange(gridCell, tracksBulldozeCost);
 
             // If origin is in the middle of track, split it with semaphore
