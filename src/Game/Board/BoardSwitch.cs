@@ -32,13 +32,13 @@ namespace Game.Board {
             Tracks.GetComponent<MeshFilter>().mesh = mesh;
             meshRenderer = Tracks.GetComponent<MeshRenderer>();
             mesh.name = "Switch Mesh";
-            meshBuilder = new PolylineMeshBuilder(mesh, 8);
+            meshBuilder = new PolylineMeshBuilder(mesh, TrackMetrics.TrackWidth);
         }
 
         private void SetVisibility(bool visible) {
             // Hiding turns off all child renderers, so a hidden switch draws nothing though
             // Refresh still rebuilds it.
-            transform.GetComponentsInChildren<Renderer>().ForEach(renderer1 => { renderer1.enabled = visible; });
+            transform.GetComponentsInChildren<Renderer>().ForEach(childRenderer => { childRenderer.enabled = visible; });
         }
 
         public void InitSwitch(Vector2 point) {
