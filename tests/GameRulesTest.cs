@@ -319,7 +319,7 @@ namespace GameRules
         public IEnumerator CentralToEastHeadsEast()
         {
             SetupScene();
-            GameController.Timetable.AddTrain(TrainLibray.CentralToEast("Os2621", GameController.TimeController.CurrentTime));
+            GameController.Timetable.AddTrain(TrainLibrary.CentralToEast("Os2621", GameController.TimeController.CurrentTime));
             Train Spawned() => GameController.TrainController.Trains.FirstOrDefault(train => train.Schedule.ReportingNumber == "Os2621");
             for (var i = 0; i < 50 && Spawned() == null; i++)
             {

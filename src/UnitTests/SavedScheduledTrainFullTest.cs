@@ -21,7 +21,7 @@ namespace UnitTests {
 
 
         /// <summary>
-        /// Sets up the <see cref="GameController.StationRepository"/>, <see cref="GameController.NodeRepository"/> and <see cref="TrainLibray"/>-related variables.
+        /// Sets up the <see cref="GameController.StationRepository"/>, <see cref="GameController.NodeRepository"/> and <see cref="TrainLibrary"/>-related variables.
         /// </summary>
         [SetUp]
         public static void SetUp() {
@@ -41,7 +41,7 @@ namespace UnitTests {
 
             // Station names become dictionary keys, so two stations with the same name make
             // ToDictionary throw.
-            TrainLibray.Setup(stations.ToDictionary(s => s.Name, s => s));
+            TrainLibrary.Setup(stations.ToDictionary(s => s.Name, s => s));
         }
 
         /// <summary>
@@ -66,12 +66,12 @@ namespace UnitTests {
         }
 
         /// <summary>
-        /// Tests, whether the result of <see cref="TrainLibray.BubnyToDejvice"/> can be converted to <see cref="ScheduledTrainRepository.SavedScheduledTrainFull"/> and back via <c>Load</c> method.
+        /// Tests, whether the result of <see cref="TrainLibrary.BubnyToDejvice"/> can be converted to <see cref="ScheduledTrainRepository.SavedScheduledTrainFull"/> and back via <c>Load</c> method.
         /// All properties of the original train and of the loaded clone are compared for equality.
         /// </summary>
         [Test]
         public static void BubnyToDejviceTest() {
-            var origin = TrainLibray.BubnyToDejvice("1000", TimeSpan.FromMinutes(1));
+            var origin = TrainLibrary.BubnyToDejvice("1000", TimeSpan.FromMinutes(1));
             var saved = new ScheduledTrainRepository.SavedScheduledTrainFull(origin);
             // The train is loaded with a null argument. All public members of the clone must then
             // match the original.
@@ -81,12 +81,12 @@ namespace UnitTests {
 
 
         /// <summary>
-        /// Tests, whether the result of <see cref="TrainLibray.CoachYardToIronFalls"/> can be converted to <see cref="ScheduledTrainRepository.SavedScheduledTrainFull"/> and back via <c>Load</c> method.
+        /// Tests, whether the result of <see cref="TrainLibrary.CoachYardToIronFalls"/> can be converted to <see cref="ScheduledTrainRepository.SavedScheduledTrainFull"/> and back via <c>Load</c> method.
         /// All properties of the original train and of the loaded clone are compared for equality.
         /// </summary>
         [Test]
         public static void CoachYardToIronFallsTest() {
-            var origin = TrainLibray.CoachYardToIronFalls("1001", TimeSpan.FromMinutes(2));
+            var origin = TrainLibrary.CoachYardToIronFalls("1001", TimeSpan.FromMinutes(2));
             var saved = new ScheduledTrainRepository.SavedScheduledTrainFull(origin);
             var loaded = saved.Load(null);
             InstanceComparer<ScheduledTrain>.Compare(origin, loaded);
@@ -99,7 +99,7 @@ namespace UnitTests {
         /// </summary>
         [Test]
         public static void ContractLoadingTest() {
-            var train = TrainLibray.CoachYardToIronFalls("1001", TimeSpan.FromMinutes(2));
+            var train = TrainLibrary.CoachYardToIronFalls("1001", TimeSpan.FromMinutes(2));
 
             // station and track are whatever the last CreateStation call left, so these visits
             // refer to Iron Falls.

@@ -48,7 +48,7 @@ namespace Game.Level {
 		/// the buttons and listeners set up by earlier ones.
 		/// </summary>
 		private void RunStep() {
-			TrainLibray.Setup(GameController.StationRepository.GetStationMap());
+			TrainLibrary.Setup(GameController.StationRepository.GetStationMap());
 
 			int currentStep = this.step;
 			if (currentStep >= 0) {
@@ -79,7 +79,7 @@ namespace Game.Level {
 
 		public void Start() {
 			Debug.Log("Starting the campaign");
-			TrainLibray.Setup(GameController.StationRepository.GetStationMap());
+			TrainLibrary.Setup(GameController.StationRepository.GetStationMap());
 			/*
 			 * The VERY first train arrives
 			 */
@@ -138,8 +138,8 @@ namespace Game.Level {
 			BuyCampaignTracks();
 			gameController.LevelController.Wallet.InitWallet(money);
 
-			ScheduledTrain first = TrainLibray.DejviceToBubny("Com1000", new System.TimeSpan(7, 59, 0));
-			ScheduledTrain back = TrainLibray.BubnyToDejvice("Com1010", new System.TimeSpan(8, 4, 0));
+			ScheduledTrain first = TrainLibrary.DejviceToBubny("Com1000", new System.TimeSpan(7, 59, 0));
+			ScheduledTrain back = TrainLibrary.BubnyToDejvice("Com1010", new System.TimeSpan(8, 4, 0));
 
 			first.SetConversion(back);
 
@@ -186,7 +186,7 @@ namespace Game.Level {
 			}
 			
 			// Scheduled one minute before the current time.
-			ScheduledTrain fr = TrainLibray.DejviceToPort("Fr2000", gameController.TimeController.CurrentTime.Subtract(System.TimeSpan.FromMinutes(
+			ScheduledTrain fr = TrainLibrary.DejviceToPort("Fr2000", gameController.TimeController.CurrentTime.Subtract(System.TimeSpan.FromMinutes(
 				1)));
 			
 			gameController.ContractController.CreateAcceptedContractFromSchedule(fr, TrainType.FREIGHT, ReuseMode.ARRIVE_EXIT, 200, true, System.TimeSpan.FromHours(1), 1, 2000, 400, 100);
@@ -220,17 +220,17 @@ namespace Game.Level {
 				
 				var trNumber = i+1;
 				
-				ScheduledTrain first = TrainLibray.DejviceToBubny(
+				ScheduledTrain first = TrainLibrary.DejviceToBubny(
 					$"Com10{trNumber * 2}0",
 					current + cycle);
 				
-				ScheduledTrain back = TrainLibray.BubnyToDejvice(
+				ScheduledTrain back = TrainLibrary.BubnyToDejvice(
 					$"Com10{trNumber * 2 + 1}0", 
 					current + System.TimeSpan.FromMinutes(5) + cycle);
 
 				first.SetConversion(back);
 				
-				ScheduledTrain fr = TrainLibray.DejviceToPort(
+				ScheduledTrain fr = TrainLibrary.DejviceToPort(
 					$"Fr10{trNumber}0", 
 					current + System.TimeSpan.FromMinutes(6) + cycle);
 

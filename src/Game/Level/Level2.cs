@@ -28,50 +28,50 @@ namespace Game.Level
         public bool SaveLoadPossible => true;
 
         public List<ScheduledTrain> CreateTimetable(Dictionary<string, Station> stations) {
-            TrainLibray.Setup(stations);
+            TrainLibrary.Setup(stations);
             var ret = new List<ScheduledTrain>();
 
-            var westToCentral = TrainLibray.WestToCentral("Os1811", new TimeSpan(8, 1, 0));
-            var centralToWest = TrainLibray.CentralToWest("Os1771", new TimeSpan(8, 20, 0));
+            var westToCentral = TrainLibrary.WestToCentral("Os1811", new TimeSpan(8, 1, 0));
+            var centralToWest = TrainLibrary.CentralToWest("Os1771", new TimeSpan(8, 20, 0));
             // Unlike Level1, the westbound arrival turns back west (Os1811 into Os1771) and the
             // eastbound one turns back east.
             westToCentral.SetConversion(centralToWest);
-            var eastToCentral = TrainLibray.EastToCentral("Os2512", new TimeSpan(8, 2, 0));
-            var centralToEast = TrainLibray.CentralToEast("Os2621", new TimeSpan(8, 19, 0));
+            var eastToCentral = TrainLibrary.EastToCentral("Os2512", new TimeSpan(8, 2, 0));
+            var centralToEast = TrainLibrary.CentralToEast("Os2621", new TimeSpan(8, 19, 0));
             eastToCentral.SetConversion(centralToEast);
             ret.Add(westToCentral);
             ret.Add(centralToEast);
             ret.Add(eastToCentral);
             ret.Add(centralToWest);
 
-            var westToEast = TrainLibray.WestToEast("IC178", new TimeSpan(8, 5, 0));
+            var westToEast = TrainLibrary.WestToEast("IC178", new TimeSpan(8, 5, 0));
             ret.Add(westToEast);
-            var eastToWest = TrainLibray.EastToWest("IC175", new TimeSpan(8, 10, 0));
+            var eastToWest = TrainLibrary.EastToWest("IC175", new TimeSpan(8, 10, 0));
             ret.Add(eastToWest);
 
-            var ironFallsMinestown = TrainLibray.IronFallsToMinestown("Os5211", new TimeSpan(8, 2, 0));
+            var ironFallsMinestown = TrainLibrary.IronFallsToMinestown("Os5211", new TimeSpan(8, 2, 0));
             ironFallsMinestown.Visits.Last().To = new TimeSpan(8, 30, 0);
             ironFallsMinestown.Visits.Last().Terminus = true;
-            var minestownIronFalls = TrainLibray.MinestownToIronFalls("Os5109", new TimeSpan(8, 3, 0));
+            var minestownIronFalls = TrainLibrary.MinestownToIronFalls("Os5109", new TimeSpan(8, 3, 0));
             minestownIronFalls.Visits.Last().To = new TimeSpan(8, 30, 0);
             minestownIronFalls.Visits.Last().Terminus = true;
             ret.Add(minestownIronFalls);
             ret.Add(ironFallsMinestown);
 
-            var coachYardIronFalls = TrainLibray.CoachYardToIronFalls("Ex115", new TimeSpan(8, 21, 0));
+            var coachYardIronFalls = TrainLibrary.CoachYardToIronFalls("Ex115", new TimeSpan(8, 21, 0));
             // Visits[1] is the Central stop of this train; moving it to track 6 puts it on a track
             // other than the 4 the builder gives it.
             coachYardIronFalls.Visits[1].ChangeTrackNumber(6);
             ret.Add(coachYardIronFalls);
             
-            var eastCoachYard = TrainLibray.EastToCoachYard("Ex81", new TimeSpan(8, 5, 0));
+            var eastCoachYard = TrainLibrary.EastToCoachYard("Ex81", new TimeSpan(8, 5, 0));
             ret.Add(eastCoachYard);
-            var westIronFalls = TrainLibray.WestToIronFalls("Ex21", new TimeSpan(8, 15, 0));
+            var westIronFalls = TrainLibrary.WestToIronFalls("Ex21", new TimeSpan(8, 15, 0));
             ret.Add(westIronFalls);
 
-            var industrialIronFalls1 = TrainLibray.IndustrialToIronFalls("Co2281", new TimeSpan(8, 12, 0));
+            var industrialIronFalls1 = TrainLibrary.IndustrialToIronFalls("Co2281", new TimeSpan(8, 12, 0));
             ret.Add(industrialIronFalls1);
-            var industrialIronFalls2 = TrainLibray.IndustrialToIronFalls("Co2282", new TimeSpan(8, 24, 0));
+            var industrialIronFalls2 = TrainLibrary.IndustrialToIronFalls("Co2282", new TimeSpan(8, 24, 0));
             ret.Add(industrialIronFalls2);
             return ret;
         }

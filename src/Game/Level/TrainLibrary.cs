@@ -9,7 +9,7 @@ namespace Game.Level
     /// Shared train factories for the levels; Setup fills the static stations, so each builder uses
     /// whatever Setup was last given and a missing station stays null.
     /// </summary>
-    public static class TrainLibray
+    public static class TrainLibrary
     {
         private static Station eastEnd;
         /// <summary>
