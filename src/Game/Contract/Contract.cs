@@ -65,7 +65,6 @@ namespace Game.Contract {
             OfferedUntil = offeredUntil;
             // New contracts always start as NEW. Load overrides this with the saved status.
             Status = ContractStatus.NEW;
-            ReuseMode = reuseMode;
         }
 
         /// <summary>
@@ -209,7 +208,7 @@ namespace Game.Contract {
                 var intermediateStop = mandatoryStop?.Load();
                 var op = originFromPrototype?.Load();
                 var dp = destinationFromPrototype?.Load();
-                var c = new Contract(trainType, reuseMode, ContractNumber, o, d, intermediateStop, stopsAtEveryStation, period, count, offeredUntil) {
+                return new Contract(trainType, reuseMode, ContractNumber, o, d, intermediateStop, stopsAtEveryStation, period, count, offeredUntil) {
                     Status = status,
                     PaymentPerTrain = paymentPerTrain,
                     DelayPenalization = delayPenalization,
@@ -218,7 +217,6 @@ namespace Game.Contract {
                     DestinationFromPrototype = dp,
                     DispatchedCount = dispatchedCount
                 };
-                return c;
             }
 
             /// <summary>

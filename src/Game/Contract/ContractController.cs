@@ -167,15 +167,15 @@ namespace Game.Contract {
                 return;
             }
 
-            int reminder = contract.RoutingResult.InitialDirection == RailroadDirection.East ? 0 : 1;
-            int? firstMatchCount = availableTracks.Select(i => (int?)i).FirstOrDefault(track => track % 2 == reminder);
-            if (firstMatchCount == null) {
+            int remainder = contract.RoutingResult.InitialDirection == RailroadDirection.East ? 0 : 1;
+            int? firstMatchingTrack = availableTracks.Select(i => (int?)i).FirstOrDefault(track => track % 2 == remainder);
+            if (firstMatchingTrack == null) {
                 RunTrial(contract, availableTracks.First());
             } else {
                 // Prefers the lowest free track whose parity matches the initial direction (even
                 // for East, odd otherwise); with no match it falls back to the lowest track.
                 // Example: tracks 1, 2, 3 with East picks 2; tracks 1, 3 with East picks 1.
-                RunTrial(contract, firstMatchCount.Value);
+                RunTrial(contract, firstMatchingTrack.Value);
             }
         }
 
@@ -203,7 +203,7 @@ namespace Game.Contract {
             // direction is ignored.
             RailroadDirection direction = track.IsSinkTrack
                 ? track.EndPoints[0] is Sink ? RailroadDirection.East : RailroadDirection.West
-                : (RailroadDirection)contract.RoutingResult.InitialDirection;
+                : contract.RoutingResult.InitialDirection;
 
             ScheduledTrainBuilder builder = new ScheduledTrainBuilder(trainNumber, TimeController.CurrentTime, direction)
                 .PrototypeForContract(contract).HavingMaxSpeed(contract.MaxSpeed);
@@ -266,11 +266,11 @@ namespace Game.Contract {
             // Each planned station removes one matching entry from the visited list. A station
             // that appears twice in the plan must therefore be visited twice. Any planned station
             // left unmatched counts as omitted.
-            List<Station> ommittedStations = pendingVisits.Select(visit => visit.Station).Where(station => visitedStations.Remove(station) == false).ToList();
+            List<Station> omittedStations = pendingVisits.Select(visit => visit.Station).Where(station => visitedStations.Remove(station) == false).ToList();
 
-            if (ommittedStations.Any()) {
+            if (omittedStations.Any()) {
                 var message = $"You failed in the trial for the contract #{contract.ContractNumber}.\n\n" +
-                              $"Omitted stations: {string.Join(", ", ommittedStations.Select(station => station.Name))}";
+                              $"Omitted stations: {string.Join(", ", omittedStations.Select(station => station.Name))}";
                 ModalDialog.ShowModalDialog("Contract Revoked", message, "Continue", () => { DeclineContract(contract); });
                 DetailPanel.ShowContract(contract);
             }

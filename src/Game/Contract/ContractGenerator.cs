@@ -434,18 +434,18 @@ namespace Game.Contract
         {
             for (int i = 0; i < 10; i++)
             {
-                T val;
+                T result;
                 try
                 {
-                    val = resultGenerator.Invoke();
+                    result = resultGenerator.Invoke();
                 }
                 catch (WheelFailedException)
                 {
                     continue;
                 }
-                if (val != null)
+                if (result != null)
                 {
-                    return val;
+                    return result;
                 }
             }
             return default(T);
@@ -459,10 +459,10 @@ namespace Game.Contract
             double standard = Math.Sqrt(-2.0 * Math.Log(u1)) * Math.Sin(2.0 * Math.PI * u2);
             // The result spreads with a standard deviation of 2*range. For example, mean 200 and
             // range 50 gives a standard deviation of 100.
-            double val = mean + 2 * range * standard;
+            double value = mean + 2 * range * standard;
             // Rounds to a multiple of range and clamps to at least range, so penalties and
             // payments are never zero or negative.
-            return Math.Max(range, Round(val, range));
+            return Math.Max(range, Round(value, range));
         }
         
         /// <summary>
@@ -551,12 +551,12 @@ namespace Game.Contract
                 throw new WheelFailedException();
             }
             
-            double val = random.NextDouble() * distribution.Last();
+            double pick = random.NextDouble() * distribution.Last();
 
 
             for (int i = 0; i < distribution.Length; i++)
             {
-                if (val < distribution[i])
+                if (pick < distribution[i])
                 {
                     return i;
                 }
