@@ -136,7 +136,7 @@ namespace Game.Score
 		/// 3000 gives 120, ceiling 120, so 12000.
 		/// </summary>
 		public static int ConnectionBuyPrice(Connection connection) {
-			float maxPrice = 4000 * connection.Length / 100000.0f;
+			float maxPrice = ConnectionBuyUnitPrice * connection.Length / 100000.0f;
 			return (int)(Math.Ceiling(maxPrice) * 100);
 		}
 
@@ -180,7 +180,7 @@ namespace Game.Score
 			return price;
 		}
 
-		public bool CanBuySempahore(Semaphore.SemaphoreType semaphoreType) {
+		public bool CanBuySemaphore(Semaphore.SemaphoreType semaphoreType) {
 			return !economyEnabled || !(MoneyAmount < SemaphorePrice(semaphoreType));
 		}
 

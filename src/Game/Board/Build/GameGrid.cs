@@ -366,7 +366,7 @@ namespace Game.Board.Build
             {
                 // The money check happens before the track is split, so a failed purchase leaves
                 // the board unchanged.
-                if (!CurrencyWallet.CanBuySempahore(semaphoreTypeNullable.Value))
+                if (!CurrencyWallet.CanBuySemaphore(semaphoreTypeNullable.Value))
                 {
                     ShowNoMoneyText(gridCell);
                     return;
@@ -434,7 +434,7 @@ namespace Game.Board.Build
             }
             else
             {
-                if (!CurrencyWallet.CanBuySempahore(newType))
+                if (!CurrencyWallet.CanBuySemaphore(newType))
                 {
                     ShowNoMoneyText(gridCell);
                     return;
