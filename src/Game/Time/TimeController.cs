@@ -144,9 +144,9 @@ namespace Game.Time
         /// 7:00 +  0 min = 7:01
         /// 7:02 + -5 min = 6:58
         /// </summary>
-        public static TimeSpan CeilToNextMinute(TimeSpan baze, TimeSpan offset)
+        public static TimeSpan CeilToNextMinute(TimeSpan baseTime, TimeSpan offset)
         {
-            TimeSpan time = (baze + offset);
+            TimeSpan time = (baseTime + offset);
             // Always adds a minute and drops seconds, even on an exact minute. Days are dropped
             // too: 1 day 2:03 gives 2:04.
             return new TimeSpan(time.Hours, time.Minutes + 1, 0);

@@ -51,16 +51,16 @@ namespace Game.Time
             // multiplier other than 0, 1, 5 or 25 is shown as normal speed.
             switch (this.TimeController.TimeMultiplier)
             {
-                case 0:
+                case TimeController.PauseMultiplier:
                     this.TimePause();
                     break;
-                case 1:
+                case TimeController.TimeNormalMultiplier:
                     this.TimeNormal();
                     break;
-                case 5:
+                case TimeController.TimeFastMultiplier:
                     this.TimeFast();
                     break;
-                case 25:
+                case TimeController.TimeFasterMultiplier:
                     this.TimeFaster();
                     break;
                 default:
