@@ -69,7 +69,7 @@ namespace Game
 
             if (typeToBuy is TypeToBuy.ConnectionUpgrade) {
                 upgrades.DisplayConnectionsForUpgrade();
-                GameController.NodeRepository.GetNodes().OfType<Semaphore>().ForEach(swich => swich.BoardSemaphore.Hide());
+                GameController.NodeRepository.GetNodes().OfType<Semaphore>().ForEach(semaphore => semaphore.BoardSemaphore.Hide());
             }
         }
         

@@ -35,7 +35,7 @@ namespace Game
                     case ConnectionBuyingAbility.NOK_INSUFFICIENT_FUNDS:
                         var buyPrice = $"${ConnectionBuyPrice(connection),0}";
                         connection.BoardConnection.DisplayBuyingPossible(buyPrice, ConnectionBuyingDetailLabel(connection));
-                        PossibleToBuyEnpoints(connection);
+                        PossibleToBuyEndpoints(connection);
                         var track = connection as Track;
                         if (track != null && track.Station != null && track.Station.StationSign != null && !track.Station.StationSign.SignEnabled)
                         {
@@ -55,7 +55,7 @@ namespace Game
             });
         }
 
-        static void PossibleToBuyEnpoints(Connection connection)
+        static void PossibleToBuyEndpoints(Connection connection)
         {
             connection.EndPoints.Where(point => point != null && point.GetBoardNode() != null).ForEach(point => point.GetBoardNode().PossibleToBuy());
         }
@@ -70,19 +70,19 @@ namespace Game
             NOK_INSUFFICIENT_FUNDS
         }
 
-        private ConnectionBuyingAbility ConnectionBuyingAbilityCheck(Connection conneciton)
+        private ConnectionBuyingAbility ConnectionBuyingAbilityCheck(Connection connection)
         {
-            if (conneciton == null)
+            if (connection == null)
             {
                 return ConnectionBuyingAbility.NOK_NULL;
             }
 
-            if (conneciton.Active)
+            if (connection.Active)
             {
                 return ConnectionBuyingAbility.NOK_ALREADY_BOUGHT;
             }
 
-            if (conneciton is Track track && track != null)
+            if (connection is Track track && track != null)
             {
                 if (track.Station == null)
                 {
@@ -101,14 +101,14 @@ namespace Game
                 }
             }
 
-            if (conneciton is AutoBlock autoBlock && autoBlock != null &&
+            if (connection is AutoBlock autoBlock && autoBlock != null &&
                 !boughtStations.SelectMany(station => parent.GameBoard.StationsTopology.NeighboursConnectionValues(station)).ToList()
                     .Contains(autoBlock))
             {
                 return ConnectionBuyingAbility.NOK_OUTSIDE_NEIGHBOURS;
             }
 
-            var buyPrice = ConnectionBuyPrice(conneciton);
+            var buyPrice = ConnectionBuyPrice(connection);
 
             if (parent.CryptoCurrencyWallet.MoneyAmount < buyPrice)
             {
@@ -177,7 +177,7 @@ namespace Game
                 return;
             }
             autoBlock.Active = true;
-            DeselectEnpoints(autoBlock);
+            DeselectEndpoints(autoBlock);
             ActivateEndpoints(autoBlock);
         }
 
@@ -190,11 +190,11 @@ namespace Game
             track.Active = true;
             possibleSigns.Remove(track.Station.StationSign);
             boughtStations.Add(track.Station);
-            DeselectEnpoints(track);
+            DeselectEndpoints(track);
             ActivateEndpoints(track);
         }
 
-        static void DeselectEnpoints(Connection connection)
+        static void DeselectEndpoints(Connection connection)
         {
             connection.EndPoints.Where(point => point != null && point.GetBoardNode() != null).ForEach(point => point.GetBoardNode().Deselect());
         }
