@@ -122,10 +122,10 @@ namespace Game
 
             public ScheduledTrain Load(ContractController contractController)
             {
-                var stations = visits.Select(savedVisit => savedVisit.Load()).ToList();
+                var stationVisits = visits.Select(savedVisit => savedVisit.Load()).ToList();
                 var vehicleList = vehicles.Select(savedVehicle => savedVehicle.Load()).ToList();
                 var loadedContract = contract?.Load(contractController);
-                var scheduledTrain = new ScheduledTrain(uuid, reportingNumber, maxSpeed, stations, vehicleList, prototype, loadedContract);
+                var scheduledTrain = new ScheduledTrain(uuid, reportingNumber, maxSpeed, stationVisits, vehicleList, prototype, loadedContract);
                 scheduledTrain.Origin = origin;
                 scheduledTrain.Destination = destination;
                 // Set again after the constructor, so the property ends up with the loaded

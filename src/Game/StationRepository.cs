@@ -32,9 +32,9 @@ namespace Game
             return stations[name];
         }
 
-        public Station GetStationByRef(char name)
+        public Station GetStationByRef(char stationRef)
         {
-            return stationsByRef[name];
+            return stationsByRef[stationRef];
         }
 
         public void Clear()

@@ -25,7 +25,7 @@ namespace Game.Schedule
         private float maxSpeed;
         private string origin;
         private string destination;
-        private List<StationVisit> Stations = new List<StationVisit>();
+        private List<StationVisit> Visits = new List<StationVisit>();
         private List<Vehicle> Vehicles = new List<Vehicle>();
         private bool prototype;
         private Contract.Contract contract;
@@ -62,7 +62,7 @@ namespace Game.Schedule
                 stationVisit = new StationVisit(arrivalTime, time, station, track, terminus);
             }
 
-            Stations.Add(stationVisit);
+            Visits.Add(stationVisit);
             return this;
         }
 
@@ -103,7 +103,7 @@ namespace Game.Schedule
                 stationVisit = new StationVisit(time, station, track);
             }
 
-            Stations.Add(stationVisit);
+            Visits.Add(stationVisit);
             return this;
         }
 
@@ -241,14 +241,13 @@ namespace Game.Schedule
         /// </summary>
         public ScheduledTrain Build()
         {
-            var scheduledTrain = new ScheduledTrain(null, reportingNumber, maxSpeed, Stations, Vehicles, prototype, contract)
+            return new ScheduledTrain(null, reportingNumber, maxSpeed, Visits, Vehicles, prototype, contract)
             {
                 Destination = this.destination,
                 Origin = this.origin,
                 OrdinalInContract = this.ordinalInContract,
                 KeepAtTerminus = keepAtTerminus
             };
-            return scheduledTrain;
         }
     }
 }

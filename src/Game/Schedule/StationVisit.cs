@@ -44,7 +44,7 @@ namespace Game.Schedule
         private bool firstVisit;
         public bool Departed;
         
-        public StationVisit(TimeSpan @from, TimeSpan to, Station station, Track track, bool terminus, RailroadDirection? direction = null)
+        public StationVisit(TimeSpan from, TimeSpan to, Station station, Track track, bool terminus, RailroadDirection? direction = null)
         {
             From = from;
             To = to;

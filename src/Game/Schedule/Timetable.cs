@@ -88,9 +88,9 @@ namespace Game.Schedule
         {
             // The sequence is materialised once so it is enumerated a single time for both the
             // list and the repository.
-            var enumerable = levelScheduledTrains as ScheduledTrain[] ?? levelScheduledTrains.ToArray();
-            scheduledTrains = new List<ScheduledTrain>(enumerable);
-            GameController.ScheduledTrainRepository.SetTrains(enumerable);
+            var trains = levelScheduledTrains as ScheduledTrain[] ?? levelScheduledTrains.ToArray();
+            scheduledTrains = new List<ScheduledTrain>(trains);
+            GameController.ScheduledTrainRepository.SetTrains(trains);
             sorted = false;
             dispatchedIdx = -1;
         }
