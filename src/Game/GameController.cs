@@ -200,9 +200,9 @@ namespace Game
             }
         }
 
-        public void ShowNextLevelDialog(long milis)
+        public void ShowNextLevelDialog(long millis)
         {
-            Invoke("ShowNextLevelDialog", milis / 1000f);
+            Invoke("ShowNextLevelDialog", millis / 1000f);
         }
 
         public void ShowGameOverDialog()

@@ -119,10 +119,10 @@ namespace Game.Level {
 			//DEJVICE STATION tracks
 			Switch dejviceEasternSwitch = ((dejviceEasternTrack.EndPoints[1] as Semaphore)?.East as Track)?.EndPoints[1] as Switch;
 			ActivateSwitch(dejviceEasternSwitch);
-			Track dejviceTunelTrack = dejviceEasternSwitch.Connections
+			Track dejviceTunnelTrack = dejviceEasternSwitch.Connections
 				.First(connection => connection.HeadingFrom(dejviceEasternSwitch) == RailroadDirection.East) as Track;
-			if (dejviceTunelTrack != null) {
-				ActivateTrack((dejviceTunelTrack.EndPoints[1] as Semaphore)?.East as Track);
+			if (dejviceTunnelTrack != null) {
+				ActivateTrack((dejviceTunnelTrack.EndPoints[1] as Semaphore)?.East as Track);
 			}
 			
 			ActivateSwitch(((dejviceEasternTrack.EndPoints[1] as Semaphore)?.East as Track)?.EndPoints[1] as Switch);

@@ -33,9 +33,7 @@ namespace Game.Level
         /// </summary>
         public List<ScheduledTrain> CreateTimetable(Dictionary<string, Game.Railroad.Station> stations)
         {
-            var timetable = new List<ScheduledTrain>();
-
-            return timetable;
+            return new List<ScheduledTrain>();
         }
 
         public string Name => "tutorial2";

@@ -29,8 +29,7 @@ namespace Game.Level
 
         public List<ScheduledTrain> CreateTimetable(Dictionary<string, Station> stations)
         {
-            var timetable = new List<ScheduledTrain>();
-            return timetable;
+            return new List<ScheduledTrain>();
         }
 
         public void Start()
