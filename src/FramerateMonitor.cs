@@ -8,11 +8,11 @@ public class FramerateMonitor : UserReportingMonitor
 	public float MinimumFramerate = 15;
 	void Update ()
 	{
-		var humanWatchableRate = Time.deltaTime;
+		var frameTime = Time.deltaTime;
 		// Time accumulates only while the frame rate is below the minimum, and a single fast frame
 		// resets it. At 10 fps, a report follows after about 10 s.
-		if (1 / humanWatchableRate < MinimumFramerate)
-			duration += humanWatchableRate;
+		if (1 / frameTime < MinimumFramerate)
+			duration += frameTime;
 		else
 			duration = 0;
 		if (duration > MaximumDurationInSeconds) {
