@@ -60,8 +60,8 @@ namespace Game.Contract {
             AutoAccept = true;
         }
 
-        private void LevelStarted(object[] arg0) {
-            var definition = (LevelDefinition)arg0[0];
+        private void LevelStarted(object[] args) {
+            var definition = (LevelDefinition)args[0];
 
             if (GameController.StationRepository.GetStations().Any()) {
                 noReverseDistances.ConstructWithoutReversing(GameBoard.StationsTopology);
