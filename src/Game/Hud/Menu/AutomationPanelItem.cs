@@ -192,9 +192,9 @@ namespace Game.Hud.Menu
 
         public void NewNodeItem(IAutomationEntry<Railroad.IAutomatable> automationEntry)
         {
-            AutomationNodeItem newNodeItemI =
+            AutomationNodeItem newNodeItem =
                 Instantiate(AutomationNodeItem, NodeItems.transform, false);
-            newNodeItemI.AutomationEntry = automationEntry;
+            newNodeItem.AutomationEntry = automationEntry;
         }
 
         [UsedImplicitly]
@@ -266,10 +266,10 @@ namespace Game.Hud.Menu
 
         private void RecreateEntries()
         {
-            IEnumerator<IAutomationEntry<Railroad.IAutomatable>> enumerator = trainAutomation.Entries.GetEnumerator();
+            IEnumerator<IAutomationEntry<Railroad.IAutomatable>> entriesIterator = trainAutomation.Entries.GetEnumerator();
             foreach (Transform nodeItem in NodeItems.transform)
             {
-                if (!enumerator.MoveNext())
+                if (!entriesIterator.MoveNext())
                 {
                     // Destroy is deferred to frame end, so removing children while iterating the
                     // transform is fine here.
@@ -277,15 +277,15 @@ namespace Game.Hud.Menu
                     continue;
                 }
 
-                nodeItem.GetComponent<AutomationNodeItem>().AutomationEntry = enumerator.Current;
+                nodeItem.GetComponent<AutomationNodeItem>().AutomationEntry = entriesIterator.Current;
             }
 
-            while (enumerator.MoveNext())
+            while (entriesIterator.MoveNext())
             {
-                NewNodeItem(enumerator.Current);
+                NewNodeItem(entriesIterator.Current);
             }
 
-            enumerator.Dispose();
+            entriesIterator.Dispose();
         }
 
         /// <summary>
