@@ -134,8 +134,8 @@ namespace Game.Hud {
                 foreach (var doneVisit in train.Stops) {
                     // When nothing matches, Remove is called with null; that removes nothing
                     // because no visit in the list is null.
-                    var i = allScheduled.FirstOrDefault(scheduledVisit => scheduledVisit.Station == doneVisit.Station && doneVisit.Departed);
-                    allScheduled.Remove(i);
+                    var matchedVisit = allScheduled.FirstOrDefault(scheduledVisit => scheduledVisit.Station == doneVisit.Station && doneVisit.Departed);
+                    allScheduled.Remove(matchedVisit);
                 }
                 return allScheduled.FirstOrDefault();
             }
@@ -210,9 +210,9 @@ namespace Game.Hud {
                 destinationList.Add(node);
             });
             if (viewable.Destination != null) {
-                var desinationNode = Instantiate(DestinationLinePrefab, transform, false).GetComponent<Destination>();
-                desinationNode.SetCustomDestination("<i>continues to</i> " + viewable.Destination);
-                destinationList.Add(desinationNode);
+                var destinationNode = Instantiate(DestinationLinePrefab, transform, false).GetComponent<Destination>();
+                destinationNode.SetCustomDestination("<i>continues to</i> " + viewable.Destination);
+                destinationList.Add(destinationNode);
             }
             
             if (destinationList.Any()) {
@@ -253,23 +253,23 @@ namespace Game.Hud {
                         SetFocusHighlight(viewables.Last());
                     }
 
-                    var contractedStopDestinations = train.Schedule.Contract;
+                    var contract = train.Schedule.Contract;
                     var remainingStarts = train.Stops.Select(visit => visit.Station).ToList();
 
                     // Remove takes out one match at a time, so a station used both as origin and
                     // as destination needs two stops before both count as reached.
-                    if (!remainingStarts.Remove(contractedStopDestinations.Origin.Station)) {
-                        viewables.Add(new Destination.ContractedStationVisitViewable(contractedStopDestinations.Origin));
+                    if (!remainingStarts.Remove(contract.Origin.Station)) {
+                        viewables.Add(new Destination.ContractedStationVisitViewable(contract.Origin));
                         SetFocusHighlight(viewables.Last());
                     }
 
-                    if (contractedStopDestinations.MandatoryStop != null && !remainingStarts.Remove(contractedStopDestinations.MandatoryStop.Station)) {
-                        viewables.Add(new Destination.ContractedStationVisitViewable(contractedStopDestinations.MandatoryStop));
+                    if (contract.MandatoryStop != null && !remainingStarts.Remove(contract.MandatoryStop.Station)) {
+                        viewables.Add(new Destination.ContractedStationVisitViewable(contract.MandatoryStop));
                         SetFocusHighlight(viewables.Last());
                     }
 
-                    if (!remainingStarts.Remove(contractedStopDestinations.Destination.Station)) {
-                        viewables.Add(new Destination.ContractedStationVisitViewable(contractedStopDestinations.Destination));
+                    if (!remainingStarts.Remove(contract.Destination.Station)) {
+                        viewables.Add(new Destination.ContractedStationVisitViewable(contract.Destination));
                         SetFocusHighlight(viewables.Last());
                     }
                     
