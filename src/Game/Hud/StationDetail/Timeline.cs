@@ -87,7 +87,7 @@ namespace Game.Hud.StationDetail
             // A waiting train counts as badly delayed once its prepare time is more than ten
             // minutes past; only the oldest one gets the alert.
             var badlyDelayedTrain = Station.WaitingTrains
-                .Where(train => train.PrepareTime < TimeController.CurrentTime - TimeSpan.FromMinutes(10))
+                .Where(train => train.PrepareTime < TimeController.CurrentTime - tenMinutes)
                 .OrderBy(train => train.PrepareTime)
                 .FirstOrDefault();
             if (badlyDelayedTrain != null)
@@ -188,10 +188,10 @@ namespace Game.Hud.StationDetail
                     // Throws if a visit's track number has no row, so platforms must be rebuilt
                     // whenever the station's tracks change.
                     var parent = platforms[visit.Key.Track.StationNumber].PlatformLine; 
-                    var component = Instantiate(TrainVisitPrefab, parent.transform, false).GetComponent<TrainVisit>(); // next outwards: parent must not be world space
-                    component.Init(this, visit.Value, visit.Key);
+                    var trainVisit = Instantiate(TrainVisitPrefab, parent.transform, false).GetComponent<TrainVisit>(); // next outwards: parent must not be world space
+                    trainVisit.Init(this, visit.Value, visit.Key);
 
-                    displayedVisits[visit.Key] = component;
+                    displayedVisits[visit.Key] = trainVisit;
                 });
 
             displayedVisits.Where(pair => pair.Value.transform.parent != platforms[pair.Key.Track.StationNumber].PlatformLine.transform) // orphaned visit, because the train is no longer scheduled to reach the station
