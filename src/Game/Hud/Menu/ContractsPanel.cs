@@ -74,10 +74,10 @@ namespace Game.Hud.Menu
 
             // Removal happens after the pass so the dictionary is not changed while being
             // searched.
-            nonUpdatedContracts.ForEach(i =>
+            nonUpdatedContracts.ForEach(contractNumber =>
             {
-                showedContracts[i].Clear();
-                showedContracts.Remove(i);
+                showedContracts[contractNumber].Clear();
+                showedContracts.Remove(contractNumber);
             });
         }
 

@@ -29,10 +29,10 @@ namespace Game.Hud.Menu
 				nonUpdatedTrains.Remove(trainLike.Id);
 				any = true;
 			});
-			nonUpdatedTrains.ForEach(reportingNumber =>
+			nonUpdatedTrains.ForEach(id =>
 			{
-				items[reportingNumber].Clear();
-				items.Remove(reportingNumber);
+				items[id].Clear();
+				items.Remove(id);
 			});
 			ZeroText.gameObject.SetActive(!any);
 		}
