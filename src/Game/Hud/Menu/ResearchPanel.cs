@@ -34,16 +34,16 @@ namespace Game.Hud.Menu
 		{
 			using (IEnumerator<ResearchController.ResearchItem> itemEnumerator = ResearchController.GetResearchItemsByCategory(category).GetEnumerator())
 			{
-				bool first = false;
+				bool atArrow = false;
 				bool destroy = false;
 				foreach (Transform child in categoryHolder.transform)
 				{
 					// Odd positions are arrows. Each is kept while items remain and destroyed once
 					// they run out. Destroy is deferred, so iterating the transform is not
 					// disturbed.
-					if (first)
+					if (atArrow)
 					{
-						first = false;
+						atArrow = false;
 						if (destroy)
 							Destroy(child.gameObject);
 						continue;
@@ -62,7 +62,7 @@ namespace Game.Hud.Menu
 						Destroy(child.gameObject);
 						destroy = true;
 					}
-					first = true;
+					atArrow = true;
 				}
 				
 				while (itemEnumerator.MoveNext())
