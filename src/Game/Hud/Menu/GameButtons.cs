@@ -321,7 +321,7 @@ namespace Game.Hud.Menu
 			SecondaryButtonsPanel.SetActive(false);
 		}
 
-		private void ResearchCompleted(object[] arg0)
+		private void ResearchCompleted(object[] args)
 		{
 			// Set only when ResearchComplete fires.
 			TrainsButton.interactable = ResearchController.HasResearched(ResearchController.Research.NotificationTrains);
