@@ -60,7 +60,6 @@ namespace Game.Hud.StationDetail
                 {
                     if (train.NextStation() == displayedVisit || (realVisit != null && realVisit == train.LastStation)) // train currently on the track leading to station, or just departed from it
                     {
-                        var currentTime = GameController.Current.TimeController.CurrentTime;
                         if (displayedVisit.Terminus || displayedVisit.NonStop)
                             return DisplayState.PRESENT;
                         if (realVisit != null && realVisit.Departed) // Can't happen?
