@@ -57,7 +57,7 @@ namespace Game.Hud
         /// <summary>
         /// Shows modal dialog and pauses the game.
         /// 
-        /// This dialog can have sktup button and both buttons will perform any action
+        /// This dialog can have skip button and both buttons will perform any action
         /// passed in continueAction and skipAction parameters.
         /// </summary>
         public void ShowModalDialog(string title, string text, string continueText, Action continueAction, string skipText = null, Action skipAction = null, bool hideModal = true)
