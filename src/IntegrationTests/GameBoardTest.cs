@@ -32,7 +32,7 @@ namespace IntegrationTests
 		}
 
 		[UnityTest]
-		public System.Collections.IEnumerator SplitTracHorizontalkWithSemaphore()
+		public System.Collections.IEnumerator SplitTrackHorizontalWithSemaphore()
 		{
 			SetupScene();
 			GameController.GameBoard.ActivateAll();
@@ -95,10 +95,10 @@ namespace IntegrationTests
 			nodesCount += 2;
 			Assert.AreEqual(nodesCount, NodeRepository.GetNodes().Count);
 
-			BoardTrack trackLeft = GetBoardTrackFromGrid(5, 18);
-			BoardTrack trackRight = GetBoardTrackFromGrid(7, 18);
+			BoardTrack trackBelow = GetBoardTrackFromGrid(5, 18);
+			BoardTrack trackAbove = GetBoardTrackFromGrid(7, 18);
 
-			Assert.AreNotEqual(trackLeft, trackRight);
+			Assert.AreNotEqual(trackBelow, trackAbove);
 
 			yield return null;
 		}
