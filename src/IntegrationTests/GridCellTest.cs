@@ -268,7 +268,7 @@ namespace IntegrationTests
 		}
 
 		[UnityTest]
-		public System.Collections.IEnumerator TestCanBuildNewTrackHere2()
+		public System.Collections.IEnumerator TestCanBuildNewTrackHereBetweenDiagonals()
 		{
 			SetupScene();
 			GameController.GameBoard.ActivateAll();
