@@ -71,7 +71,7 @@ namespace IntegrationTests
             yield return RightClick();
             yield return new WaitForEndOfFrame();
             TestEndOfTrack(2, 6, GridDirection.Se);
-            TestCellTrack(2, 7, (char)0);
+            TestCellTrack(2, 7, '\0');
             Assert.AreEqual(0, wallet.MoneyAmount);
             yield return null;
         }
@@ -90,7 +90,7 @@ namespace IntegrationTests
             yield return RightClick();
             yield return new WaitForEndOfFrame();
             TestCellTrack(3, 5, '-');
-            TestCellTrack(2, 6, (char)0);
+            TestCellTrack(2, 6, '\0');
             Assert.AreEqual(500, wallet.MoneyAmount);
             yield return null;
         }
@@ -146,7 +146,7 @@ namespace IntegrationTests
             SetupScene();
             // 12000 in total: the manual semaphore takes 2000, and the upgrade to auto then takes
             // the remaining 10000, which is the difference from the full auto price.
-            wallet.InitWallet(InitialAmount + 2000);
+            wallet.InitWallet(InitialAmount + CryptoCurrencyWallet.SemaphoreManualBuyUnitPrice);
             GameController.LevelController.SwitchToBuildMode();
             GameController.GameGrid.SetTypeToBuild(GameGrid.TypeToBuild.ManualSemaphore);
             yield return LeftClick(3, 5);
