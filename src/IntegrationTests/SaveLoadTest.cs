@@ -34,7 +34,7 @@ namespace IntegrationTests
         public IEnumerator TestSimpleLoad()
         {
             SetupScene();
-            nodesCount = 25;
+            nodesCount = InitialNodesCount;
 
             Assert.AreEqual(nodesCount, NodeRepository.GetNodes().Count);
             SaveLoad();
@@ -210,7 +210,7 @@ namespace IntegrationTests
         public IEnumerator TestUnfinishedTrackLoad()
         {
             SetupScene();
-            nodesCount = 25;
+            nodesCount = InitialNodesCount;
 
             Assert.AreEqual(nodesCount, NodeRepository.GetNodes().Count);
             GameController.LevelController.SwitchToBuildMode();
@@ -240,7 +240,7 @@ namespace IntegrationTests
         public IEnumerator TestMultipleGridPointsLoad()
         {
             SetupScene();
-            nodesCount = 25;
+            nodesCount = InitialNodesCount;
 
             Assert.AreEqual(nodesCount, NodeRepository.GetNodes().Count);
             GameController.LevelController.SwitchToBuildMode();
@@ -270,7 +270,7 @@ namespace IntegrationTests
         {
             SetupScene();
 
-            nodesCount = 25;
+            nodesCount = InitialNodesCount;
 
             Assert.AreEqual(nodesCount, NodeRepository.GetNodes().Count);
 
@@ -317,7 +317,7 @@ namespace IntegrationTests
         public IEnumerator TestJoinTracksNormalizing()
         {
             SetupScene();
-            nodesCount = 25;
+            nodesCount = InitialNodesCount;
 
             Assert.AreEqual(nodesCount, NodeRepository.GetNodes().Count);
             GameController.LevelController.SwitchToBuildMode();
