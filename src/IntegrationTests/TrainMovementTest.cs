@@ -43,14 +43,14 @@ namespace IntegrationTests {
             // Waiting one frame lets the activated elements register before paths are requested.
             yield return new WaitForEndOfFrame();
 
-            Node semaforeFrom = GameController.NodeRepository.GetNodeByName("Node:Semaphore:15:3");
+            Node semaphoreFrom = GameController.NodeRepository.GetNodeByName("Node:Semaphore:15:3");
             Node autoBlockFrom = GameController.NodeRepository.GetNodeByName("Node:AutoBlock:10:3");
             Node semaphoreGiving = GameController.NodeRepository.GetNodeByName("Node:Semaphore:10:3");
             Node trackToGo = GameController.NodeRepository.GetNodeByName("Node:Track:2:1,3-6,3");
 
             // Both paths must be set before the train is added: one from the entry signal to the
             // auto block, and one from the signal beyond it to the target track.
-            Assert.IsNotNull(GameController.Interlocking.CreatePath(semaforeFrom as Semaphore, autoBlockFrom as Connection, false));
+            Assert.IsNotNull(GameController.Interlocking.CreatePath(semaphoreFrom as Semaphore, autoBlockFrom as Connection, false));
             Assert.IsNotNull(GameController.Interlocking.CreatePath(semaphoreGiving as Semaphore, trackToGo as Connection, false));
 
             // Two frames pass so that the interlocking can apply both paths before the timetable
@@ -60,17 +60,17 @@ namespace IntegrationTests {
 
             Assert.AreEqual(3, StationRepository.GetStationsCount());
 
-            Station stationA = StationRepository.GetStationByName("Coach Yard");
-            Station stationD = StationRepository.GetStationByName("Central");
+            Station coachYard = StationRepository.GetStationByName("Coach Yard");
+            Station central = StationRepository.GetStationByName("Central");
 
-            Assert.NotNull(stationA);
-            Assert.NotNull(stationD);
+            Assert.NotNull(coachYard);
+            Assert.NotNull(central);
             
             // The train enters at time zero heading west, passes first through Central and then
             // Coach Yard, on track 1 of each.
             var sched = new ScheduledTrainBuilder("Os 1000", new TimeSpan(0, 0, 0), RailroadDirection.West)
-                .WithPass(stationD, trackNumber:1)
-                .WithPass(stationA, trackNumber:1)
+                .WithPass(central, trackNumber:1)
+                .WithPass(coachYard, trackNumber:1)
                 .HavingLocomotive()
                 .HavingPassengerCars(2)
                 .Build();
@@ -98,12 +98,12 @@ namespace IntegrationTests {
             GameController.GameBoard.ActivateAll();
             yield return new WaitForEndOfFrame();
 
-            Node semaforeFrom = GameController.NodeRepository.GetNodeByName("Node:Semaphore:6:3");
+            Node semaphoreFrom = GameController.NodeRepository.GetNodeByName("Node:Semaphore:6:3");
             Node autoBlockFrom = GameController.NodeRepository.GetNodeByName("Node:AutoBlock:10:3");
             Node semaphoreGiving = GameController.NodeRepository.GetNodeByName("Node:Semaphore:13:3");
             Node trackToGo = GameController.NodeRepository.GetNodeByName("Node:Track:2:15,3-20,3");
 
-            Assert.IsNotNull(GameController.Interlocking.CreatePath(semaforeFrom as Semaphore, autoBlockFrom as Connection, false));
+            Assert.IsNotNull(GameController.Interlocking.CreatePath(semaphoreFrom as Semaphore, autoBlockFrom as Connection, false));
             Assert.IsNotNull(GameController.Interlocking.CreatePath(semaphoreGiving as Semaphore, trackToGo as Connection, false));
 
             yield return new WaitForEndOfFrame();
@@ -111,15 +111,15 @@ namespace IntegrationTests {
 
             Assert.AreEqual(3, StationRepository.GetStationsCount());
 
-            Station stationA = StationRepository.GetStationByName("Coach Yard");
-            Station stationD = StationRepository.GetStationByName("Central");
+            Station coachYard = StationRepository.GetStationByName("Coach Yard");
+            Station central = StationRepository.GetStationByName("Central");
 
-            Assert.NotNull(stationA);
-            Assert.NotNull(stationD);
+            Assert.NotNull(coachYard);
+            Assert.NotNull(central);
             
             var sched = new ScheduledTrainBuilder("Os 1000", new TimeSpan(0, 0, 0), RailroadDirection.East)
-                .WithPass(stationA, trackNumber:1)
-                .WithPass(stationD, trackNumber:1)
+                .WithPass(coachYard, trackNumber:1)
+                .WithPass(central, trackNumber:1)
                 .HavingLocomotive()
                 .HavingPassengerCars(2)
                 .Build();
@@ -148,27 +148,27 @@ namespace IntegrationTests {
 
             // This test starts from the signal on row 0, so the route has to cross the vertical
             // switch to reach row 3 while still heading east.
-            Node semaforeFrom = GameController.NodeRepository.GetNodeByName("Node:Semaphore:6:0");
+            Node semaphoreFrom = GameController.NodeRepository.GetNodeByName("Node:Semaphore:6:0");
             Node autoBlockFrom = GameController.NodeRepository.GetNodeByName("Node:AutoBlock:10:3");
             Node semaphoreGiving = GameController.NodeRepository.GetNodeByName("Node:Semaphore:13:3");
             Node trackToGo = GameController.NodeRepository.GetNodeByName("Node:Track:2:15,3-20,3");
 
-            Assert.IsNotNull(GameController.Interlocking.CreatePath(semaforeFrom as Semaphore, autoBlockFrom as Connection, false));
+            Assert.IsNotNull(GameController.Interlocking.CreatePath(semaphoreFrom as Semaphore, autoBlockFrom as Connection, false));
             Assert.IsNotNull(GameController.Interlocking.CreatePath(semaphoreGiving as Semaphore, trackToGo as Connection, false));
 
             yield return new WaitForEndOfFrame();
 
             Assert.AreEqual(3, StationRepository.GetStationsCount());
 
-            Station stationA = StationRepository.GetStationByName("East End");
-            Station stationD = StationRepository.GetStationByName("Central");
+            Station eastEnd = StationRepository.GetStationByName("East End");
+            Station central = StationRepository.GetStationByName("Central");
 
-            Assert.NotNull(stationA);
-            Assert.NotNull(stationD);
+            Assert.NotNull(eastEnd);
+            Assert.NotNull(central);
             
             var sched = new ScheduledTrainBuilder("Os 1000", new TimeSpan(0, 0, 0), RailroadDirection.East)
-                .WithPass(stationA, trackNumber:1)
-                .WithPass(stationD, trackNumber:1)
+                .WithPass(eastEnd, trackNumber:1)
+                .WithPass(central, trackNumber:1)
                 .HavingLocomotive()
                 .HavingPassengerCars(2)
                 .Build();
@@ -193,24 +193,24 @@ namespace IntegrationTests {
 
             // Only one path is set, from the row 0 signal to the westward track, so the train has
             // to reverse direction at the switch.
-            Node semaforeFrom = GameController.NodeRepository.GetNodeByName("Node:Semaphore:6:0");
+            Node semaphoreFrom = GameController.NodeRepository.GetNodeByName("Node:Semaphore:6:0");
             Node trackToGo = GameController.NodeRepository.GetNodeByName("Node:Track:2:1,3-6,3");
 
-            Assert.IsNotNull(GameController.Interlocking.CreatePath(semaforeFrom as Semaphore, trackToGo as Connection, false));
+            Assert.IsNotNull(GameController.Interlocking.CreatePath(semaphoreFrom as Semaphore, trackToGo as Connection, false));
 
             yield return new WaitForEndOfFrame();
 
             Assert.AreEqual(3, StationRepository.GetStationsCount());
 
-            Station stationA = StationRepository.GetStationByName("East End");
-            Station stationD = StationRepository.GetStationByName("Coach Yard");
+            Station eastEnd = StationRepository.GetStationByName("East End");
+            Station coachYard = StationRepository.GetStationByName("Coach Yard");
 
-            Assert.NotNull(stationA);
-            Assert.NotNull(stationD);
+            Assert.NotNull(eastEnd);
+            Assert.NotNull(coachYard);
             
             var sched = new ScheduledTrainBuilder("Os 1000", new TimeSpan(0, 0, 0), RailroadDirection.East)
-                .WithPass(stationA, trackNumber:1)
-                .WithPass(stationD, trackNumber:1)
+                .WithPass(eastEnd, trackNumber:1)
+                .WithPass(coachYard, trackNumber:1)
                 .HavingLocomotive()
                 .HavingPassengerCars(2)
                 .Build();
