@@ -53,42 +53,42 @@ namespace IntegrationTests
             SetupScene();
             yield return new WaitForEndOfFrame();
             Assert.AreEqual(2, StationRepository.GetStationsCount());
-            var station1 = StationRepository.GetStationByName("West End");
-            var station2 = StationRepository.GetStationByName("Central");
+            var westEnd = StationRepository.GetStationByName("West End");
+            var central = StationRepository.GetStationByName("Central");
 
-            Assert.NotNull(station1);
-            Assert.NotNull(station2);
+            Assert.NotNull(westEnd);
+            Assert.NotNull(central);
 
-            var scheduledTrain1 = new ScheduledTrainBuilder("Os 1000", new TimeSpan(8, 0, 0), railroadDirection)
-                .WithStop(station2, 2)
+            var scheduledTrain = new ScheduledTrainBuilder("Os 1000", new TimeSpan(8, 0, 0), railroadDirection)
+                .WithStop(central, 2)
                 .HavingLocomotive()
                 .HavingPassengerCars(2)
                 .Build();
 
-            GameController.Timetable.AddTrain(scheduledTrain1);
+            GameController.Timetable.AddTrain(scheduledTrain);
 
             yield return new WaitForEndOfFrame();
 
-            var train1 = GameController.TrainController.GetTrainBySchedule(scheduledTrain1);
+            var train = GameController.TrainController.GetTrainBySchedule(scheduledTrain);
             // Speeds up game time so the scheduled train arrives within a reasonable number of
             // frames.
             GameController.TimeController.TimeFaster();
 
             //wait unit loco active
 
-            Assert.IsTrue(train1.CanDetachLocomotive());
-            GameController.TrainController.DetachLocomotive(train1);
+            Assert.IsTrue(train.CanDetachLocomotive());
+            GameController.TrainController.DetachLocomotive(train);
 
             yield return new WaitForEndOfFrame();
 
             // Once the head locomotive is detached, only the two passenger cars stay in the
             // original train.
-            Assert.IsTrue(train1.Vehicles[0] is PassengerCar);
-            Assert.IsTrue(train1.Vehicles[1] is PassengerCar);
+            Assert.IsTrue(train.Vehicles[0] is PassengerCar);
+            Assert.IsTrue(train.Vehicles[1] is PassengerCar);
 
             // First throws if no other train shares the head, which means the detach did not split
             // off a new train.
-            var detached = train1.Head.Trains.First(t => t != train1);
+            var detached = train.Head.Trains.First(t => t != train);
             Assert.AreEqual(detached.Direction, railroadDirection);
 
             // The test waits until the detached locomotive has stopped, so a locomotive that never
@@ -106,24 +106,24 @@ namespace IntegrationTests
             SetupScene();
             yield return new WaitForEndOfFrame();
             Assert.AreEqual(2, StationRepository.GetStationsCount());
-            var station1 = StationRepository.GetStationByName("West End");
-            var station2 = StationRepository.GetStationByName("Central");
+            var westEnd = StationRepository.GetStationByName("West End");
+            var central = StationRepository.GetStationByName("Central");
 
-            Assert.NotNull(station1);
-            Assert.NotNull(station2);
+            Assert.NotNull(westEnd);
+            Assert.NotNull(central);
 
-            var scheduledTrain1 = new ScheduledTrainBuilder("Os 1000", new TimeSpan(8, 0, 0),
+            var scheduledTrain = new ScheduledTrainBuilder("Os 1000", new TimeSpan(8, 0, 0),
                     RailroadDirection.East)
-                .WithStop(station2, 2)
+                .WithStop(central, 2)
                 .HavingLocomotive()
                 .HavingPassengerCars(2)
                 .Build();
 
-            GameController.Timetable.AddTrain(scheduledTrain1);
+            GameController.Timetable.AddTrain(scheduledTrain);
 
             yield return new WaitForEndOfFrame();
 
-            var train1 = GameController.TrainController.GetTrainBySchedule(scheduledTrain1);
+            var train = GameController.TrainController.GetTrainBySchedule(scheduledTrain);
 
             // A free locomotive on Central track 2 facing West moves toward the scheduled train on
             // that same track.
@@ -156,22 +156,22 @@ namespace IntegrationTests
             do
             {
                 yield return null;
-            } while (train1.Vehicles.OfType<Locomotive>().Count() < 2);
+            } while (train.Vehicles.OfType<Locomotive>().Count() < 2);
 
-            Assert.IsTrue(train1.Vehicles[0] is Locomotive);
-            Assert.IsTrue(train1.Vehicles[1] is PassengerCar);
-            Assert.IsTrue(train1.Vehicles[2] is PassengerCar);
+            Assert.IsTrue(train.Vehicles[0] is Locomotive);
+            Assert.IsTrue(train.Vehicles[1] is PassengerCar);
+            Assert.IsTrue(train.Vehicles[2] is PassengerCar);
             // The coupled locomotive ends up at the rear and the train takes its West direction,
             // the opposite of the East schedule.
-            Assert.IsTrue(train1.Vehicles[3] is Locomotive);
+            Assert.IsTrue(train.Vehicles[3] is Locomotive);
 
-            Assert.AreEqual(RailroadDirection.West, train1.Direction);
+            Assert.AreEqual(RailroadDirection.West, train.Direction);
 
             yield return new WaitForEndOfFrame();
             do
             {
                 yield return null;
-            } while (train1.CurrentSpeed > 0);
+            } while (train.CurrentSpeed > 0);
         }
 
 
@@ -193,48 +193,48 @@ namespace IntegrationTests
             SetupScene();
             yield return new WaitForEndOfFrame();
             Assert.AreEqual(2, StationRepository.GetStationsCount());
-            var station1 = StationRepository.GetStationByName("West End");
-            var station2 = StationRepository.GetStationByName("Central");
+            var westEnd = StationRepository.GetStationByName("West End");
+            var central = StationRepository.GetStationByName("Central");
 
-            Assert.NotNull(station1);
-            Assert.NotNull(station2);
+            Assert.NotNull(westEnd);
+            Assert.NotNull(central);
 
             // Starts one second earlier than the other schedules and only passes the station, with
             // a locomotive at each end.
-            var scheduledTrain1 =
+            var scheduledTrain =
                 new ScheduledTrainBuilder("Os 1000",
                         new TimeSpan(7, 59, 59), railroadDirection)
-                    .WithPass(station2, 2)
+                    .WithPass(central, 2)
                     .HavingLocomotive()
                     .HavingPassengerCars(2)
                     .HavingLocomotive()
                     .Build();
 
-            GameController.Timetable.AddTrain(scheduledTrain1);
+            GameController.Timetable.AddTrain(scheduledTrain);
 
             yield return new WaitForEndOfFrame();
 
-            var train1 = GameController.TrainController.GetTrainBySchedule(scheduledTrain1);
+            var train = GameController.TrainController.GetTrainBySchedule(scheduledTrain);
             GameController.TimeController.TimeFaster();
 
             // The detach is tried only after the train has come to a stop.
             do
             {
                 yield return null;
-            } while (train1.CurrentSpeed > 0);
+            } while (train.CurrentSpeed > 0);
 
             //wait unit loco active
             yield return new WaitForEndOfFrame();
-            Assert.IsTrue(train1.CanDetachLocomotive());
-            GameController.TrainController.DetachLocomotive(train1);
+            Assert.IsTrue(train.CanDetachLocomotive());
+            GameController.TrainController.DetachLocomotive(train);
 
             yield return new WaitForEndOfFrame();
 
-            Assert.IsTrue(train1.Vehicles[0] is Locomotive);
-            Assert.IsTrue(train1.Vehicles[1] is PassengerCar);
-            Assert.IsTrue(train1.Vehicles[2] is PassengerCar);
+            Assert.IsTrue(train.Vehicles[0] is Locomotive);
+            Assert.IsTrue(train.Vehicles[1] is PassengerCar);
+            Assert.IsTrue(train.Vehicles[2] is PassengerCar);
 
-            var detached = train1.Head.Trains.First(t => t != train1);
+            var detached = train.Head.Trains.First(t => t != train);
             // The detached pusher faces opposite to the train, since it sat at the rear.
             Assert.AreEqual(detached.Direction, railroadDirection.Opposite());
 
@@ -251,38 +251,38 @@ namespace IntegrationTests
             SetupScene();
             yield return new WaitForEndOfFrame();
             Assert.AreEqual(2, StationRepository.GetStationsCount());
-            var station1 = StationRepository.GetStationByName("West End");
-            var station2 = StationRepository.GetStationByName("Central");
+            var westEnd = StationRepository.GetStationByName("West End");
+            var central = StationRepository.GetStationByName("Central");
 
-            Assert.NotNull(station1);
-            Assert.NotNull(station2);
+            Assert.NotNull(westEnd);
+            Assert.NotNull(central);
             var railroadDirection = RailroadDirection.East;
-            var scheduledTrain1 =
+            var scheduledTrain =
                 new ScheduledTrainBuilder("Os 1000",
                         new TimeSpan(7, 59, 59), railroadDirection)
-                    .WithPass(station2, 1)
+                    .WithPass(central, 1)
                     .HavingLocomotive()
                     .HavingPassengerCars(2)
                     .Build();
 
-            GameController.Timetable.AddTrain(scheduledTrain1);
+            GameController.Timetable.AddTrain(scheduledTrain);
 
             yield return new WaitForEndOfFrame();
 
-            var train1 = GameController.TrainController.GetTrainBySchedule(scheduledTrain1);
+            var train = GameController.TrainController.GetTrainBySchedule(scheduledTrain);
             GameController.TimeController.TimeFaster();
 
             do
             {
                 yield return null;
-            } while (train1.CurrentSpeed > 0);
+            } while (train.CurrentSpeed > 0);
 
             //wait unit loco active
-            GameController.TrainController.DetachLocomotive(train1);
+            GameController.TrainController.DetachLocomotive(train);
 
             // A path is set from semaphore 13:3 to the exit track so the detached locomotive can
             // leave the board.
-            var detached = train1.Head.Trains.First(t => t != train1);
+            var detached = train.Head.Trains.First(t => t != train);
 
             var node = GameController.NodeRepository.GetNodeByName("Node:Semaphore:13:3");
             var trackToGo = GameController.NodeRepository.GetNodeByName("Node:Track:2:20,8-31,8");
