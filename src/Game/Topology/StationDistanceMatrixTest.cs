@@ -83,34 +83,33 @@ namespace Game.Topology
         }
 
         /// <summary>
-        /// Stations are keyed by name from here on. The variable letters do not match the names, so
-        /// asserts use the names.
+        /// Stations are keyed by name from here on, and each variable is named after its station.
         /// </summary>
         [Test]
         public static void StationTestNoCycles()
         {
             var dm = new DistanceMatrix<string, string>();
 
-            var a = new TopologyNode<string, string>("w");
-            var b = new TopologyNode<string, string>("c");
-            var c = new TopologyNode<string, string>("e");
-            var d = new TopologyNode<string, string>("y");
-            var e = new TopologyNode<string, string>("f");
-            var f = new TopologyNode<string, string>("d");
-            var g = new TopologyNode<string, string>("m");
+            var w = new TopologyNode<string, string>("w");
+            var c = new TopologyNode<string, string>("c");
+            var e = new TopologyNode<string, string>("e");
+            var y = new TopologyNode<string, string>("y");
+            var f = new TopologyNode<string, string>("f");
+            var d = new TopologyNode<string, string>("d");
+            var m = new TopologyNode<string, string>("m");
 
-            a.AddConnection(b, RailroadDirection.East, RailroadDirection.West, 1);
-            b.AddConnection(c, RailroadDirection.East, RailroadDirection.West, 1);
-            b.AddConnection(e, RailroadDirection.East, RailroadDirection.West, 1);
+            w.AddConnection(c, RailroadDirection.East, RailroadDirection.West, 1);
+            c.AddConnection(e, RailroadDirection.East, RailroadDirection.West, 1);
+            c.AddConnection(f, RailroadDirection.East, RailroadDirection.West, 1);
             // A zero-length link: y reaches c's neighbours at the same cost as c itself, as the
             // y->e and y->w asserts show.
-            d.AddConnection(b, RailroadDirection.East, RailroadDirection.West, 0);
-            g.AddConnection(f, RailroadDirection.East, RailroadDirection.West, 1);
-            f.AddConnection(e, RailroadDirection.East, RailroadDirection.West, 1);
+            y.AddConnection(c, RailroadDirection.East, RailroadDirection.West, 0);
+            m.AddConnection(d, RailroadDirection.East, RailroadDirection.West, 1);
+            d.AddConnection(f, RailroadDirection.East, RailroadDirection.West, 1);
 
             // Lookups by name need the matrix to be built from a graph first. The earlier tests
             // passed nodes directly instead.
-            var graph = new TopologyGraph<string, string>(new() { a, b, c, d, e, f, g });
+            var graph = new TopologyGraph<string, string>(new() { w, c, e, y, f, d, m });
             dm.ConstructWithoutShunting(graph);
 
             {
@@ -166,25 +165,25 @@ namespace Game.Topology
         {
             var dm = new DistanceMatrix<string, string>();
 
-            var a = new TopologyNode<string, string>("w");
-            var b = new TopologyNode<string, string>("c");
-            var c = new TopologyNode<string, string>("e");
-            var d = new TopologyNode<string, string>("y");
-            var e = new TopologyNode<string, string>("f");
-            var f = new TopologyNode<string, string>("d");
-            var g = new TopologyNode<string, string>("m");
+            var w = new TopologyNode<string, string>("w");
+            var c = new TopologyNode<string, string>("c");
+            var e = new TopologyNode<string, string>("e");
+            var y = new TopologyNode<string, string>("y");
+            var f = new TopologyNode<string, string>("f");
+            var d = new TopologyNode<string, string>("d");
+            var m = new TopologyNode<string, string>("m");
 
-            a.AddConnection(b, RailroadDirection.East, RailroadDirection.West, 1);
-            b.AddConnection(c, RailroadDirection.East, RailroadDirection.West, 1);
-            b.AddConnection(e, RailroadDirection.East, RailroadDirection.West, 1);
+            w.AddConnection(c, RailroadDirection.East, RailroadDirection.West, 1);
+            c.AddConnection(e, RailroadDirection.East, RailroadDirection.West, 1);
+            c.AddConnection(f, RailroadDirection.East, RailroadDirection.West, 1);
             // Unlike the previous test, c-d is a link leaving eastward from both ends. It gives
             // the shorter y->m route through d.
-            b.AddConnection(f, RailroadDirection.East, RailroadDirection.East, 1);
-            d.AddConnection(b, RailroadDirection.East, RailroadDirection.West, 0);
-            g.AddConnection(f, RailroadDirection.East, RailroadDirection.West, 1);
-            f.AddConnection(e, RailroadDirection.East, RailroadDirection.West, 1);
+            c.AddConnection(d, RailroadDirection.East, RailroadDirection.East, 1);
+            y.AddConnection(c, RailroadDirection.East, RailroadDirection.West, 0);
+            m.AddConnection(d, RailroadDirection.East, RailroadDirection.West, 1);
+            d.AddConnection(f, RailroadDirection.East, RailroadDirection.West, 1);
 
-            var graph = new TopologyGraph<string, string>(new() { a, b, c, d, e, f, g });
+            var graph = new TopologyGraph<string, string>(new() { w, c, e, y, f, d, m });
             dm.ConstructWithoutShunting(graph);
 
             {
@@ -258,22 +257,22 @@ namespace Game.Topology
         {
             var dm = new DistanceMatrix<string, string>();
 
-            var a = new TopologyNode<string, string>("w");
-            var b = new TopologyNode<string, string>("c");
-            var c = new TopologyNode<string, string>("e");
-            var d = new TopologyNode<string, string>("y");
-            var e = new TopologyNode<string, string>("f");
-            var f = new TopologyNode<string, string>("d");
-            var g = new TopologyNode<string, string>("m");
+            var w = new TopologyNode<string, string>("w");
+            var c = new TopologyNode<string, string>("c");
+            var e = new TopologyNode<string, string>("e");
+            var y = new TopologyNode<string, string>("y");
+            var f = new TopologyNode<string, string>("f");
+            var d = new TopologyNode<string, string>("d");
+            var m = new TopologyNode<string, string>("m");
 
-            a.AddConnection(b, RailroadDirection.East, RailroadDirection.West, 1);
-            b.AddConnection(c, RailroadDirection.East, RailroadDirection.West, 1);
-            b.AddConnection(e, RailroadDirection.East, RailroadDirection.West, 1);
-            d.AddConnection(b, RailroadDirection.East, RailroadDirection.West, 0);
-            g.AddConnection(f, RailroadDirection.East, RailroadDirection.West, 1);
-            f.AddConnection(e, RailroadDirection.East, RailroadDirection.West, 1);
+            w.AddConnection(c, RailroadDirection.East, RailroadDirection.West, 1);
+            c.AddConnection(e, RailroadDirection.East, RailroadDirection.West, 1);
+            c.AddConnection(f, RailroadDirection.East, RailroadDirection.West, 1);
+            y.AddConnection(c, RailroadDirection.East, RailroadDirection.West, 0);
+            m.AddConnection(d, RailroadDirection.East, RailroadDirection.West, 1);
+            d.AddConnection(f, RailroadDirection.East, RailroadDirection.West, 1);
 
-            var graph = new TopologyGraph<string, string>(new() { a, b, c, d, e, f, g });
+            var graph = new TopologyGraph<string, string>(new() { w, c, e, y, f, d, m });
             dm.ConstructBidirectional(graph);
 
             {
