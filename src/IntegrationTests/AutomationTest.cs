@@ -55,12 +55,12 @@ namespace IntegrationTests
             // this fails before the timing-sensitive part of the test runs.
             Assert.AreEqual(3, StationRepository.GetStationsCount());
 
-            Station station1 = StationRepository.GetStationByName("East End");
-            Station station2 = StationRepository.GetStationByName("Central");
+            Station eastEnd = StationRepository.GetStationByName("East End");
+            Station central = StationRepository.GetStationByName("Central");
             
             ScheduledTrain scheduledTrain1  = new ScheduledTrainBuilder("Os 1000", System.TimeSpan.FromHours(0),RailroadDirection.West)
-                                                .WithStop(station2,1)
-                                                .WithPass(station1,1)
+                                                .WithStop(central,1)
+                                                .WithPass(eastEnd,1)
                                                 .HavingLocomotive()
                                                 .HavingPassengerCars(2)
                                                 .Build();
@@ -75,7 +75,7 @@ namespace IntegrationTests
             TrainAutomation automation = new TrainAutomation(TrainAutomation.AutomationType.StationArrival)
             {
                 SameStationVisitOrdinalNumber = 1,
-                Station = station2
+                Station = central
             };
             // Rules are attached to the contract, not to a train. They must be added before the
             // train spawns from the contract.
@@ -158,12 +158,12 @@ namespace IntegrationTests
                 GameController.GameBoard.ActivateAll();
                 Assert.AreEqual(3, StationRepository.GetStationsCount());
 
-                Station station1 = StationRepository.GetStationByName("East End");
-                Station station2 = StationRepository.GetStationByName("Coach Yard");
+                Station eastEnd = StationRepository.GetStationByName("East End");
+                Station coachYard = StationRepository.GetStationByName("Coach Yard");
                 
                 ScheduledTrain scheduledTrain1  = new ScheduledTrainBuilder("Os 1000", System.TimeSpan.FromHours(0),RailroadDirection.East)
-                        .WithStop(station2,1)
-                        .WithPass(station1,1)
+                        .WithStop(coachYard,1)
+                        .WithPass(eastEnd,1)
                         .HavingLocomotive()
                         .HavingPassengerCars(2)
                         .Build();
@@ -174,7 +174,7 @@ namespace IntegrationTests
                 TrainAutomation automation = new TrainAutomation(TrainAutomation.AutomationType.StationArrival)
                 {
                         SameStationVisitOrdinalNumber = 1,
-                        Station = station2
+                        Station = coachYard
                 };
                 contract1.Automation.Add(automation);
 
@@ -225,12 +225,12 @@ namespace IntegrationTests
                 GameController.GameBoard.ActivateAll();
                 Assert.AreEqual(3, StationRepository.GetStationsCount());
 
-                Station station1 = StationRepository.GetStationByName("East End");
-                Station station2 = StationRepository.GetStationByName("Coach Yard");
+                Station eastEnd = StationRepository.GetStationByName("East End");
+                Station coachYard = StationRepository.GetStationByName("Coach Yard");
                 
                 ScheduledTrain scheduledTrain1  = new ScheduledTrainBuilder("Os 1000", System.TimeSpan.FromHours(0),RailroadDirection.East)
-                        .WithStop(station2,1)
-                        .WithPass(station1,1)
+                        .WithStop(coachYard,1)
+                        .WithPass(eastEnd,1)
                         .HavingLocomotive()
                         .HavingPassengerCars(2)
                         .Build();
@@ -241,7 +241,7 @@ namespace IntegrationTests
                 TrainAutomation automation = new TrainAutomation(TrainAutomation.AutomationType.StationArrival)
                 {
                         SameStationVisitOrdinalNumber = 1,
-                        Station = station2
+                        Station = coachYard
                 };
                 contract1.Automation.Add(automation);
 
@@ -293,12 +293,12 @@ namespace IntegrationTests
             GameController.GameBoard.ActivateAll();
             Assert.AreEqual(3, StationRepository.GetStationsCount());
 
-            Station station1 = StationRepository.GetStationByName("East End");
-            Station station2 = StationRepository.GetStationByName("Coach Yard");
+            Station eastEnd = StationRepository.GetStationByName("East End");
+            Station coachYard = StationRepository.GetStationByName("Coach Yard");
             
             ScheduledTrain scheduledTrain1  = new ScheduledTrainBuilder("Os 1000", System.TimeSpan.FromHours(0),RailroadDirection.East)
-                                                .WithStop(station2,1)
-                                                .WithPass(station1,1)
+                                                .WithStop(coachYard,1)
+                                                .WithPass(eastEnd,1)
                                                 .HavingLocomotive()
                                                 .HavingPassengerCars(2)
                                                 .Build();
@@ -309,7 +309,7 @@ namespace IntegrationTests
             TrainAutomation automation = new TrainAutomation(TrainAutomation.AutomationType.StationArrival)
             {
                 SameStationVisitOrdinalNumber = 1,
-                Station = station2
+                Station = coachYard
             };
             contract1.Automation.Add(automation);
 
@@ -344,12 +344,12 @@ namespace IntegrationTests
             GameController.GameBoard.ActivateAll();
             Assert.AreEqual(3, StationRepository.GetStationsCount());
 
-            Station station1 = StationRepository.GetStationByName("East End");
-            Station station2 = StationRepository.GetStationByName("Coach Yard");
+            Station eastEnd = StationRepository.GetStationByName("East End");
+            Station coachYard = StationRepository.GetStationByName("Coach Yard");
             
             ScheduledTrain scheduledTrain1  = new ScheduledTrainBuilder("Os 1000", System.TimeSpan.FromHours(0),RailroadDirection.East)
-                                                .WithStop(station2,1)
-                                                .WithPass(station1,1)
+                                                .WithStop(coachYard,1)
+                                                .WithPass(eastEnd,1)
                                                 .HavingLocomotive()
                                                 .HavingPassengerCars(2)
                                                 .Build();
@@ -406,13 +406,13 @@ namespace IntegrationTests
                 GameController.GameBoard.ActivateAll();
                 Assert.AreEqual(3, StationRepository.GetStationsCount());
 
-                Station station1 = StationRepository.GetStationByName("East End");
-                Station station2 = StationRepository.GetStationByName("Coach Yard");
-                Station station3 = StationRepository.GetStationByName("Central");
+                Station eastEnd = StationRepository.GetStationByName("East End");
+                Station coachYard = StationRepository.GetStationByName("Coach Yard");
+                Station central = StationRepository.GetStationByName("Central");
                 ScheduledTrain scheduledTrain1  = new ScheduledTrainBuilder("Os 1000",
                             System.TimeSpan.FromHours(0),RailroadDirection.East)
-                        .WithStop(station2,1)
-                        .WithPass(station3,1)
+                        .WithStop(coachYard,1)
+                        .WithPass(central,1)
                         .HavingLocomotive()
                         .HavingPassengerCars(2)
                         .Build();
@@ -421,8 +421,8 @@ namespace IntegrationTests
                         1, 2000, 400, 100);
                 ScheduledTrain scheduledTrain2  = new ScheduledTrainBuilder("Os 2000",
                             System.TimeSpan.FromHours(0),RailroadDirection.East)
-                        .WithStop(station1,1)
-                        .WithStop(station2,1)
+                        .WithStop(eastEnd,1)
+                        .WithStop(coachYard,1)
                         .HavingLocomotive()
                         .HavingPassengerCars(2)
                         .Build();
@@ -481,12 +481,12 @@ namespace IntegrationTests
             GameController.GameBoard.ActivateAll();
             Assert.AreEqual(3, StationRepository.GetStationsCount());
 
-            Station station1 = StationRepository.GetStationByName("East End");
-            Station station2 = StationRepository.GetStationByName("Central");
+            Station eastEnd = StationRepository.GetStationByName("East End");
+            Station central = StationRepository.GetStationByName("Central");
             
             ScheduledTrain scheduledTrain1  = new ScheduledTrainBuilder("Os 1000", System.TimeSpan.FromHours(0),RailroadDirection.West)
-                                                .WithStop(station2,1)
-                                                .WithPass(station1,1)
+                                                .WithStop(central,1)
+                                                .WithPass(eastEnd,1)
                                                 .HavingLocomotive()
                                                 .HavingPassengerCars(2)
                                                 .Build();
@@ -497,7 +497,7 @@ namespace IntegrationTests
             TrainAutomation automation = new TrainAutomation(TrainAutomation.AutomationType.StationDeparture)
             {
                 SameStationVisitOrdinalNumber = 1,
-                Station = station2
+                Station = central
             };
             contract1.Automation.Add(automation);
 
@@ -562,12 +562,12 @@ namespace IntegrationTests
             GameController.GameBoard.ActivateAll();
             Assert.AreEqual(3, StationRepository.GetStationsCount());
 
-            Station station1 = StationRepository.GetStationByName("East End");
-            Station station2 = StationRepository.GetStationByName("Central");
+            Station eastEnd = StationRepository.GetStationByName("East End");
+            Station central = StationRepository.GetStationByName("Central");
             
             ScheduledTrain scheduledTrain1  = new ScheduledTrainBuilder("Os 1000", System.TimeSpan.FromHours(0),RailroadDirection.West)
-                                                .WithPass(station2,1)
-                                                .WithPass(station1,1)
+                                                .WithPass(central,1)
+                                                .WithPass(eastEnd,1)
                                                 .HavingLocomotive()
                                                 .HavingPassengerCars(2)
                                                 .Build();
@@ -578,7 +578,7 @@ namespace IntegrationTests
             TrainAutomation automation = new TrainAutomation(TrainAutomation.AutomationType.StationArrival)
             {
                 SameStationVisitOrdinalNumber = 1,
-                Station = station2
+                Station = central
             };
             contract1.Automation.Add(automation);
 
@@ -640,12 +640,12 @@ namespace IntegrationTests
             GameController.GameBoard.ActivateAll();
             Assert.AreEqual(3, StationRepository.GetStationsCount());
 
-            Station station1 = StationRepository.GetStationByName("East End");
-            Station station2 = StationRepository.GetStationByName("Central");
+            Station eastEnd = StationRepository.GetStationByName("East End");
+            Station central = StationRepository.GetStationByName("Central");
             
             ScheduledTrain scheduledTrain1  = new ScheduledTrainBuilder("Os 1000", System.TimeSpan.FromHours(0),RailroadDirection.West)
-                                                .WithPass(station2,1)
-                                                .WithPass(station1,1)
+                                                .WithPass(central,1)
+                                                .WithPass(eastEnd,1)
                                                 .HavingLocomotive()
                                                 .HavingPassengerCars(2)
                                                 .Build();
@@ -656,7 +656,7 @@ namespace IntegrationTests
             TrainAutomation automation = new TrainAutomation(TrainAutomation.AutomationType.StationArrival)
             {
                 SameStationVisitOrdinalNumber = 1,
-                Station = station2
+                Station = central
             };
             contract1.Automation.Add(automation);
 
@@ -725,13 +725,13 @@ namespace IntegrationTests
             GameController.GameBoard.ActivateAll();
             Assert.AreEqual(3, StationRepository.GetStationsCount());
 
-            Station station1 = StationRepository.GetStationByName("East End");
-            Station station2 = StationRepository.GetStationByName("Central");
-            Station station3 = StationRepository.GetStationByName("Coach Yard");
+            Station eastEnd = StationRepository.GetStationByName("East End");
+            Station central = StationRepository.GetStationByName("Central");
+            Station coachYard = StationRepository.GetStationByName("Coach Yard");
             ScheduledTrain scheduledTrain1 =
                     new ScheduledTrainBuilder("Os 1000", System.TimeSpan.FromHours(0), RailroadDirection.West)
-                            .WithPass(station2, 1)
-                            .WithPass(station1, 1)
+                            .WithPass(central, 1)
+                            .WithPass(eastEnd, 1)
                             .HavingLocomotive()
                             .HavingPassengerCars(2)
                             .Build();
@@ -742,8 +742,8 @@ namespace IntegrationTests
             
             ScheduledTrain scheduledTrain2  = new ScheduledTrainBuilder("Os 2000",
                             System.TimeSpan.FromHours(0),RailroadDirection.East)
-                        .WithStop(station3,1)
-                        .WithStop(station1,1)
+                        .WithStop(coachYard,1)
+                        .WithStop(eastEnd,1)
                         .HavingLocomotive()
                         .HavingPassengerCars(2)
                         .Build();
@@ -754,7 +754,7 @@ namespace IntegrationTests
             TrainAutomation automation = new TrainAutomation(TrainAutomation.AutomationType.OtherTrainStationArrival)
             {
                     SameStationVisitOrdinalNumber = 1,
-                    Station = station3,
+                    Station = coachYard,
                     OtherTrain = contract2
             };
             contract.Automation.Add(automation);
@@ -832,13 +832,13 @@ namespace IntegrationTests
             GameController.GameBoard.ActivateAll();
             Assert.AreEqual(3, StationRepository.GetStationsCount());
 
-            Station station1 = StationRepository.GetStationByName("East End");
-            Station station2 = StationRepository.GetStationByName("Central");
-            Station station3 = StationRepository.GetStationByName("Coach Yard");
+            Station eastEnd = StationRepository.GetStationByName("East End");
+            Station central = StationRepository.GetStationByName("Central");
+            Station coachYard = StationRepository.GetStationByName("Coach Yard");
             ScheduledTrain scheduledTrain1 =
                     new ScheduledTrainBuilder("Os 1000", System.TimeSpan.FromHours(0), RailroadDirection.West)
-                            .WithStop(station2, 1)
-                            .WithPass(station1, 1)
+                            .WithStop(central, 1)
+                            .WithPass(eastEnd, 1)
                             .HavingLocomotive()
                             .HavingPassengerCars(2)
                             .Build();
@@ -849,8 +849,8 @@ namespace IntegrationTests
             
             ScheduledTrain scheduledTrain2  = new ScheduledTrainBuilder("Os 2000",
                             System.TimeSpan.FromHours(0),RailroadDirection.East)
-                        .WithStop(station3,1)
-                        .WithStop(station1,1)
+                        .WithStop(coachYard,1)
+                        .WithStop(eastEnd,1)
                         .HavingLocomotive()
                         .HavingPassengerCars(2)
                         .Build();
@@ -861,7 +861,7 @@ namespace IntegrationTests
             TrainAutomation automation = new TrainAutomation(TrainAutomation.AutomationType.OtherTrainStationDeparture)
             {
                     SameStationVisitOrdinalNumber = 1,
-                    Station = station3,
+                    Station = coachYard,
                     OtherTrain = contract2
             };
             contract.Automation.Add(automation);
