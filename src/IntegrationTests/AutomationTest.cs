@@ -84,36 +84,36 @@ namespace IntegrationTests
             // Node names are looked up as they appear in the test level. A renamed node makes "as"
             // yield null, and the test then fails on first use rather than here.
             Semaphore semaphore = GameController.NodeRepository.GetNodeByName("Node:Semaphore:14:4") as Semaphore;
-            ManualSemaphoreAutomationEntry entry1 =
+            ManualSemaphoreAutomationEntry semaphoreEntry =
                     new ManualSemaphoreAutomationEntry(semaphore) {State = Node.State.Allocated};
-            automation.Entries.Add(entry1);
+            automation.Entries.Add(semaphoreEntry);
 
             // The same variable is reused for each semaphore. After the last assignment it refers
             // to the final semaphore, and that one is what the wait loops below check.
             semaphore = GameController.NodeRepository.GetNodeByName("Node:Semaphore:16:4") as Semaphore;
-            entry1 = new ManualSemaphoreAutomationEntry(semaphore) {State = Node.State.Allocated};
-            automation.Entries.Add(entry1);
+            semaphoreEntry = new ManualSemaphoreAutomationEntry(semaphore) {State = Node.State.Allocated};
+            automation.Entries.Add(semaphoreEntry);
 
             semaphore = GameController.NodeRepository.GetNodeByName("Node:Semaphore:9:4") as Semaphore;
-            entry1 = new ManualSemaphoreAutomationEntry(semaphore) {State = Node.State.Allocated};
-            automation.Entries.Add(entry1);
+            semaphoreEntry = new ManualSemaphoreAutomationEntry(semaphore) {State = Node.State.Allocated};
+            automation.Entries.Add(semaphoreEntry);
 
             Connection connection1 = GameController.NodeRepository.GetNodeByName("Node:Track:2:8,4-9,4") as Connection;
             Connection connection2 = GameController.NodeRepository.GetNodeByName("Node:Track:2:7,3-8,4") as Connection;
             // Each switch entry lists the two connections the switch must join, so the route is
             // set as part of the same rule.
-            SwitchAutomationEntry entry2 = new SwitchAutomationEntry(GameController.NodeRepository.GetNodeByName("Node:Switch:8:4") as Switch)
+            SwitchAutomationEntry switchEntry = new SwitchAutomationEntry(GameController.NodeRepository.GetNodeByName("Node:Switch:8:4") as Switch)
             {
                 Connected = new Connection[] { connection1, connection2}
             };
-            automation.Entries.Add(entry2);
+            automation.Entries.Add(switchEntry);
             connection1 = GameController.NodeRepository.GetNodeByName("Node:Track:4:5,1-7,3") as Connection;
             connection2 = GameController.NodeRepository.GetNodeByName("Node:Track:2:7,3-8,4") as Connection;
-             entry2 = new SwitchAutomationEntry(GameController.NodeRepository.GetNodeByName("Node:Switch:7:3") as Switch)
+             switchEntry = new SwitchAutomationEntry(GameController.NodeRepository.GetNodeByName("Node:Switch:7:3") as Switch)
             {
                 Connected = new Connection[] { connection1, connection2}
             };
-            automation.Entries.Add(entry2);
+            automation.Entries.Add(switchEntry);
 
             // Trains spawn asynchronously from accepted contracts, so the test polls once per
             // frame until one exists.
@@ -502,32 +502,32 @@ namespace IntegrationTests
             contract1.Automation.Add(automation);
 
             Semaphore semaphore = GameController.NodeRepository.GetNodeByName("Node:Semaphore:14:4") as Semaphore;
-            ManualSemaphoreAutomationEntry entry1 =
+            ManualSemaphoreAutomationEntry semaphoreEntry =
                     new ManualSemaphoreAutomationEntry(semaphore) {State = Node.State.Allocated};
-            automation.Entries.Add(entry1);
+            automation.Entries.Add(semaphoreEntry);
 
             semaphore = GameController.NodeRepository.GetNodeByName("Node:Semaphore:16:4") as Semaphore;
-            entry1 = new ManualSemaphoreAutomationEntry(semaphore) {State = Node.State.Allocated};
-            automation.Entries.Add(entry1);
+            semaphoreEntry = new ManualSemaphoreAutomationEntry(semaphore) {State = Node.State.Allocated};
+            automation.Entries.Add(semaphoreEntry);
 
             semaphore = GameController.NodeRepository.GetNodeByName("Node:Semaphore:9:4") as Semaphore;
-            entry1 = new ManualSemaphoreAutomationEntry(semaphore) {State = Node.State.Allocated};
-            automation.Entries.Add(entry1);
+            semaphoreEntry = new ManualSemaphoreAutomationEntry(semaphore) {State = Node.State.Allocated};
+            automation.Entries.Add(semaphoreEntry);
 
             Connection connection1 = GameController.NodeRepository.GetNodeByName("Node:Track:2:8,4-9,4") as Connection;
             Connection connection2 = GameController.NodeRepository.GetNodeByName("Node:Track:2:7,3-8,4") as Connection;
-            SwitchAutomationEntry entry2 = new SwitchAutomationEntry(GameController.NodeRepository.GetNodeByName("Node:Switch:8:4") as Switch)
+            SwitchAutomationEntry switchEntry = new SwitchAutomationEntry(GameController.NodeRepository.GetNodeByName("Node:Switch:8:4") as Switch)
             {
                 Connected = new Connection[] { connection1, connection2}
             };
-            automation.Entries.Add(entry2);
+            automation.Entries.Add(switchEntry);
             connection1 = GameController.NodeRepository.GetNodeByName("Node:Track:4:5,1-7,3") as Connection;
             connection2 = GameController.NodeRepository.GetNodeByName("Node:Track:2:7,3-8,4") as Connection;
-             entry2 = new SwitchAutomationEntry(GameController.NodeRepository.GetNodeByName("Node:Switch:7:3") as Switch)
+             switchEntry = new SwitchAutomationEntry(GameController.NodeRepository.GetNodeByName("Node:Switch:7:3") as Switch)
             {
                 Connected = new Connection[] { connection1, connection2}
             };
-            automation.Entries.Add(entry2);
+            automation.Entries.Add(switchEntry);
 
             while (!GameController.TrainController.Trains.Any())
             {
@@ -583,35 +583,35 @@ namespace IntegrationTests
             contract1.Automation.Add(automation);
 
             Semaphore semaphore = GameController.NodeRepository.GetNodeByName("Node:Semaphore:14:4") as Semaphore;
-            ManualSemaphoreAutomationEntry entry1 =
+            ManualSemaphoreAutomationEntry semaphoreEntry =
                     new ManualSemaphoreAutomationEntry(semaphore) {State = Node.State.Allocated};
-            automation.Entries.Add(entry1);
+            automation.Entries.Add(semaphoreEntry);
 
             semaphore = GameController.NodeRepository.GetNodeByName("Node:Semaphore:16:4") as Semaphore;
-            entry1 = new ManualSemaphoreAutomationEntry(semaphore) {State = Node.State.Allocated};
-            automation.Entries.Add(entry1);
+            semaphoreEntry = new ManualSemaphoreAutomationEntry(semaphore) {State = Node.State.Allocated};
+            automation.Entries.Add(semaphoreEntry);
 
             semaphore = GameController.NodeRepository.GetNodeByName("Node:Semaphore:9:4") as Semaphore;
             // This semaphore is allocated by hand before the rule is added, so its route is
             // already open when the train arrives.
             GameController.ManualRoutingController.AllocateSemaphore(semaphore);
-            entry1 = new ManualSemaphoreAutomationEntry(semaphore) {State = Node.State.Allocated};
-            automation.Entries.Add(entry1);
+            semaphoreEntry = new ManualSemaphoreAutomationEntry(semaphore) {State = Node.State.Allocated};
+            automation.Entries.Add(semaphoreEntry);
 
             Connection connection1 = GameController.NodeRepository.GetNodeByName("Node:Track:2:8,4-9,4") as Connection;
             Connection connection2 = GameController.NodeRepository.GetNodeByName("Node:Track:2:7,3-8,4") as Connection;
-            SwitchAutomationEntry entry2 = new SwitchAutomationEntry(GameController.NodeRepository.GetNodeByName("Node:Switch:8:4") as Switch)
+            SwitchAutomationEntry switchEntry = new SwitchAutomationEntry(GameController.NodeRepository.GetNodeByName("Node:Switch:8:4") as Switch)
             {
                 Connected = new Connection[] { connection1, connection2}
             };
-            automation.Entries.Add(entry2);
+            automation.Entries.Add(switchEntry);
             connection1 = GameController.NodeRepository.GetNodeByName("Node:Track:4:5,1-7,3") as Connection;
             connection2 = GameController.NodeRepository.GetNodeByName("Node:Track:2:7,3-8,4") as Connection;
-             entry2 = new SwitchAutomationEntry(GameController.NodeRepository.GetNodeByName("Node:Switch:7:3") as Switch)
+             switchEntry = new SwitchAutomationEntry(GameController.NodeRepository.GetNodeByName("Node:Switch:7:3") as Switch)
             {
                 Connected = new Connection[] { connection1, connection2}
             };
-            automation.Entries.Add(entry2);
+            automation.Entries.Add(switchEntry);
 
             while (!GameController.TrainController.Trains.Any())
             {
@@ -660,39 +660,39 @@ namespace IntegrationTests
             };
             contract1.Automation.Add(automation);
 
-            ManualSemaphoreAutomationEntry entry1 =
+            ManualSemaphoreAutomationEntry semaphoreEntry =
                     new ManualSemaphoreAutomationEntry(
                             GameController.NodeRepository.GetNodeByName("Node:Semaphore:14:4") as Semaphore)
                             {State = Node.State.Allocated};
-            automation.Entries.Add(entry1);
+            automation.Entries.Add(semaphoreEntry);
 
-            entry1 = new ManualSemaphoreAutomationEntry(
+            semaphoreEntry = new ManualSemaphoreAutomationEntry(
                             GameController.NodeRepository.GetNodeByName("Node:Semaphore:16:4") as Semaphore)
                             {State = Node.State.Allocated};
-            automation.Entries.Add(entry1);
+            automation.Entries.Add(semaphoreEntry);
 
             var semaphore = GameController.NodeRepository.GetNodeByName("Node:Semaphore:9:4") as Semaphore;
             // Changing the type alone does not update the board. Refresh makes the board object
             // reflect the new type.
             semaphore.Type = Semaphore.SemaphoreType.Auto;
             semaphore.BoardSemaphore.Refresh();
-            entry1 = new ManualSemaphoreAutomationEntry(semaphore) {State = Node.State.Allocated};
-            automation.Entries.Add(entry1);
+            semaphoreEntry = new ManualSemaphoreAutomationEntry(semaphore) {State = Node.State.Allocated};
+            automation.Entries.Add(semaphoreEntry);
 
             Connection connection1 = GameController.NodeRepository.GetNodeByName("Node:Track:2:8,4-9,4") as Connection;
             Connection connection2 = GameController.NodeRepository.GetNodeByName("Node:Track:2:7,3-8,4") as Connection;
-            SwitchAutomationEntry entry2 = new SwitchAutomationEntry(GameController.NodeRepository.GetNodeByName("Node:Switch:8:4") as Switch)
+            SwitchAutomationEntry switchEntry = new SwitchAutomationEntry(GameController.NodeRepository.GetNodeByName("Node:Switch:8:4") as Switch)
             {
                 Connected = new Connection[] { connection1, connection2}
             };
-            automation.Entries.Add(entry2);
+            automation.Entries.Add(switchEntry);
             connection1 = GameController.NodeRepository.GetNodeByName("Node:Track:4:5,1-7,3") as Connection;
             connection2 = GameController.NodeRepository.GetNodeByName("Node:Track:2:7,3-8,4") as Connection;
-            entry2 = new SwitchAutomationEntry(GameController.NodeRepository.GetNodeByName("Node:Switch:7:3") as Switch)
+            switchEntry = new SwitchAutomationEntry(GameController.NodeRepository.GetNodeByName("Node:Switch:7:3") as Switch)
             {
                 Connected = new Connection[] { connection1, connection2}
             };
-            automation.Entries.Add(entry2);
+            automation.Entries.Add(switchEntry);
 
             while (!GameController.TrainController.Trains.Any())
             {
@@ -760,32 +760,32 @@ namespace IntegrationTests
             contract.Automation.Add(automation);
 
             Semaphore semaphore = GameController.NodeRepository.GetNodeByName("Node:Semaphore:14:4") as Semaphore;
-            ManualSemaphoreAutomationEntry entry1 =
+            ManualSemaphoreAutomationEntry semaphoreEntry =
                             new ManualSemaphoreAutomationEntry(semaphore) {State = Node.State.Allocated};
-            automation.Entries.Add(entry1);
+            automation.Entries.Add(semaphoreEntry);
 
             semaphore = GameController.NodeRepository.GetNodeByName("Node:Semaphore:16:4") as Semaphore;
-            entry1 = new ManualSemaphoreAutomationEntry(semaphore) {State = Node.State.Allocated};
-            automation.Entries.Add(entry1);
+            semaphoreEntry = new ManualSemaphoreAutomationEntry(semaphore) {State = Node.State.Allocated};
+            automation.Entries.Add(semaphoreEntry);
 
             semaphore = GameController.NodeRepository.GetNodeByName("Node:Semaphore:9:4") as Semaphore;
-            entry1 = new ManualSemaphoreAutomationEntry(semaphore) {State = Node.State.Allocated};
-            automation.Entries.Add(entry1);
+            semaphoreEntry = new ManualSemaphoreAutomationEntry(semaphore) {State = Node.State.Allocated};
+            automation.Entries.Add(semaphoreEntry);
 
             Connection connection1 = GameController.NodeRepository.GetNodeByName("Node:Track:2:8,4-9,4") as Connection;
             Connection connection2 = GameController.NodeRepository.GetNodeByName("Node:Track:2:7,3-8,4") as Connection;
-            SwitchAutomationEntry entry2 = new SwitchAutomationEntry(GameController.NodeRepository.GetNodeByName("Node:Switch:8:4") as Switch)
+            SwitchAutomationEntry switchEntry = new SwitchAutomationEntry(GameController.NodeRepository.GetNodeByName("Node:Switch:8:4") as Switch)
             {
                 Connected = new Connection[] { connection1, connection2}
             };
-            automation.Entries.Add(entry2);
+            automation.Entries.Add(switchEntry);
             connection1 = GameController.NodeRepository.GetNodeByName("Node:Track:4:5,1-7,3") as Connection;
             connection2 = GameController.NodeRepository.GetNodeByName("Node:Track:2:7,3-8,4") as Connection;
-             entry2 = new SwitchAutomationEntry(GameController.NodeRepository.GetNodeByName("Node:Switch:7:3") as Switch)
+             switchEntry = new SwitchAutomationEntry(GameController.NodeRepository.GetNodeByName("Node:Switch:7:3") as Switch)
             {
                 Connected = new Connection[] { connection1, connection2}
             };
-            automation.Entries.Add(entry2);
+            automation.Entries.Add(switchEntry);
 
             while (GameController.TrainController.Trains.Count() < 2)
             {
@@ -867,32 +867,32 @@ namespace IntegrationTests
             contract.Automation.Add(automation);
 
             Semaphore semaphore = GameController.NodeRepository.GetNodeByName("Node:Semaphore:14:4") as Semaphore;
-            ManualSemaphoreAutomationEntry entry1 =
+            ManualSemaphoreAutomationEntry semaphoreEntry =
                             new ManualSemaphoreAutomationEntry(semaphore) {State = Node.State.Allocated};
-            automation.Entries.Add(entry1);
+            automation.Entries.Add(semaphoreEntry);
 
             semaphore = GameController.NodeRepository.GetNodeByName("Node:Semaphore:16:4") as Semaphore;
-            entry1 = new ManualSemaphoreAutomationEntry(semaphore) {State = Node.State.Allocated};
-            automation.Entries.Add(entry1);
+            semaphoreEntry = new ManualSemaphoreAutomationEntry(semaphore) {State = Node.State.Allocated};
+            automation.Entries.Add(semaphoreEntry);
 
             semaphore = GameController.NodeRepository.GetNodeByName("Node:Semaphore:9:4") as Semaphore;
-            entry1 = new ManualSemaphoreAutomationEntry(semaphore) {State = Node.State.Allocated};
-            automation.Entries.Add(entry1);
+            semaphoreEntry = new ManualSemaphoreAutomationEntry(semaphore) {State = Node.State.Allocated};
+            automation.Entries.Add(semaphoreEntry);
 
             Connection connection1 = GameController.NodeRepository.GetNodeByName("Node:Track:2:8,4-9,4") as Connection;
             Connection connection2 = GameController.NodeRepository.GetNodeByName("Node:Track:2:7,3-8,4") as Connection;
-            SwitchAutomationEntry entry2 = new SwitchAutomationEntry(GameController.NodeRepository.GetNodeByName("Node:Switch:8:4") as Switch)
+            SwitchAutomationEntry switchEntry = new SwitchAutomationEntry(GameController.NodeRepository.GetNodeByName("Node:Switch:8:4") as Switch)
             {
                 Connected = new Connection[] { connection1, connection2}
             };
-            automation.Entries.Add(entry2);
+            automation.Entries.Add(switchEntry);
             connection1 = GameController.NodeRepository.GetNodeByName("Node:Track:4:5,1-7,3") as Connection;
             connection2 = GameController.NodeRepository.GetNodeByName("Node:Track:2:7,3-8,4") as Connection;
-             entry2 = new SwitchAutomationEntry(GameController.NodeRepository.GetNodeByName("Node:Switch:7:3") as Switch)
+             switchEntry = new SwitchAutomationEntry(GameController.NodeRepository.GetNodeByName("Node:Switch:7:3") as Switch)
             {
                 Connected = new Connection[] { connection1, connection2}
             };
-            automation.Entries.Add(entry2);
+            automation.Entries.Add(switchEntry);
 
             while (GameController.TrainController.Trains.Count() < 2)
             {
