@@ -58,7 +58,7 @@ namespace IntegrationTests
             Station eastEnd = StationRepository.GetStationByName("East End");
             Station central = StationRepository.GetStationByName("Central");
             
-            ScheduledTrain scheduledTrain1  = new ScheduledTrainBuilder("Os 1000", System.TimeSpan.FromHours(0),RailroadDirection.West)
+            ScheduledTrain scheduledTrain  = new ScheduledTrainBuilder("Os 1000", System.TimeSpan.FromHours(0),RailroadDirection.West)
                                                 .WithStop(central,1)
                                                 .WithPass(eastEnd,1)
                                                 .HavingLocomotive()
@@ -66,7 +66,7 @@ namespace IntegrationTests
                                                 .Build();
             // The trailing numeric arguments are repeated as they are in every test. Only the
             // train's schedule and automation differ between tests.
-            Contract contract1 = GameController.ContractController.CreateAcceptedContractFromSchedule(scheduledTrain1,
+            Contract contract = GameController.ContractController.CreateAcceptedContractFromSchedule(scheduledTrain,
                     TrainType.COMMUTER, ReuseMode.ARRIVE_EXIT, 200, true, System.TimeSpan.FromHours(0),
                     1, 2000, 400, 100);
 
@@ -79,7 +79,7 @@ namespace IntegrationTests
             };
             // Rules are attached to the contract, not to a train. They must be added before the
             // train spawns from the contract.
-            contract1.Automation.Add(automation);
+            contract.Automation.Add(automation);
 
             // Node names are looked up as they appear in the test level. A renamed node makes "as"
             // yield null, and the test then fails on first use rather than here.
@@ -161,13 +161,13 @@ namespace IntegrationTests
                 Station eastEnd = StationRepository.GetStationByName("East End");
                 Station coachYard = StationRepository.GetStationByName("Coach Yard");
                 
-                ScheduledTrain scheduledTrain1  = new ScheduledTrainBuilder("Os 1000", System.TimeSpan.FromHours(0),RailroadDirection.East)
+                ScheduledTrain scheduledTrain  = new ScheduledTrainBuilder("Os 1000", System.TimeSpan.FromHours(0),RailroadDirection.East)
                         .WithStop(coachYard,1)
                         .WithPass(eastEnd,1)
                         .HavingLocomotive()
                         .HavingPassengerCars(2)
                         .Build();
-                Contract contract1 = GameController.ContractController.CreateAcceptedContractFromSchedule(scheduledTrain1,
+                Contract contract = GameController.ContractController.CreateAcceptedContractFromSchedule(scheduledTrain,
                         TrainType.COMMUTER, ReuseMode.ARRIVE_EXIT, 200, true, System.TimeSpan.FromHours(0),
                         1, 2000, 400, 100);
 
@@ -176,7 +176,7 @@ namespace IntegrationTests
                         SameStationVisitOrdinalNumber = 1,
                         Station = coachYard
                 };
-                contract1.Automation.Add(automation);
+                contract.Automation.Add(automation);
 
                 Semaphore semaphore = GameController.NodeRepository.GetNodeByName("Node:Semaphore:5:4") as Semaphore;
                 Connection connection = GameController.NodeRepository.GetNodeByName("Node:Track:2:0,1-5,1") as Connection;
@@ -228,13 +228,13 @@ namespace IntegrationTests
                 Station eastEnd = StationRepository.GetStationByName("East End");
                 Station coachYard = StationRepository.GetStationByName("Coach Yard");
                 
-                ScheduledTrain scheduledTrain1  = new ScheduledTrainBuilder("Os 1000", System.TimeSpan.FromHours(0),RailroadDirection.East)
+                ScheduledTrain scheduledTrain  = new ScheduledTrainBuilder("Os 1000", System.TimeSpan.FromHours(0),RailroadDirection.East)
                         .WithStop(coachYard,1)
                         .WithPass(eastEnd,1)
                         .HavingLocomotive()
                         .HavingPassengerCars(2)
                         .Build();
-                Contract contract1 = GameController.ContractController.CreateAcceptedContractFromSchedule(scheduledTrain1,
+                Contract contract = GameController.ContractController.CreateAcceptedContractFromSchedule(scheduledTrain,
                         TrainType.COMMUTER, ReuseMode.ARRIVE_EXIT, 200, true, System.TimeSpan.FromHours(0),
                         1, 2000, 400, 100);
 
@@ -243,7 +243,7 @@ namespace IntegrationTests
                         SameStationVisitOrdinalNumber = 1,
                         Station = coachYard
                 };
-                contract1.Automation.Add(automation);
+                contract.Automation.Add(automation);
 
                 Semaphore semaphore = GameController.NodeRepository.GetNodeByName("Node:Semaphore:5:4") as Semaphore;
                 Connection connection = GameController.NodeRepository.GetNodeByName("Node:Track:2:0,1-5,1") as Connection;
@@ -296,13 +296,13 @@ namespace IntegrationTests
             Station eastEnd = StationRepository.GetStationByName("East End");
             Station coachYard = StationRepository.GetStationByName("Coach Yard");
             
-            ScheduledTrain scheduledTrain1  = new ScheduledTrainBuilder("Os 1000", System.TimeSpan.FromHours(0),RailroadDirection.East)
+            ScheduledTrain scheduledTrain  = new ScheduledTrainBuilder("Os 1000", System.TimeSpan.FromHours(0),RailroadDirection.East)
                                                 .WithStop(coachYard,1)
                                                 .WithPass(eastEnd,1)
                                                 .HavingLocomotive()
                                                 .HavingPassengerCars(2)
                                                 .Build();
-            Contract contract1 = GameController.ContractController.CreateAcceptedContractFromSchedule(scheduledTrain1,
+            Contract contract = GameController.ContractController.CreateAcceptedContractFromSchedule(scheduledTrain,
                     TrainType.COMMUTER, ReuseMode.ARRIVE_EXIT, 200, true, System.TimeSpan.FromHours(0),
                     1, 2000, 400, 100);
 
@@ -311,7 +311,7 @@ namespace IntegrationTests
                 SameStationVisitOrdinalNumber = 1,
                 Station = coachYard
             };
-            contract1.Automation.Add(automation);
+            contract.Automation.Add(automation);
 
             // This entry wraps an action instead of a node, so the rule changes the train itself
             // rather than the track.
@@ -347,13 +347,13 @@ namespace IntegrationTests
             Station eastEnd = StationRepository.GetStationByName("East End");
             Station coachYard = StationRepository.GetStationByName("Coach Yard");
             
-            ScheduledTrain scheduledTrain1  = new ScheduledTrainBuilder("Os 1000", System.TimeSpan.FromHours(0),RailroadDirection.East)
+            ScheduledTrain scheduledTrain  = new ScheduledTrainBuilder("Os 1000", System.TimeSpan.FromHours(0),RailroadDirection.East)
                                                 .WithStop(coachYard,1)
                                                 .WithPass(eastEnd,1)
                                                 .HavingLocomotive()
                                                 .HavingPassengerCars(2)
                                                 .Build();
-            Contract contract1 = GameController.ContractController.CreateAcceptedContractFromSchedule(scheduledTrain1,
+            Contract contract = GameController.ContractController.CreateAcceptedContractFromSchedule(scheduledTrain,
                     TrainType.COMMUTER, ReuseMode.ARRIVE_EXIT, 200, true, System.TimeSpan.FromHours(0),
                     1, 2000, 400, 100);
 
@@ -362,7 +362,7 @@ namespace IntegrationTests
             {
                 Semaphore = semaphore
             };
-            contract1.Automation.Add(automation);
+            contract.Automation.Add(automation);
 
             Connection connection = GameController.NodeRepository.GetNodeByName("Node:Track:2:0,1-5,1") as Connection;
             AutoSemaphoreAutomationEntry entry = new AutoSemaphoreAutomationEntry(semaphore)
@@ -409,24 +409,24 @@ namespace IntegrationTests
                 Station eastEnd = StationRepository.GetStationByName("East End");
                 Station coachYard = StationRepository.GetStationByName("Coach Yard");
                 Station central = StationRepository.GetStationByName("Central");
-                ScheduledTrain scheduledTrain1  = new ScheduledTrainBuilder("Os 1000",
+                ScheduledTrain scheduledTrain  = new ScheduledTrainBuilder("Os 1000",
                             System.TimeSpan.FromHours(0),RailroadDirection.East)
                         .WithStop(coachYard,1)
                         .WithPass(central,1)
                         .HavingLocomotive()
                         .HavingPassengerCars(2)
                         .Build();
-                Contract contract1 = GameController.ContractController.CreateAcceptedContractFromSchedule(scheduledTrain1,
+                Contract contract = GameController.ContractController.CreateAcceptedContractFromSchedule(scheduledTrain,
                         TrainType.COMMUTER, ReuseMode.ARRIVE_EXIT, 200, true, System.TimeSpan.FromHours(0),
                         1, 2000, 400, 100);
-                ScheduledTrain scheduledTrain2  = new ScheduledTrainBuilder("Os 2000",
+                ScheduledTrain otherScheduledTrain  = new ScheduledTrainBuilder("Os 2000",
                             System.TimeSpan.FromHours(0),RailroadDirection.East)
                         .WithStop(eastEnd,1)
                         .WithStop(coachYard,1)
                         .HavingLocomotive()
                         .HavingPassengerCars(2)
                         .Build();
-                Contract contract2 = GameController.ContractController.CreateAcceptedContractFromSchedule(scheduledTrain2,
+                Contract otherContract = GameController.ContractController.CreateAcceptedContractFromSchedule(otherScheduledTrain,
                         TrainType.COMMUTER, ReuseMode.ARRIVE_EXIT, 300, true, System.TimeSpan.FromHours(0),
                         1, 2000, 400, 100);
 
@@ -437,9 +437,9 @@ namespace IntegrationTests
                 TrainAutomation automation = new TrainAutomation(TrainAutomation.AutomationType.OtherTrainAutoSemaphoreApproach)
                 {
                         Semaphore = otherSemaphore,
-                        OtherTrain = contract2
+                        OtherTrain = otherContract
                 };
-                contract1.Automation.Add(automation);
+                contract.Automation.Add(automation);
 
                 Connection connection = GameController.NodeRepository.GetNodeByName("Node:AutoBlock:9:4") as Connection;
                 AutoSemaphoreAutomationEntry entry = new AutoSemaphoreAutomationEntry(semaphore)
@@ -484,13 +484,13 @@ namespace IntegrationTests
             Station eastEnd = StationRepository.GetStationByName("East End");
             Station central = StationRepository.GetStationByName("Central");
             
-            ScheduledTrain scheduledTrain1  = new ScheduledTrainBuilder("Os 1000", System.TimeSpan.FromHours(0),RailroadDirection.West)
+            ScheduledTrain scheduledTrain  = new ScheduledTrainBuilder("Os 1000", System.TimeSpan.FromHours(0),RailroadDirection.West)
                                                 .WithStop(central,1)
                                                 .WithPass(eastEnd,1)
                                                 .HavingLocomotive()
                                                 .HavingPassengerCars(2)
                                                 .Build();
-            Contract contract1 = GameController.ContractController.CreateAcceptedContractFromSchedule(scheduledTrain1,
+            Contract contract = GameController.ContractController.CreateAcceptedContractFromSchedule(scheduledTrain,
                     TrainType.COMMUTER, ReuseMode.ARRIVE_EXIT, 200, true, System.TimeSpan.FromHours(0),
                     1, 2000, 400, 100);
 
@@ -499,7 +499,7 @@ namespace IntegrationTests
                 SameStationVisitOrdinalNumber = 1,
                 Station = central
             };
-            contract1.Automation.Add(automation);
+            contract.Automation.Add(automation);
 
             Semaphore semaphore = GameController.NodeRepository.GetNodeByName("Node:Semaphore:14:4") as Semaphore;
             ManualSemaphoreAutomationEntry semaphoreEntry =
@@ -565,13 +565,13 @@ namespace IntegrationTests
             Station eastEnd = StationRepository.GetStationByName("East End");
             Station central = StationRepository.GetStationByName("Central");
             
-            ScheduledTrain scheduledTrain1  = new ScheduledTrainBuilder("Os 1000", System.TimeSpan.FromHours(0),RailroadDirection.West)
+            ScheduledTrain scheduledTrain  = new ScheduledTrainBuilder("Os 1000", System.TimeSpan.FromHours(0),RailroadDirection.West)
                                                 .WithPass(central,1)
                                                 .WithPass(eastEnd,1)
                                                 .HavingLocomotive()
                                                 .HavingPassengerCars(2)
                                                 .Build();
-            Contract contract1 = GameController.ContractController.CreateAcceptedContractFromSchedule(scheduledTrain1,
+            Contract contract = GameController.ContractController.CreateAcceptedContractFromSchedule(scheduledTrain,
                     TrainType.COMMUTER, ReuseMode.ARRIVE_EXIT, 200, true, System.TimeSpan.FromHours(0),
                     1, 2000, 400, 100);
 
@@ -580,7 +580,7 @@ namespace IntegrationTests
                 SameStationVisitOrdinalNumber = 1,
                 Station = central
             };
-            contract1.Automation.Add(automation);
+            contract.Automation.Add(automation);
 
             Semaphore semaphore = GameController.NodeRepository.GetNodeByName("Node:Semaphore:14:4") as Semaphore;
             ManualSemaphoreAutomationEntry semaphoreEntry =
@@ -643,13 +643,13 @@ namespace IntegrationTests
             Station eastEnd = StationRepository.GetStationByName("East End");
             Station central = StationRepository.GetStationByName("Central");
             
-            ScheduledTrain scheduledTrain1  = new ScheduledTrainBuilder("Os 1000", System.TimeSpan.FromHours(0),RailroadDirection.West)
+            ScheduledTrain scheduledTrain  = new ScheduledTrainBuilder("Os 1000", System.TimeSpan.FromHours(0),RailroadDirection.West)
                                                 .WithPass(central,1)
                                                 .WithPass(eastEnd,1)
                                                 .HavingLocomotive()
                                                 .HavingPassengerCars(2)
                                                 .Build();
-            Contract contract1 = GameController.ContractController.CreateAcceptedContractFromSchedule(scheduledTrain1,
+            Contract contract = GameController.ContractController.CreateAcceptedContractFromSchedule(scheduledTrain,
                     TrainType.COMMUTER, ReuseMode.ARRIVE_EXIT, 200, true, System.TimeSpan.FromHours(0),
                     1, 2000, 400, 100);
 
@@ -658,7 +658,7 @@ namespace IntegrationTests
                 SameStationVisitOrdinalNumber = 1,
                 Station = central
             };
-            contract1.Automation.Add(automation);
+            contract.Automation.Add(automation);
 
             ManualSemaphoreAutomationEntry semaphoreEntry =
                     new ManualSemaphoreAutomationEntry(
@@ -728,7 +728,7 @@ namespace IntegrationTests
             Station eastEnd = StationRepository.GetStationByName("East End");
             Station central = StationRepository.GetStationByName("Central");
             Station coachYard = StationRepository.GetStationByName("Coach Yard");
-            ScheduledTrain scheduledTrain1 =
+            ScheduledTrain scheduledTrain =
                     new ScheduledTrainBuilder("Os 1000", System.TimeSpan.FromHours(0), RailroadDirection.West)
                             .WithPass(central, 1)
                             .WithPass(eastEnd, 1)
@@ -736,18 +736,18 @@ namespace IntegrationTests
                             .HavingPassengerCars(2)
                             .Build();
             Contract contract =
-                    GameController.ContractController.CreateAcceptedContractFromSchedule(scheduledTrain1,
+                    GameController.ContractController.CreateAcceptedContractFromSchedule(scheduledTrain,
                             TrainType.COMMUTER, ReuseMode.ARRIVE_EXIT, 200, true, System.TimeSpan.FromHours(0),
                             1, 2000, 400, 100);
             
-            ScheduledTrain scheduledTrain2  = new ScheduledTrainBuilder("Os 2000",
+            ScheduledTrain otherScheduledTrain  = new ScheduledTrainBuilder("Os 2000",
                             System.TimeSpan.FromHours(0),RailroadDirection.East)
                         .WithStop(coachYard,1)
                         .WithStop(eastEnd,1)
                         .HavingLocomotive()
                         .HavingPassengerCars(2)
                         .Build();
-            Contract contract2 = GameController.ContractController.CreateAcceptedContractFromSchedule(scheduledTrain2,
+            Contract otherContract = GameController.ContractController.CreateAcceptedContractFromSchedule(otherScheduledTrain,
                     TrainType.COMMUTER, ReuseMode.ARRIVE_EXIT, 300, true, System.TimeSpan.FromHours(0),
                     1, 2000, 400, 100);
 
@@ -755,7 +755,7 @@ namespace IntegrationTests
             {
                     SameStationVisitOrdinalNumber = 1,
                     Station = coachYard,
-                    OtherTrain = contract2
+                    OtherTrain = otherContract
             };
             contract.Automation.Add(automation);
 
@@ -797,7 +797,7 @@ namespace IntegrationTests
             Game.Train.Train train =
                     GameController.TrainController.Trains.FirstOrDefault(value => value.Schedule.Contract.Equals(contract));
             Game.Train.Train otherTrain =
-                    GameController.TrainController.Trains.FirstOrDefault(value => value.Schedule.Contract.Equals(contract2));
+                    GameController.TrainController.Trains.FirstOrDefault(value => value.Schedule.Contract.Equals(otherContract));
             // A null result means the train for that contract never spawned.
             Assert.NotNull(train);
             Assert.NotNull(otherTrain);
@@ -835,7 +835,7 @@ namespace IntegrationTests
             Station eastEnd = StationRepository.GetStationByName("East End");
             Station central = StationRepository.GetStationByName("Central");
             Station coachYard = StationRepository.GetStationByName("Coach Yard");
-            ScheduledTrain scheduledTrain1 =
+            ScheduledTrain scheduledTrain =
                     new ScheduledTrainBuilder("Os 1000", System.TimeSpan.FromHours(0), RailroadDirection.West)
                             .WithStop(central, 1)
                             .WithPass(eastEnd, 1)
@@ -843,18 +843,18 @@ namespace IntegrationTests
                             .HavingPassengerCars(2)
                             .Build();
             Contract contract =
-                    GameController.ContractController.CreateAcceptedContractFromSchedule(scheduledTrain1,
+                    GameController.ContractController.CreateAcceptedContractFromSchedule(scheduledTrain,
                             TrainType.COMMUTER, ReuseMode.ARRIVE_EXIT, 200, true, System.TimeSpan.FromHours(0),
                             1, 2000, 400, 100);
             
-            ScheduledTrain scheduledTrain2  = new ScheduledTrainBuilder("Os 2000",
+            ScheduledTrain otherScheduledTrain  = new ScheduledTrainBuilder("Os 2000",
                             System.TimeSpan.FromHours(0),RailroadDirection.East)
                         .WithStop(coachYard,1)
                         .WithStop(eastEnd,1)
                         .HavingLocomotive()
                         .HavingPassengerCars(2)
                         .Build();
-            Contract contract2 = GameController.ContractController.CreateAcceptedContractFromSchedule(scheduledTrain2,
+            Contract otherContract = GameController.ContractController.CreateAcceptedContractFromSchedule(otherScheduledTrain,
                     TrainType.COMMUTER, ReuseMode.ARRIVE_EXIT, 300, true, System.TimeSpan.FromHours(0),
                     1, 2000, 400, 100);
             
@@ -862,7 +862,7 @@ namespace IntegrationTests
             {
                     SameStationVisitOrdinalNumber = 1,
                     Station = coachYard,
-                    OtherTrain = contract2
+                    OtherTrain = otherContract
             };
             contract.Automation.Add(automation);
 
@@ -902,7 +902,7 @@ namespace IntegrationTests
             Game.Train.Train train =
                     GameController.TrainController.Trains.FirstOrDefault(value => value.Schedule.Contract.Equals(contract));
             Game.Train.Train otherTrain =
-                    GameController.TrainController.Trains.FirstOrDefault(value => value.Schedule.Contract.Equals(contract2));
+                    GameController.TrainController.Trains.FirstOrDefault(value => value.Schedule.Contract.Equals(otherContract));
             Assert.NotNull(train);
             Assert.NotNull(otherTrain);
             GameController.TimeController.TimeFaster();
