@@ -145,7 +145,7 @@ namespace IntegrationTests
         {
             SetupScene();
             // 12000 in total: the manual semaphore takes 2000, and the upgrade to auto then takes
-            // the remaining 10000, which is the difference from the full auto price.
+            // the remaining 10000, the full auto price.
             wallet.InitWallet(InitialAmount + CryptoCurrencyWallet.SemaphoreManualBuyUnitPrice);
             GameController.LevelController.SwitchToBuildMode();
             GameController.GameGrid.SetTypeToBuild(GameGrid.TypeToBuild.ManualSemaphore);

@@ -282,8 +282,8 @@ namespace IntegrationTests
             yield return LeftClick(3, 11);
             // Bulldozing from (3, 10) to (3, 11) leaves one more node than before, 25 + 1 = 26.
             nodesCount++;
-            // The semaphore is placed before the loop is closed; the node count is not bumped for
-            // it.
+            // The semaphore is placed before the loop is closed; PlaceAndTestSemaphoreEast adds its
+            // two nodes to the count.
             PlaceAndTestSemaphoreEast(3, 9);
 
             GameController.GameGrid.SetTypeToBuild(GameGrid.TypeToBuild.Track);
