@@ -41,9 +41,9 @@ namespace IntegrationTests
         protected BoardSemaphore GetBoardSemaphore(int row, int column) {
             // Board semaphore objects are named column first, then row, which is the reverse of
             // this method's parameters.
-            var res = GameObject.Find("Game Board/Node:Semaphore:" + column + ":" + row).GetComponent<BoardSemaphore>();
-            Assert.NotNull(res);
-            return res;
+            var boardSemaphore = GameObject.Find("Game Board/Node:Semaphore:" + column + ":" + row).GetComponent<BoardSemaphore>();
+            Assert.NotNull(boardSemaphore);
+            return boardSemaphore;
         }
 
         private void AssignRepositories()
