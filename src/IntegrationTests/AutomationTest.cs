@@ -55,18 +55,18 @@ namespace IntegrationTests
             // this fails before the timing-sensitive part of the test runs.
             Assert.AreEqual(3, StationRepository.GetStationsCount());
 
-            Station station1 = StationRepository.GetStationByName("East End");
-            Station station2 = StationRepository.GetStationByName("Central");
+            Station eastEnd = StationRepository.GetStationByName("East End");
+            Station central = StationRepository.GetStationByName("Central");
             
-            ScheduledTrain scheduledTrain1  = new ScheduledTrainBuilder("Os 1000", System.TimeSpan.FromHours(0),RailroadDirection.West)
-                                                .WithStop(station2,1)
-                                                .WithPass(station1,1)
+            ScheduledTrain scheduledTrain  = new ScheduledTrainBuilder("Os 1000", System.TimeSpan.FromHours(0),RailroadDirection.West)
+                                                .WithStop(central,1)
+                                                .WithPass(eastEnd,1)
                                                 .HavingLocomotive()
                                                 .HavingPassengerCars(2)
                                                 .Build();
             // The trailing numeric arguments are repeated as they are in every test. Only the
             // train's schedule and automation differ between tests.
-            Contract contract1 = GameController.ContractController.CreateAcceptedContractFromSchedule(scheduledTrain1,
+            Contract contract = GameController.ContractController.CreateAcceptedContractFromSchedule(scheduledTrain,
                     TrainType.COMMUTER, ReuseMode.ARRIVE_EXIT, 200, true, System.TimeSpan.FromHours(0),
                     1, 2000, 400, 100);
 
@@ -75,45 +75,45 @@ namespace IntegrationTests
             TrainAutomation automation = new TrainAutomation(TrainAutomation.AutomationType.StationArrival)
             {
                 SameStationVisitOrdinalNumber = 1,
-                Station = station2
+                Station = central
             };
             // Rules are attached to the contract, not to a train. They must be added before the
             // train spawns from the contract.
-            contract1.Automation.Add(automation);
+            contract.Automation.Add(automation);
 
             // Node names are looked up as they appear in the test level. A renamed node makes "as"
             // yield null, and the test then fails on first use rather than here.
             Semaphore semaphore = GameController.NodeRepository.GetNodeByName("Node:Semaphore:14:4") as Semaphore;
-            ManualSemaphoreAutomationEntry entry1 =
+            ManualSemaphoreAutomationEntry semaphoreEntry =
                     new ManualSemaphoreAutomationEntry(semaphore) {State = Node.State.Allocated};
-            automation.Entries.Add(entry1);
+            automation.Entries.Add(semaphoreEntry);
 
             // The same variable is reused for each semaphore. After the last assignment it refers
             // to the final semaphore, and that one is what the wait loops below check.
             semaphore = GameController.NodeRepository.GetNodeByName("Node:Semaphore:16:4") as Semaphore;
-            entry1 = new ManualSemaphoreAutomationEntry(semaphore) {State = Node.State.Allocated};
-            automation.Entries.Add(entry1);
+            semaphoreEntry = new ManualSemaphoreAutomationEntry(semaphore) {State = Node.State.Allocated};
+            automation.Entries.Add(semaphoreEntry);
 
             semaphore = GameController.NodeRepository.GetNodeByName("Node:Semaphore:9:4") as Semaphore;
-            entry1 = new ManualSemaphoreAutomationEntry(semaphore) {State = Node.State.Allocated};
-            automation.Entries.Add(entry1);
+            semaphoreEntry = new ManualSemaphoreAutomationEntry(semaphore) {State = Node.State.Allocated};
+            automation.Entries.Add(semaphoreEntry);
 
             Connection connection1 = GameController.NodeRepository.GetNodeByName("Node:Track:2:8,4-9,4") as Connection;
             Connection connection2 = GameController.NodeRepository.GetNodeByName("Node:Track:2:7,3-8,4") as Connection;
             // Each switch entry lists the two connections the switch must join, so the route is
             // set as part of the same rule.
-            SwitchAutomationEntry entry2 = new SwitchAutomationEntry(GameController.NodeRepository.GetNodeByName("Node:Switch:8:4") as Switch)
+            SwitchAutomationEntry switchEntry = new SwitchAutomationEntry(GameController.NodeRepository.GetNodeByName("Node:Switch:8:4") as Switch)
             {
                 Connected = new Connection[] { connection1, connection2}
             };
-            automation.Entries.Add(entry2);
+            automation.Entries.Add(switchEntry);
             connection1 = GameController.NodeRepository.GetNodeByName("Node:Track:4:5,1-7,3") as Connection;
             connection2 = GameController.NodeRepository.GetNodeByName("Node:Track:2:7,3-8,4") as Connection;
-             entry2 = new SwitchAutomationEntry(GameController.NodeRepository.GetNodeByName("Node:Switch:7:3") as Switch)
+             switchEntry = new SwitchAutomationEntry(GameController.NodeRepository.GetNodeByName("Node:Switch:7:3") as Switch)
             {
                 Connected = new Connection[] { connection1, connection2}
             };
-            automation.Entries.Add(entry2);
+            automation.Entries.Add(switchEntry);
 
             // Trains spawn asynchronously from accepted contracts, so the test polls once per
             // frame until one exists.
@@ -158,25 +158,25 @@ namespace IntegrationTests
                 GameController.GameBoard.ActivateAll();
                 Assert.AreEqual(3, StationRepository.GetStationsCount());
 
-                Station station1 = StationRepository.GetStationByName("East End");
-                Station station2 = StationRepository.GetStationByName("Coach Yard");
+                Station eastEnd = StationRepository.GetStationByName("East End");
+                Station coachYard = StationRepository.GetStationByName("Coach Yard");
                 
-                ScheduledTrain scheduledTrain1  = new ScheduledTrainBuilder("Os 1000", System.TimeSpan.FromHours(0),RailroadDirection.East)
-                        .WithStop(station2,1)
-                        .WithPass(station1,1)
+                ScheduledTrain scheduledTrain  = new ScheduledTrainBuilder("Os 1000", System.TimeSpan.FromHours(0),RailroadDirection.East)
+                        .WithStop(coachYard,1)
+                        .WithPass(eastEnd,1)
                         .HavingLocomotive()
                         .HavingPassengerCars(2)
                         .Build();
-                Contract contract1 = GameController.ContractController.CreateAcceptedContractFromSchedule(scheduledTrain1,
+                Contract contract = GameController.ContractController.CreateAcceptedContractFromSchedule(scheduledTrain,
                         TrainType.COMMUTER, ReuseMode.ARRIVE_EXIT, 200, true, System.TimeSpan.FromHours(0),
                         1, 2000, 400, 100);
 
                 TrainAutomation automation = new TrainAutomation(TrainAutomation.AutomationType.StationArrival)
                 {
                         SameStationVisitOrdinalNumber = 1,
-                        Station = station2
+                        Station = coachYard
                 };
-                contract1.Automation.Add(automation);
+                contract.Automation.Add(automation);
 
                 Semaphore semaphore = GameController.NodeRepository.GetNodeByName("Node:Semaphore:5:4") as Semaphore;
                 Connection connection = GameController.NodeRepository.GetNodeByName("Node:Track:2:0,1-5,1") as Connection;
@@ -225,25 +225,25 @@ namespace IntegrationTests
                 GameController.GameBoard.ActivateAll();
                 Assert.AreEqual(3, StationRepository.GetStationsCount());
 
-                Station station1 = StationRepository.GetStationByName("East End");
-                Station station2 = StationRepository.GetStationByName("Coach Yard");
+                Station eastEnd = StationRepository.GetStationByName("East End");
+                Station coachYard = StationRepository.GetStationByName("Coach Yard");
                 
-                ScheduledTrain scheduledTrain1  = new ScheduledTrainBuilder("Os 1000", System.TimeSpan.FromHours(0),RailroadDirection.East)
-                        .WithStop(station2,1)
-                        .WithPass(station1,1)
+                ScheduledTrain scheduledTrain  = new ScheduledTrainBuilder("Os 1000", System.TimeSpan.FromHours(0),RailroadDirection.East)
+                        .WithStop(coachYard,1)
+                        .WithPass(eastEnd,1)
                         .HavingLocomotive()
                         .HavingPassengerCars(2)
                         .Build();
-                Contract contract1 = GameController.ContractController.CreateAcceptedContractFromSchedule(scheduledTrain1,
+                Contract contract = GameController.ContractController.CreateAcceptedContractFromSchedule(scheduledTrain,
                         TrainType.COMMUTER, ReuseMode.ARRIVE_EXIT, 200, true, System.TimeSpan.FromHours(0),
                         1, 2000, 400, 100);
 
                 TrainAutomation automation = new TrainAutomation(TrainAutomation.AutomationType.StationArrival)
                 {
                         SameStationVisitOrdinalNumber = 1,
-                        Station = station2
+                        Station = coachYard
                 };
-                contract1.Automation.Add(automation);
+                contract.Automation.Add(automation);
 
                 Semaphore semaphore = GameController.NodeRepository.GetNodeByName("Node:Semaphore:5:4") as Semaphore;
                 Connection connection = GameController.NodeRepository.GetNodeByName("Node:Track:2:0,1-5,1") as Connection;
@@ -293,25 +293,25 @@ namespace IntegrationTests
             GameController.GameBoard.ActivateAll();
             Assert.AreEqual(3, StationRepository.GetStationsCount());
 
-            Station station1 = StationRepository.GetStationByName("East End");
-            Station station2 = StationRepository.GetStationByName("Coach Yard");
+            Station eastEnd = StationRepository.GetStationByName("East End");
+            Station coachYard = StationRepository.GetStationByName("Coach Yard");
             
-            ScheduledTrain scheduledTrain1  = new ScheduledTrainBuilder("Os 1000", System.TimeSpan.FromHours(0),RailroadDirection.East)
-                                                .WithStop(station2,1)
-                                                .WithPass(station1,1)
+            ScheduledTrain scheduledTrain  = new ScheduledTrainBuilder("Os 1000", System.TimeSpan.FromHours(0),RailroadDirection.East)
+                                                .WithStop(coachYard,1)
+                                                .WithPass(eastEnd,1)
                                                 .HavingLocomotive()
                                                 .HavingPassengerCars(2)
                                                 .Build();
-            Contract contract1 = GameController.ContractController.CreateAcceptedContractFromSchedule(scheduledTrain1,
+            Contract contract = GameController.ContractController.CreateAcceptedContractFromSchedule(scheduledTrain,
                     TrainType.COMMUTER, ReuseMode.ARRIVE_EXIT, 200, true, System.TimeSpan.FromHours(0),
                     1, 2000, 400, 100);
 
             TrainAutomation automation = new TrainAutomation(TrainAutomation.AutomationType.StationArrival)
             {
                 SameStationVisitOrdinalNumber = 1,
-                Station = station2
+                Station = coachYard
             };
-            contract1.Automation.Add(automation);
+            contract.Automation.Add(automation);
 
             // This entry wraps an action instead of a node, so the rule changes the train itself
             // rather than the track.
@@ -344,16 +344,16 @@ namespace IntegrationTests
             GameController.GameBoard.ActivateAll();
             Assert.AreEqual(3, StationRepository.GetStationsCount());
 
-            Station station1 = StationRepository.GetStationByName("East End");
-            Station station2 = StationRepository.GetStationByName("Coach Yard");
+            Station eastEnd = StationRepository.GetStationByName("East End");
+            Station coachYard = StationRepository.GetStationByName("Coach Yard");
             
-            ScheduledTrain scheduledTrain1  = new ScheduledTrainBuilder("Os 1000", System.TimeSpan.FromHours(0),RailroadDirection.East)
-                                                .WithStop(station2,1)
-                                                .WithPass(station1,1)
+            ScheduledTrain scheduledTrain  = new ScheduledTrainBuilder("Os 1000", System.TimeSpan.FromHours(0),RailroadDirection.East)
+                                                .WithStop(coachYard,1)
+                                                .WithPass(eastEnd,1)
                                                 .HavingLocomotive()
                                                 .HavingPassengerCars(2)
                                                 .Build();
-            Contract contract1 = GameController.ContractController.CreateAcceptedContractFromSchedule(scheduledTrain1,
+            Contract contract = GameController.ContractController.CreateAcceptedContractFromSchedule(scheduledTrain,
                     TrainType.COMMUTER, ReuseMode.ARRIVE_EXIT, 200, true, System.TimeSpan.FromHours(0),
                     1, 2000, 400, 100);
 
@@ -362,7 +362,7 @@ namespace IntegrationTests
             {
                 Semaphore = semaphore
             };
-            contract1.Automation.Add(automation);
+            contract.Automation.Add(automation);
 
             Connection connection = GameController.NodeRepository.GetNodeByName("Node:Track:2:0,1-5,1") as Connection;
             AutoSemaphoreAutomationEntry entry = new AutoSemaphoreAutomationEntry(semaphore)
@@ -406,27 +406,27 @@ namespace IntegrationTests
                 GameController.GameBoard.ActivateAll();
                 Assert.AreEqual(3, StationRepository.GetStationsCount());
 
-                Station station1 = StationRepository.GetStationByName("East End");
-                Station station2 = StationRepository.GetStationByName("Coach Yard");
-                Station station3 = StationRepository.GetStationByName("Central");
-                ScheduledTrain scheduledTrain1  = new ScheduledTrainBuilder("Os 1000",
+                Station eastEnd = StationRepository.GetStationByName("East End");
+                Station coachYard = StationRepository.GetStationByName("Coach Yard");
+                Station central = StationRepository.GetStationByName("Central");
+                ScheduledTrain scheduledTrain  = new ScheduledTrainBuilder("Os 1000",
                             System.TimeSpan.FromHours(0),RailroadDirection.East)
-                        .WithStop(station2,1)
-                        .WithPass(station3,1)
+                        .WithStop(coachYard,1)
+                        .WithPass(central,1)
                         .HavingLocomotive()
                         .HavingPassengerCars(2)
                         .Build();
-                Contract contract1 = GameController.ContractController.CreateAcceptedContractFromSchedule(scheduledTrain1,
+                Contract contract = GameController.ContractController.CreateAcceptedContractFromSchedule(scheduledTrain,
                         TrainType.COMMUTER, ReuseMode.ARRIVE_EXIT, 200, true, System.TimeSpan.FromHours(0),
                         1, 2000, 400, 100);
-                ScheduledTrain scheduledTrain2  = new ScheduledTrainBuilder("Os 2000",
+                ScheduledTrain otherScheduledTrain  = new ScheduledTrainBuilder("Os 2000",
                             System.TimeSpan.FromHours(0),RailroadDirection.East)
-                        .WithStop(station1,1)
-                        .WithStop(station2,1)
+                        .WithStop(eastEnd,1)
+                        .WithStop(coachYard,1)
                         .HavingLocomotive()
                         .HavingPassengerCars(2)
                         .Build();
-                Contract contract2 = GameController.ContractController.CreateAcceptedContractFromSchedule(scheduledTrain2,
+                Contract otherContract = GameController.ContractController.CreateAcceptedContractFromSchedule(otherScheduledTrain,
                         TrainType.COMMUTER, ReuseMode.ARRIVE_EXIT, 300, true, System.TimeSpan.FromHours(0),
                         1, 2000, 400, 100);
 
@@ -437,9 +437,9 @@ namespace IntegrationTests
                 TrainAutomation automation = new TrainAutomation(TrainAutomation.AutomationType.OtherTrainAutoSemaphoreApproach)
                 {
                         Semaphore = otherSemaphore,
-                        OtherTrain = contract2
+                        OtherTrain = otherContract
                 };
-                contract1.Automation.Add(automation);
+                contract.Automation.Add(automation);
 
                 Connection connection = GameController.NodeRepository.GetNodeByName("Node:AutoBlock:9:4") as Connection;
                 AutoSemaphoreAutomationEntry entry = new AutoSemaphoreAutomationEntry(semaphore)
@@ -481,53 +481,53 @@ namespace IntegrationTests
             GameController.GameBoard.ActivateAll();
             Assert.AreEqual(3, StationRepository.GetStationsCount());
 
-            Station station1 = StationRepository.GetStationByName("East End");
-            Station station2 = StationRepository.GetStationByName("Central");
+            Station eastEnd = StationRepository.GetStationByName("East End");
+            Station central = StationRepository.GetStationByName("Central");
             
-            ScheduledTrain scheduledTrain1  = new ScheduledTrainBuilder("Os 1000", System.TimeSpan.FromHours(0),RailroadDirection.West)
-                                                .WithStop(station2,1)
-                                                .WithPass(station1,1)
+            ScheduledTrain scheduledTrain  = new ScheduledTrainBuilder("Os 1000", System.TimeSpan.FromHours(0),RailroadDirection.West)
+                                                .WithStop(central,1)
+                                                .WithPass(eastEnd,1)
                                                 .HavingLocomotive()
                                                 .HavingPassengerCars(2)
                                                 .Build();
-            Contract contract1 = GameController.ContractController.CreateAcceptedContractFromSchedule(scheduledTrain1,
+            Contract contract = GameController.ContractController.CreateAcceptedContractFromSchedule(scheduledTrain,
                     TrainType.COMMUTER, ReuseMode.ARRIVE_EXIT, 200, true, System.TimeSpan.FromHours(0),
                     1, 2000, 400, 100);
 
             TrainAutomation automation = new TrainAutomation(TrainAutomation.AutomationType.StationDeparture)
             {
                 SameStationVisitOrdinalNumber = 1,
-                Station = station2
+                Station = central
             };
-            contract1.Automation.Add(automation);
+            contract.Automation.Add(automation);
 
             Semaphore semaphore = GameController.NodeRepository.GetNodeByName("Node:Semaphore:14:4") as Semaphore;
-            ManualSemaphoreAutomationEntry entry1 =
+            ManualSemaphoreAutomationEntry semaphoreEntry =
                     new ManualSemaphoreAutomationEntry(semaphore) {State = Node.State.Allocated};
-            automation.Entries.Add(entry1);
+            automation.Entries.Add(semaphoreEntry);
 
             semaphore = GameController.NodeRepository.GetNodeByName("Node:Semaphore:16:4") as Semaphore;
-            entry1 = new ManualSemaphoreAutomationEntry(semaphore) {State = Node.State.Allocated};
-            automation.Entries.Add(entry1);
+            semaphoreEntry = new ManualSemaphoreAutomationEntry(semaphore) {State = Node.State.Allocated};
+            automation.Entries.Add(semaphoreEntry);
 
             semaphore = GameController.NodeRepository.GetNodeByName("Node:Semaphore:9:4") as Semaphore;
-            entry1 = new ManualSemaphoreAutomationEntry(semaphore) {State = Node.State.Allocated};
-            automation.Entries.Add(entry1);
+            semaphoreEntry = new ManualSemaphoreAutomationEntry(semaphore) {State = Node.State.Allocated};
+            automation.Entries.Add(semaphoreEntry);
 
             Connection connection1 = GameController.NodeRepository.GetNodeByName("Node:Track:2:8,4-9,4") as Connection;
             Connection connection2 = GameController.NodeRepository.GetNodeByName("Node:Track:2:7,3-8,4") as Connection;
-            SwitchAutomationEntry entry2 = new SwitchAutomationEntry(GameController.NodeRepository.GetNodeByName("Node:Switch:8:4") as Switch)
+            SwitchAutomationEntry switchEntry = new SwitchAutomationEntry(GameController.NodeRepository.GetNodeByName("Node:Switch:8:4") as Switch)
             {
                 Connected = new Connection[] { connection1, connection2}
             };
-            automation.Entries.Add(entry2);
+            automation.Entries.Add(switchEntry);
             connection1 = GameController.NodeRepository.GetNodeByName("Node:Track:4:5,1-7,3") as Connection;
             connection2 = GameController.NodeRepository.GetNodeByName("Node:Track:2:7,3-8,4") as Connection;
-             entry2 = new SwitchAutomationEntry(GameController.NodeRepository.GetNodeByName("Node:Switch:7:3") as Switch)
+             switchEntry = new SwitchAutomationEntry(GameController.NodeRepository.GetNodeByName("Node:Switch:7:3") as Switch)
             {
                 Connected = new Connection[] { connection1, connection2}
             };
-            automation.Entries.Add(entry2);
+            automation.Entries.Add(switchEntry);
 
             while (!GameController.TrainController.Trains.Any())
             {
@@ -562,56 +562,56 @@ namespace IntegrationTests
             GameController.GameBoard.ActivateAll();
             Assert.AreEqual(3, StationRepository.GetStationsCount());
 
-            Station station1 = StationRepository.GetStationByName("East End");
-            Station station2 = StationRepository.GetStationByName("Central");
+            Station eastEnd = StationRepository.GetStationByName("East End");
+            Station central = StationRepository.GetStationByName("Central");
             
-            ScheduledTrain scheduledTrain1  = new ScheduledTrainBuilder("Os 1000", System.TimeSpan.FromHours(0),RailroadDirection.West)
-                                                .WithPass(station2,1)
-                                                .WithPass(station1,1)
+            ScheduledTrain scheduledTrain  = new ScheduledTrainBuilder("Os 1000", System.TimeSpan.FromHours(0),RailroadDirection.West)
+                                                .WithPass(central,1)
+                                                .WithPass(eastEnd,1)
                                                 .HavingLocomotive()
                                                 .HavingPassengerCars(2)
                                                 .Build();
-            Contract contract1 = GameController.ContractController.CreateAcceptedContractFromSchedule(scheduledTrain1,
+            Contract contract = GameController.ContractController.CreateAcceptedContractFromSchedule(scheduledTrain,
                     TrainType.COMMUTER, ReuseMode.ARRIVE_EXIT, 200, true, System.TimeSpan.FromHours(0),
                     1, 2000, 400, 100);
 
             TrainAutomation automation = new TrainAutomation(TrainAutomation.AutomationType.StationArrival)
             {
                 SameStationVisitOrdinalNumber = 1,
-                Station = station2
+                Station = central
             };
-            contract1.Automation.Add(automation);
+            contract.Automation.Add(automation);
 
             Semaphore semaphore = GameController.NodeRepository.GetNodeByName("Node:Semaphore:14:4") as Semaphore;
-            ManualSemaphoreAutomationEntry entry1 =
+            ManualSemaphoreAutomationEntry semaphoreEntry =
                     new ManualSemaphoreAutomationEntry(semaphore) {State = Node.State.Allocated};
-            automation.Entries.Add(entry1);
+            automation.Entries.Add(semaphoreEntry);
 
             semaphore = GameController.NodeRepository.GetNodeByName("Node:Semaphore:16:4") as Semaphore;
-            entry1 = new ManualSemaphoreAutomationEntry(semaphore) {State = Node.State.Allocated};
-            automation.Entries.Add(entry1);
+            semaphoreEntry = new ManualSemaphoreAutomationEntry(semaphore) {State = Node.State.Allocated};
+            automation.Entries.Add(semaphoreEntry);
 
             semaphore = GameController.NodeRepository.GetNodeByName("Node:Semaphore:9:4") as Semaphore;
             // This semaphore is allocated by hand before the rule is added, so its route is
             // already open when the train arrives.
             GameController.ManualRoutingController.AllocateSemaphore(semaphore);
-            entry1 = new ManualSemaphoreAutomationEntry(semaphore) {State = Node.State.Allocated};
-            automation.Entries.Add(entry1);
+            semaphoreEntry = new ManualSemaphoreAutomationEntry(semaphore) {State = Node.State.Allocated};
+            automation.Entries.Add(semaphoreEntry);
 
             Connection connection1 = GameController.NodeRepository.GetNodeByName("Node:Track:2:8,4-9,4") as Connection;
             Connection connection2 = GameController.NodeRepository.GetNodeByName("Node:Track:2:7,3-8,4") as Connection;
-            SwitchAutomationEntry entry2 = new SwitchAutomationEntry(GameController.NodeRepository.GetNodeByName("Node:Switch:8:4") as Switch)
+            SwitchAutomationEntry switchEntry = new SwitchAutomationEntry(GameController.NodeRepository.GetNodeByName("Node:Switch:8:4") as Switch)
             {
                 Connected = new Connection[] { connection1, connection2}
             };
-            automation.Entries.Add(entry2);
+            automation.Entries.Add(switchEntry);
             connection1 = GameController.NodeRepository.GetNodeByName("Node:Track:4:5,1-7,3") as Connection;
             connection2 = GameController.NodeRepository.GetNodeByName("Node:Track:2:7,3-8,4") as Connection;
-             entry2 = new SwitchAutomationEntry(GameController.NodeRepository.GetNodeByName("Node:Switch:7:3") as Switch)
+             switchEntry = new SwitchAutomationEntry(GameController.NodeRepository.GetNodeByName("Node:Switch:7:3") as Switch)
             {
                 Connected = new Connection[] { connection1, connection2}
             };
-            automation.Entries.Add(entry2);
+            automation.Entries.Add(switchEntry);
 
             while (!GameController.TrainController.Trains.Any())
             {
@@ -640,59 +640,59 @@ namespace IntegrationTests
             GameController.GameBoard.ActivateAll();
             Assert.AreEqual(3, StationRepository.GetStationsCount());
 
-            Station station1 = StationRepository.GetStationByName("East End");
-            Station station2 = StationRepository.GetStationByName("Central");
+            Station eastEnd = StationRepository.GetStationByName("East End");
+            Station central = StationRepository.GetStationByName("Central");
             
-            ScheduledTrain scheduledTrain1  = new ScheduledTrainBuilder("Os 1000", System.TimeSpan.FromHours(0),RailroadDirection.West)
-                                                .WithPass(station2,1)
-                                                .WithPass(station1,1)
+            ScheduledTrain scheduledTrain  = new ScheduledTrainBuilder("Os 1000", System.TimeSpan.FromHours(0),RailroadDirection.West)
+                                                .WithPass(central,1)
+                                                .WithPass(eastEnd,1)
                                                 .HavingLocomotive()
                                                 .HavingPassengerCars(2)
                                                 .Build();
-            Contract contract1 = GameController.ContractController.CreateAcceptedContractFromSchedule(scheduledTrain1,
+            Contract contract = GameController.ContractController.CreateAcceptedContractFromSchedule(scheduledTrain,
                     TrainType.COMMUTER, ReuseMode.ARRIVE_EXIT, 200, true, System.TimeSpan.FromHours(0),
                     1, 2000, 400, 100);
 
             TrainAutomation automation = new TrainAutomation(TrainAutomation.AutomationType.StationArrival)
             {
                 SameStationVisitOrdinalNumber = 1,
-                Station = station2
+                Station = central
             };
-            contract1.Automation.Add(automation);
+            contract.Automation.Add(automation);
 
-            ManualSemaphoreAutomationEntry entry1 =
+            ManualSemaphoreAutomationEntry semaphoreEntry =
                     new ManualSemaphoreAutomationEntry(
                             GameController.NodeRepository.GetNodeByName("Node:Semaphore:14:4") as Semaphore)
                             {State = Node.State.Allocated};
-            automation.Entries.Add(entry1);
+            automation.Entries.Add(semaphoreEntry);
 
-            entry1 = new ManualSemaphoreAutomationEntry(
+            semaphoreEntry = new ManualSemaphoreAutomationEntry(
                             GameController.NodeRepository.GetNodeByName("Node:Semaphore:16:4") as Semaphore)
                             {State = Node.State.Allocated};
-            automation.Entries.Add(entry1);
+            automation.Entries.Add(semaphoreEntry);
 
             var semaphore = GameController.NodeRepository.GetNodeByName("Node:Semaphore:9:4") as Semaphore;
             // Changing the type alone does not update the board. Refresh makes the board object
             // reflect the new type.
             semaphore.Type = Semaphore.SemaphoreType.Auto;
             semaphore.BoardSemaphore.Refresh();
-            entry1 = new ManualSemaphoreAutomationEntry(semaphore) {State = Node.State.Allocated};
-            automation.Entries.Add(entry1);
+            semaphoreEntry = new ManualSemaphoreAutomationEntry(semaphore) {State = Node.State.Allocated};
+            automation.Entries.Add(semaphoreEntry);
 
             Connection connection1 = GameController.NodeRepository.GetNodeByName("Node:Track:2:8,4-9,4") as Connection;
             Connection connection2 = GameController.NodeRepository.GetNodeByName("Node:Track:2:7,3-8,4") as Connection;
-            SwitchAutomationEntry entry2 = new SwitchAutomationEntry(GameController.NodeRepository.GetNodeByName("Node:Switch:8:4") as Switch)
+            SwitchAutomationEntry switchEntry = new SwitchAutomationEntry(GameController.NodeRepository.GetNodeByName("Node:Switch:8:4") as Switch)
             {
                 Connected = new Connection[] { connection1, connection2}
             };
-            automation.Entries.Add(entry2);
+            automation.Entries.Add(switchEntry);
             connection1 = GameController.NodeRepository.GetNodeByName("Node:Track:4:5,1-7,3") as Connection;
             connection2 = GameController.NodeRepository.GetNodeByName("Node:Track:2:7,3-8,4") as Connection;
-            entry2 = new SwitchAutomationEntry(GameController.NodeRepository.GetNodeByName("Node:Switch:7:3") as Switch)
+            switchEntry = new SwitchAutomationEntry(GameController.NodeRepository.GetNodeByName("Node:Switch:7:3") as Switch)
             {
                 Connected = new Connection[] { connection1, connection2}
             };
-            automation.Entries.Add(entry2);
+            automation.Entries.Add(switchEntry);
 
             while (!GameController.TrainController.Trains.Any())
             {
@@ -725,67 +725,67 @@ namespace IntegrationTests
             GameController.GameBoard.ActivateAll();
             Assert.AreEqual(3, StationRepository.GetStationsCount());
 
-            Station station1 = StationRepository.GetStationByName("East End");
-            Station station2 = StationRepository.GetStationByName("Central");
-            Station station3 = StationRepository.GetStationByName("Coach Yard");
-            ScheduledTrain scheduledTrain1 =
+            Station eastEnd = StationRepository.GetStationByName("East End");
+            Station central = StationRepository.GetStationByName("Central");
+            Station coachYard = StationRepository.GetStationByName("Coach Yard");
+            ScheduledTrain scheduledTrain =
                     new ScheduledTrainBuilder("Os 1000", System.TimeSpan.FromHours(0), RailroadDirection.West)
-                            .WithPass(station2, 1)
-                            .WithPass(station1, 1)
+                            .WithPass(central, 1)
+                            .WithPass(eastEnd, 1)
                             .HavingLocomotive()
                             .HavingPassengerCars(2)
                             .Build();
             Contract contract =
-                    GameController.ContractController.CreateAcceptedContractFromSchedule(scheduledTrain1,
+                    GameController.ContractController.CreateAcceptedContractFromSchedule(scheduledTrain,
                             TrainType.COMMUTER, ReuseMode.ARRIVE_EXIT, 200, true, System.TimeSpan.FromHours(0),
                             1, 2000, 400, 100);
             
-            ScheduledTrain scheduledTrain2  = new ScheduledTrainBuilder("Os 2000",
+            ScheduledTrain otherScheduledTrain  = new ScheduledTrainBuilder("Os 2000",
                             System.TimeSpan.FromHours(0),RailroadDirection.East)
-                        .WithStop(station3,1)
-                        .WithStop(station1,1)
+                        .WithStop(coachYard,1)
+                        .WithStop(eastEnd,1)
                         .HavingLocomotive()
                         .HavingPassengerCars(2)
                         .Build();
-            Contract contract2 = GameController.ContractController.CreateAcceptedContractFromSchedule(scheduledTrain2,
+            Contract otherContract = GameController.ContractController.CreateAcceptedContractFromSchedule(otherScheduledTrain,
                     TrainType.COMMUTER, ReuseMode.ARRIVE_EXIT, 300, true, System.TimeSpan.FromHours(0),
                     1, 2000, 400, 100);
 
             TrainAutomation automation = new TrainAutomation(TrainAutomation.AutomationType.OtherTrainStationArrival)
             {
                     SameStationVisitOrdinalNumber = 1,
-                    Station = station3,
-                    OtherTrain = contract2
+                    Station = coachYard,
+                    OtherTrain = otherContract
             };
             contract.Automation.Add(automation);
 
             Semaphore semaphore = GameController.NodeRepository.GetNodeByName("Node:Semaphore:14:4") as Semaphore;
-            ManualSemaphoreAutomationEntry entry1 =
+            ManualSemaphoreAutomationEntry semaphoreEntry =
                             new ManualSemaphoreAutomationEntry(semaphore) {State = Node.State.Allocated};
-            automation.Entries.Add(entry1);
+            automation.Entries.Add(semaphoreEntry);
 
             semaphore = GameController.NodeRepository.GetNodeByName("Node:Semaphore:16:4") as Semaphore;
-            entry1 = new ManualSemaphoreAutomationEntry(semaphore) {State = Node.State.Allocated};
-            automation.Entries.Add(entry1);
+            semaphoreEntry = new ManualSemaphoreAutomationEntry(semaphore) {State = Node.State.Allocated};
+            automation.Entries.Add(semaphoreEntry);
 
             semaphore = GameController.NodeRepository.GetNodeByName("Node:Semaphore:9:4") as Semaphore;
-            entry1 = new ManualSemaphoreAutomationEntry(semaphore) {State = Node.State.Allocated};
-            automation.Entries.Add(entry1);
+            semaphoreEntry = new ManualSemaphoreAutomationEntry(semaphore) {State = Node.State.Allocated};
+            automation.Entries.Add(semaphoreEntry);
 
             Connection connection1 = GameController.NodeRepository.GetNodeByName("Node:Track:2:8,4-9,4") as Connection;
             Connection connection2 = GameController.NodeRepository.GetNodeByName("Node:Track:2:7,3-8,4") as Connection;
-            SwitchAutomationEntry entry2 = new SwitchAutomationEntry(GameController.NodeRepository.GetNodeByName("Node:Switch:8:4") as Switch)
+            SwitchAutomationEntry switchEntry = new SwitchAutomationEntry(GameController.NodeRepository.GetNodeByName("Node:Switch:8:4") as Switch)
             {
                 Connected = new Connection[] { connection1, connection2}
             };
-            automation.Entries.Add(entry2);
+            automation.Entries.Add(switchEntry);
             connection1 = GameController.NodeRepository.GetNodeByName("Node:Track:4:5,1-7,3") as Connection;
             connection2 = GameController.NodeRepository.GetNodeByName("Node:Track:2:7,3-8,4") as Connection;
-             entry2 = new SwitchAutomationEntry(GameController.NodeRepository.GetNodeByName("Node:Switch:7:3") as Switch)
+             switchEntry = new SwitchAutomationEntry(GameController.NodeRepository.GetNodeByName("Node:Switch:7:3") as Switch)
             {
                 Connected = new Connection[] { connection1, connection2}
             };
-            automation.Entries.Add(entry2);
+            automation.Entries.Add(switchEntry);
 
             while (GameController.TrainController.Trains.Count() < 2)
             {
@@ -797,7 +797,7 @@ namespace IntegrationTests
             Game.Train.Train train =
                     GameController.TrainController.Trains.FirstOrDefault(value => value.Schedule.Contract.Equals(contract));
             Game.Train.Train otherTrain =
-                    GameController.TrainController.Trains.FirstOrDefault(value => value.Schedule.Contract.Equals(contract2));
+                    GameController.TrainController.Trains.FirstOrDefault(value => value.Schedule.Contract.Equals(otherContract));
             // A null result means the train for that contract never spawned.
             Assert.NotNull(train);
             Assert.NotNull(otherTrain);
@@ -832,67 +832,67 @@ namespace IntegrationTests
             GameController.GameBoard.ActivateAll();
             Assert.AreEqual(3, StationRepository.GetStationsCount());
 
-            Station station1 = StationRepository.GetStationByName("East End");
-            Station station2 = StationRepository.GetStationByName("Central");
-            Station station3 = StationRepository.GetStationByName("Coach Yard");
-            ScheduledTrain scheduledTrain1 =
+            Station eastEnd = StationRepository.GetStationByName("East End");
+            Station central = StationRepository.GetStationByName("Central");
+            Station coachYard = StationRepository.GetStationByName("Coach Yard");
+            ScheduledTrain scheduledTrain =
                     new ScheduledTrainBuilder("Os 1000", System.TimeSpan.FromHours(0), RailroadDirection.West)
-                            .WithStop(station2, 1)
-                            .WithPass(station1, 1)
+                            .WithStop(central, 1)
+                            .WithPass(eastEnd, 1)
                             .HavingLocomotive()
                             .HavingPassengerCars(2)
                             .Build();
             Contract contract =
-                    GameController.ContractController.CreateAcceptedContractFromSchedule(scheduledTrain1,
+                    GameController.ContractController.CreateAcceptedContractFromSchedule(scheduledTrain,
                             TrainType.COMMUTER, ReuseMode.ARRIVE_EXIT, 200, true, System.TimeSpan.FromHours(0),
                             1, 2000, 400, 100);
             
-            ScheduledTrain scheduledTrain2  = new ScheduledTrainBuilder("Os 2000",
+            ScheduledTrain otherScheduledTrain  = new ScheduledTrainBuilder("Os 2000",
                             System.TimeSpan.FromHours(0),RailroadDirection.East)
-                        .WithStop(station3,1)
-                        .WithStop(station1,1)
+                        .WithStop(coachYard,1)
+                        .WithStop(eastEnd,1)
                         .HavingLocomotive()
                         .HavingPassengerCars(2)
                         .Build();
-            Contract contract2 = GameController.ContractController.CreateAcceptedContractFromSchedule(scheduledTrain2,
+            Contract otherContract = GameController.ContractController.CreateAcceptedContractFromSchedule(otherScheduledTrain,
                     TrainType.COMMUTER, ReuseMode.ARRIVE_EXIT, 300, true, System.TimeSpan.FromHours(0),
                     1, 2000, 400, 100);
             
             TrainAutomation automation = new TrainAutomation(TrainAutomation.AutomationType.OtherTrainStationDeparture)
             {
                     SameStationVisitOrdinalNumber = 1,
-                    Station = station3,
-                    OtherTrain = contract2
+                    Station = coachYard,
+                    OtherTrain = otherContract
             };
             contract.Automation.Add(automation);
 
             Semaphore semaphore = GameController.NodeRepository.GetNodeByName("Node:Semaphore:14:4") as Semaphore;
-            ManualSemaphoreAutomationEntry entry1 =
+            ManualSemaphoreAutomationEntry semaphoreEntry =
                             new ManualSemaphoreAutomationEntry(semaphore) {State = Node.State.Allocated};
-            automation.Entries.Add(entry1);
+            automation.Entries.Add(semaphoreEntry);
 
             semaphore = GameController.NodeRepository.GetNodeByName("Node:Semaphore:16:4") as Semaphore;
-            entry1 = new ManualSemaphoreAutomationEntry(semaphore) {State = Node.State.Allocated};
-            automation.Entries.Add(entry1);
+            semaphoreEntry = new ManualSemaphoreAutomationEntry(semaphore) {State = Node.State.Allocated};
+            automation.Entries.Add(semaphoreEntry);
 
             semaphore = GameController.NodeRepository.GetNodeByName("Node:Semaphore:9:4") as Semaphore;
-            entry1 = new ManualSemaphoreAutomationEntry(semaphore) {State = Node.State.Allocated};
-            automation.Entries.Add(entry1);
+            semaphoreEntry = new ManualSemaphoreAutomationEntry(semaphore) {State = Node.State.Allocated};
+            automation.Entries.Add(semaphoreEntry);
 
             Connection connection1 = GameController.NodeRepository.GetNodeByName("Node:Track:2:8,4-9,4") as Connection;
             Connection connection2 = GameController.NodeRepository.GetNodeByName("Node:Track:2:7,3-8,4") as Connection;
-            SwitchAutomationEntry entry2 = new SwitchAutomationEntry(GameController.NodeRepository.GetNodeByName("Node:Switch:8:4") as Switch)
+            SwitchAutomationEntry switchEntry = new SwitchAutomationEntry(GameController.NodeRepository.GetNodeByName("Node:Switch:8:4") as Switch)
             {
                 Connected = new Connection[] { connection1, connection2}
             };
-            automation.Entries.Add(entry2);
+            automation.Entries.Add(switchEntry);
             connection1 = GameController.NodeRepository.GetNodeByName("Node:Track:4:5,1-7,3") as Connection;
             connection2 = GameController.NodeRepository.GetNodeByName("Node:Track:2:7,3-8,4") as Connection;
-             entry2 = new SwitchAutomationEntry(GameController.NodeRepository.GetNodeByName("Node:Switch:7:3") as Switch)
+             switchEntry = new SwitchAutomationEntry(GameController.NodeRepository.GetNodeByName("Node:Switch:7:3") as Switch)
             {
                 Connected = new Connection[] { connection1, connection2}
             };
-            automation.Entries.Add(entry2);
+            automation.Entries.Add(switchEntry);
 
             while (GameController.TrainController.Trains.Count() < 2)
             {
@@ -902,7 +902,7 @@ namespace IntegrationTests
             Game.Train.Train train =
                     GameController.TrainController.Trains.FirstOrDefault(value => value.Schedule.Contract.Equals(contract));
             Game.Train.Train otherTrain =
-                    GameController.TrainController.Trains.FirstOrDefault(value => value.Schedule.Contract.Equals(contract2));
+                    GameController.TrainController.Trains.FirstOrDefault(value => value.Schedule.Contract.Equals(otherContract));
             Assert.NotNull(train);
             Assert.NotNull(otherTrain);
             GameController.TimeController.TimeFaster();

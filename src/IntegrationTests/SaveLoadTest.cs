@@ -34,7 +34,7 @@ namespace IntegrationTests
         public IEnumerator TestSimpleLoad()
         {
             SetupScene();
-            nodesCount = 25;
+            nodesCount = InitialNodesCount;
 
             Assert.AreEqual(nodesCount, NodeRepository.GetNodes().Count);
             SaveLoad();
@@ -210,7 +210,7 @@ namespace IntegrationTests
         public IEnumerator TestUnfinishedTrackLoad()
         {
             SetupScene();
-            nodesCount = 25;
+            nodesCount = InitialNodesCount;
 
             Assert.AreEqual(nodesCount, NodeRepository.GetNodes().Count);
             GameController.LevelController.SwitchToBuildMode();
@@ -240,7 +240,7 @@ namespace IntegrationTests
         public IEnumerator TestMultipleGridPointsLoad()
         {
             SetupScene();
-            nodesCount = 25;
+            nodesCount = InitialNodesCount;
 
             Assert.AreEqual(nodesCount, NodeRepository.GetNodes().Count);
             GameController.LevelController.SwitchToBuildMode();
@@ -270,7 +270,7 @@ namespace IntegrationTests
         {
             SetupScene();
 
-            nodesCount = 25;
+            nodesCount = InitialNodesCount;
 
             Assert.AreEqual(nodesCount, NodeRepository.GetNodes().Count);
 
@@ -282,8 +282,8 @@ namespace IntegrationTests
             yield return LeftClick(3, 11);
             // Bulldozing from (3, 10) to (3, 11) leaves one more node than before, 25 + 1 = 26.
             nodesCount++;
-            // The semaphore is placed before the loop is closed; the node count is not bumped for
-            // it.
+            // The semaphore is placed before the loop is closed; PlaceAndTestSemaphoreEast adds its
+            // two nodes to the count.
             PlaceAndTestSemaphoreEast(3, 9);
 
             GameController.GameGrid.SetTypeToBuild(GameGrid.TypeToBuild.Track);
@@ -317,7 +317,7 @@ namespace IntegrationTests
         public IEnumerator TestJoinTracksNormalizing()
         {
             SetupScene();
-            nodesCount = 25;
+            nodesCount = InitialNodesCount;
 
             Assert.AreEqual(nodesCount, NodeRepository.GetNodes().Count);
             GameController.LevelController.SwitchToBuildMode();
