@@ -62,7 +62,7 @@ namespace Game
         /// upgrades, where the connections themselves are what gets selected.
         /// </summary>
         public void SwitchToBuyMode() {
-            GameController.NodeRepository.GetNodes().OfType<Switch>().ForEach(swich => swich.BoardSwitch.Hide());
+            GameController.NodeRepository.GetNodes().OfType<Switch>().ForEach(switchNode => switchNode.BoardSwitch.Hide());
             if (typeToBuy is TypeToBuy.Platform) {
                 buying.DisplayPlatformsForBuying();
             }

@@ -184,7 +184,7 @@ namespace Game
 
         public void SwitchFromBuildMode()
         {
-            GameController.NodeRepository.GetNodes().OfType<Switch>().ForEach(swich => swich.BoardSwitch.Deselect());
+            GameController.NodeRepository.GetNodes().OfType<Switch>().ForEach(switchNode => switchNode.BoardSwitch.Deselect());
             GameGrid.FinishBuild();
             GameGrid.Hide();
             InputController.RoutingMode();
@@ -198,7 +198,7 @@ namespace Game
 
         public void SwitchToBuildMode()
         {
-            GameController.NodeRepository.GetNodes().OfType<Switch>().ForEach(swich => swich.BoardSwitch.Hide());
+            GameController.NodeRepository.GetNodes().OfType<Switch>().ForEach(switchNode => switchNode.BoardSwitch.Hide());
             GameController.HideDetailPanel();
             InputController.BuildMode();
             CameraController.SetRaycastForGrid();
